@@ -1,0 +1,23 @@
+namespace CSPhoneLib.Model
+{
+    public enum PhoneStatusType 
+    {
+        None,
+        NotRegistered,
+        Busy,
+        Available
+    }
+
+    /// <summary>
+    /// Same first four members and order as PhoneStatusType, plus Ringing, so casts between the two
+    /// line up for those values.
+    /// </summary>
+    public enum ExtendedPhoneStatusType
+    {
+        None,
+        NotRegistered,
+        Busy,
+        Available,
+        Ringing
+    }
+}
