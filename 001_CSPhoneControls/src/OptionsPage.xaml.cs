@@ -9,13 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using NLog;
 using CSPhone.Common;
-using CSPhone.Common.Contacts;
-using CSPhone.Common.Monitoring;
-using CSPhone.Common.Registry;
-using CSPhone.Common.Util;
 using CSPhone.Model;
-using CSPhone.ViewModel;
-using CSPhoneSettings.UI;
 using Regex = System.Text.RegularExpressions.Regex;
 
 namespace CSPhoneControls
@@ -314,7 +308,7 @@ namespace CSPhoneControls
                 // Empty or whitespace input counts as valid. Otherwise the trimmed text must match
                 // the pattern from settings.
                 if (String.IsNullOrWhiteSpace(_screenPopURL)
-                    || Regex.IsMatch(_screenPopURL.Trim(), CSPhone.Common.SettingsContainer.GetSetting(SettingType.SCREEN_POP_URL_REGEX)))
+                    || Regex.IsMatch(_screenPopURL.Trim(), CSPhone.Common.SettingsContainer.GetSetting(SettingType.ScreenPopURLTestPattern)))
                 {
                     urlTextBox.Foreground = Brushes.Black;
                 }
@@ -815,7 +809,7 @@ namespace CSPhoneControls
         /// </summary>
         private void urlTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (Regex.IsMatch(urlTextBox.Text.Trim(), CSPhone.Common.SettingsContainer.GetSetting(SettingType.SCREEN_POP_URL_REGEX))
+            if (Regex.IsMatch(urlTextBox.Text.Trim(), CSPhone.Common.SettingsContainer.GetSetting(SettingType.ScreenPopURLTestPattern))
                 || String.IsNullOrWhiteSpace(urlTextBox.Text))
             {
                 urlTextBox.Foreground = Brushes.Black;

@@ -34,14 +34,14 @@ namespace CSPhoneControls
             NewUrgentVoicemail = 0;
             RingingPhones = 0;
 
-            AddFavoriteFirst = SettingsContainer.GetSettingBool(SettingType.FavoriteFirst, false);
+            AddFavoriteFirst = SettingsContainer.GetSettingBool(SettingType.AddFavoriteFirst, false);
             SortFavoritesByName = SettingsContainer.GetSettingBool(SettingType.SortFavoritesByName, false);
             // Both radio buttons are set explicitly. ButtonTileView is bound two-way to TileView,
             // so this also sets TileView.
             ButtonUserView.IsChecked = !SettingsContainer.GetSettingBool(SettingType.ViewTileByDefault, false);
             ButtonTileView.IsChecked = SettingsContainer.GetSettingBool(SettingType.ViewTileByDefault, false);
-            ShowAllEnterprisePhones.IsChecked = SettingsContainer.GetSettingBool(SettingType.ShowAllTiledPhones, false);
-            ShowSelectedOnly.IsChecked = !SettingsContainer.GetSettingBool(SettingType.ShowAllTiledPhones, false);
+            ShowAllEnterprisePhones.IsChecked = SettingsContainer.GetSettingBool(SettingType.ReceptionistShowAllPhones, false);
+            ShowSelectedOnly.IsChecked = !SettingsContainer.GetSettingBool(SettingType.ReceptionistShowAllPhones, false);
 
             contactList.CollectionChanged += ContactListChanged;
             enterpriseContactList.CollectionChanged += enterpriseContactList_CollectionChanged;
@@ -103,8 +103,8 @@ namespace CSPhoneControls
             // Registered phones come before offline ones. Within each of the two sets, phones are
             // ordered by extension.
             if (sortTiledViewBy == 4)
-                contactsSorted.Sort((contact1, contact2) => (contact1.FirstPhone.PhoneStatus == PhoneStatusType.OffLine && contact2.FirstPhone.PhoneStatus != PhoneStatusType.OffLine) ? 1 :
-                                                             (contact1.FirstPhone.PhoneStatus != PhoneStatusType.OffLine && contact2.FirstPhone.PhoneStatus == PhoneStatusType.OffLine) ? -1 :
+                contactsSorted.Sort((contact1, contact2) => (contact1.FirstPhone.PhoneStatus == PhoneStatusType.NotRegistered && contact2.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered) ? 1 :
+                                                             (contact1.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered && contact2.FirstPhone.PhoneStatus == PhoneStatusType.NotRegistered) ? -1 :
                                                              contact1.FirstPhone.Ext.CompareTo(contact2.FirstPhone.Ext));
 
             bool move = false;
@@ -155,8 +155,8 @@ namespace CSPhoneControls
                 // Offline phones count only while they are not hidden. For example, with 10 phones
                 // of which 3 are offline, All shows 7 when hiding is on and 10 when it is off. My
                 // Group counts the same way, but only over phones with IsFiltered set.
-                AllTiledPhones = enterpriseContactList.Count(c => c.FirstPhone.PhoneStatus != PhoneStatusType.OffLine || !HideTiledUnregisteredPhones);
-                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.OffLine || !HideTiledUnregisteredPhones));
+                AllTiledPhones = enterpriseContactList.Count(c => c.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered || !HideTiledUnregisteredPhones);
+                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered || !HideTiledUnregisteredPhones));
             }
         }
 
@@ -189,8 +189,8 @@ namespace CSPhoneControls
             groupedRecentCallsList.Clear();
 
             ContactGroup currentGroup = null;
-            bool openRecents = SettingsContainer.GetSettingBool(SettingType.OpenRecents, false),
-                 openRecentsFirstGroup = SettingsContainer.GetSettingBool(SettingType.OpenRecentsFirstGroup, false),
+            bool openRecents = SettingsContainer.GetSettingBool(SettingType.AutoOpenRecentCalls, false),
+                 openRecentsFirstGroup = SettingsContainer.GetSettingBool(SettingType.AutoOpenLastRecentCalls, false),
                  first = true;
             foreach (RecentCall recent in newRecents)
             {
@@ -449,7 +449,7 @@ namespace CSPhoneControls
             {
                 _LoginStatus = value;
                 // Leaving the Connected state ends transfer mode.
-                if (_LoginStatus != ExtendedPhoneStatusType.Connected)
+                if (_LoginStatus != ExtendedPhoneStatusType.Busy)
                     IsTransferring = false;
                 OnPropertyChanged("LoginStatus");
                 OnPropertyChanged("CanTransfer");
@@ -459,7 +459,7 @@ namespace CSPhoneControls
             }
         }
 
-        public bool CanTransfer { get { return _LoginStatus == ExtendedPhoneStatusType.Connected; } }
+        public bool CanTransfer { get { return _LoginStatus == ExtendedPhoneStatusType.Busy; } }
 
         public bool IsTransferring
         {
@@ -621,7 +621,7 @@ namespace CSPhoneControls
                                x.IsRecent ? true :
                                (!hideContactsWithoutName || !String.IsNullOrWhiteSpace(x.NameLowerCase))
                                 && (!hideContactsWithoutNumber || x.IsAnyNumber)
-                                && (!hideUnregisteredPhones || !x.IsEnterprise || x.FirstPhone.PhoneStatus != PhoneStatusType.OffLine)
+                                && (!hideUnregisteredPhones || !x.IsEnterprise || x.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered)
                                 && !HiddenGroups.Contains(x.GroupName);
         }
 
@@ -631,7 +631,7 @@ namespace CSPhoneControls
             // IsContactOrGroupVisible. Recent calls are always counted.
             SetValue(CollectionSizeProperty, contactList.Count(x => x.IsRecent || (!x.IsGroup && !HiddenGroups.Contains(x.GroupName)
                                                                               && (!hideContactsWithoutName || !String.IsNullOrWhiteSpace(x.NameLowerCase))
-                                                                              && (!hideUnregisteredPhones || !x.IsEnterprise || x.FirstPhone.PhoneStatus != PhoneStatusType.OffLine)
+                                                                              && (!hideUnregisteredPhones || !x.IsEnterprise || x.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered)
                                                                               && (!hideContactsWithoutNumber || x.IsAnyNumber))));
         }
 
@@ -672,7 +672,7 @@ namespace CSPhoneControls
                 switch (e.Action)
                 {
                     case NotifyCollectionChangedAction.Add:
-                        Boolean openContacts = SettingsContainer.GetSettingBool(SettingType.OpenContacts, false);
+                        Boolean openContacts = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups, false);
                         foreach (ContactWrapper cnew in e.NewItems)
                         {
                             // The contact is a favourite. Its new wrapper replaces the old one at
@@ -760,7 +760,7 @@ namespace CSPhoneControls
                         oldGroups = groups;
                         groups = new Dictionary<string,ContactGroup>();
                         /* Add My Group */
-                        Boolean openContacts2 = SettingsContainer.GetSettingBool(SettingType.OpenContacts, false);
+                        Boolean openContacts2 = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups, false);
                         // "My Contacts" is always recreated first after a Reset, so it heads the
                         // list even when it has no contacts yet.
                         ContactGroup myGroup = new ContactGroup("My Contacts", false);
@@ -800,7 +800,7 @@ namespace CSPhoneControls
         {
             LocalStorage.CleanUp();
 
-            AddFavoriteFirst = SettingsContainer.GetSettingBool(SettingType.FavoriteFirst, false);
+            AddFavoriteFirst = SettingsContainer.GetSettingBool(SettingType.AddFavoriteFirst, false);
             // This is read before SetFavorites below, so a changed sort setting reorders the
             // favourites at once.
             SortFavoritesByName = SettingsContainer.GetSettingBool(SettingType.SortFavoritesByName, false);
@@ -809,21 +809,21 @@ namespace CSPhoneControls
             // argument.
             Dictionary<string, long> backup = new Dictionary<string, long>(favOrder);
             SetFavorites(backup);
-            DateTime timeLimit = DateTime.Now.Subtract(TimeSpan.FromDays(SettingsContainer.GetSettingInt(SettingType.RemoveRecentOlderThan, false)));
+            DateTime timeLimit = DateTime.Now.Subtract(TimeSpan.FromDays(SettingsContainer.GetSettingInt(SettingType.MaxRecentDays, false)));
             // ToList materialises the filtered recents before SetRecents clears recentCallsList.
             // recentCallsList is newest first, so Take keeps the newest calls within the age
             // limit.
-            SetRecents(recentCallsList.Where(x => x.DateAndTime.CompareTo(timeLimit) > 0).Take(SettingsContainer.GetSettingInt(SettingType.RemoveRecentAfterCount, false)).ToList());
+            SetRecents(recentCallsList.Where(x => x.DateAndTime.CompareTo(timeLimit) > 0).Take(SettingsContainer.GetSettingInt(SettingType.MaxRecentListSize, false)).ToList());
 
             HiddenGroups = LocalStorage.GetFilteredGroups();
 
-            hideContactsWithoutName = SettingsContainer.GetSettingBool(SettingType.FilterContactWithNoName, false);
-            hideContactsWithoutNumber = SettingsContainer.GetSettingBool(SettingType.FilterContactWithNoNumber, false);
-            hideUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.FilterContactUnregisteredPhone, false);
-            HideTiledUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.HideUnregisteredEnterprisePhones, false);
-            SmallTiles = SettingsContainer.GetSettingBool(SettingType.SmallTiles, false);
-            openByDefault = SettingsContainer.GetSettingBool(SettingType.OpenContacts, false);
-            sortTiledViewBy = SettingsContainer.GetSettingInt(SettingType.SortTiledViewBy, false);
+            hideContactsWithoutName = SettingsContainer.GetSettingBool(SettingType.HideContactsWithoutName, false);
+            hideContactsWithoutNumber = SettingsContainer.GetSettingBool(SettingType.HideContactsWithoutNumber, false);
+            hideUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.HideUnregisteredPhones, false);
+            HideTiledUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.ReceptionistHideUnregisteredPhones, false);
+            SmallTiles = SettingsContainer.GetSettingBool(SettingType.ReceptionistSmallTiles, false);
+            openByDefault = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups, false);
+            sortTiledViewBy = SettingsContainer.GetSettingInt(SettingType.ReceptionistSortTilesBy, false);
 
             // Applying the settings resets every contact group to the default open state and
             // discards manual expand or collapse.
@@ -858,7 +858,7 @@ namespace CSPhoneControls
 
         private string _LoginName = "";
         private string _LoginNumber = "";
-        private ExtendedPhoneStatusType _LoginStatus = ExtendedPhoneStatusType.Offline;
+        private ExtendedPhoneStatusType _LoginStatus = ExtendedPhoneStatusType.NotRegistered;
         private string _transferToName = "";
         private string _transferToNumber = "";
 
@@ -1704,7 +1704,7 @@ namespace CSPhoneControls
             {
                 // IsFiltered marks membership in My Group, which the "My Group" tile filter shows.
                 cw.IsFiltered = true;
-                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.OffLine || !HideTiledUnregisteredPhones));
+                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered || !HideTiledUnregisteredPhones));
 
                 // The owner is notified after every membership change.
                 if (SelectedChanged != null)
@@ -1725,7 +1725,7 @@ namespace CSPhoneControls
             if (cw != null)
             {
                 cw.IsFiltered = false;
-                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.OffLine || !HideTiledUnregisteredPhones));
+                SelectedTiledPhones = enterpriseContactList.Count(c => c.IsFiltered && (c.FirstPhone.PhoneStatus != PhoneStatusType.NotRegistered || !HideTiledUnregisteredPhones));
 
                 if (SelectedChanged != null)
                     SelectedChanged();
@@ -1789,7 +1789,7 @@ namespace CSPhoneControls
         public void SaveViewSettings()
         {
             SettingsContainer.SetSettingBool(SettingType.ViewTileByDefault, ButtonTileView.IsChecked == true, false);
-            SettingsContainer.SetSettingBool(SettingType.ShowAllTiledPhones, ShowAllEnterprisePhones.IsChecked == true, false);
+            SettingsContainer.SetSettingBool(SettingType.ReceptionistShowAllPhones, ShowAllEnterprisePhones.IsChecked == true, false);
         }
 
         private void mOnlineHelp_Click(object sender, RoutedEventArgs e)

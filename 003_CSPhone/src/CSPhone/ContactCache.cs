@@ -490,7 +490,7 @@ namespace CSPhone
                     CheckAndAdd(contact, PhoneType.CompanyMain, contactItem.CompanyMainTelephoneNumber);
                     CheckAndAdd(contact, PhoneType.Assistant, contactItem.AssistantTelephoneNumber);
                     CheckAndAdd(contact, PhoneType.Radio, contactItem.RadioTelephoneNumber);
-                    CheckAndAdd(contact, PhoneType.TTYTDD, contactItem.TTYTDDTelephoneNumber);
+                    CheckAndAdd(contact, PhoneType.TTY_DDT, contactItem.TTYTDDTelephoneNumber);
                     CheckAndAdd(contact, PhoneType.BusinessFax, contactItem.BusinessFaxNumber);
                     CheckAndAdd(contact, PhoneType.HomeFax, contactItem.HomeFaxNumber);
                     CheckAndAdd(contact, PhoneType.OtherFax, contactItem.OtherFaxNumber);

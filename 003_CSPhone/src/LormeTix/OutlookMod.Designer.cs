@@ -66,7 +66,7 @@ namespace LormeTix
         private System.Threading.SynchronizationContext synchronizationContext;
         public ContactCache contactsCache;
         private LormeTix.Controller.NMQClient client;
-        private LoginStateType loginState = LoginStateType.Offline;
+        private LoginStateType loginState = LoginStateType.Unavailable;
         /// <summary>
         /// Phones statuses got from server 
         /// </summary>
@@ -82,7 +82,7 @@ namespace LormeTix
         /// </summary>
         public OutlookMod()
         {
-            if (SettingsContainer.GetSettingBool(SettingType.LoggingEnabled, true))
+            if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
             {
                 NLog.LogManager.EnableLogging();
             } else
@@ -804,7 +804,7 @@ namespace LormeTix
             logger.Info("Client to server connection state changed to: " + obj);
             if (!obj.Equals("Connected"))
             {
-                LoginState = LoginStateType.Offline;
+                LoginState = LoginStateType.Unavailable;
             }
         }
 
@@ -814,7 +814,7 @@ namespace LormeTix
             {
                 if (ntfy.HasSettingChanged)
                 {
-                    if (SettingsContainer.GetSettingBool(SettingType.LoggingEnabled, true))
+                    if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
                     {
                         NLog.LogManager.EnableLogging();
                         logger.Info("Logging enabled");
@@ -918,8 +918,8 @@ namespace LormeTix
                 {
                     logger.Info("State changed from {0} to {1}", loginState.ToString(), value.ToString());
 
-                    bool isFromOnline = loginState == LoginStateType.Online && !(value == LoginStateType.Online);
-                    bool isToOnline = loginState != LoginStateType.Online && value == LoginStateType.Online;
+                    bool isFromOnline = loginState == LoginStateType.Active && !(value == LoginStateType.Active);
+                    bool isToOnline = loginState != LoginStateType.Active && value == LoginStateType.Active;
                     loginState = value;
 
                     if (isFromOnline)
@@ -931,23 +931,23 @@ namespace LormeTix
                     if (isToOnline)
                     {
                         UpdateCacheTimer.Enabled = false;
-                        UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.CacheUpdateTime) * 1000;
+                        UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.ReloadContactsInterval) * 1000;
                         UpdateCacheTimer.Enabled = true;
                         UpdateCacheTimer_Tick(null, null);
                     }
-                    if (loginState == LoginStateType.Online)
+                    if (loginState == LoginStateType.Active)
                     {
                         SetStateIcon(4);
                     }
-                    if (loginState == LoginStateType.Trying)
+                    if (loginState == LoginStateType.Processing)
                     {
                         SetStateIcon(5);
                     }
-                    if (loginState == LoginStateType.Offline)
+                    if (loginState == LoginStateType.Unavailable)
                     {
                         SetStateIcon(6);
                     }
-                    if (loginState == LoginStateType.Invalid)
+                    if (loginState == LoginStateType.NotLoggedIn)
                     {
                         SetStateIcon(6);
                     }
@@ -1318,7 +1318,7 @@ namespace LormeTix
             string appName = LormeTixSettings.SettingsMain.Label["AppName"];
             if (DialogResult.Yes == MessageBox.Show(new OutlookWin32Window(this.OutlookApp.ActiveWindow()), "No connection to " + appName + " application. The connection could be blocked or no " + appName + " started.\n\nStart " + appName + " now?", appName + " Outlook plug-in", MessageBoxButtons.YesNo))
             {
-                string path = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.InstallFolder), "CSTrayApp.exe");
+                string path = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "CSTrayApp.exe");
                 try
                 {
                     logger.Debug("Starting tray application: " + path);
@@ -1342,7 +1342,7 @@ namespace LormeTix
         {
             try
             {
-                if (LoginState != LoginStateType.Offline)
+                if (LoginState != LoginStateType.Unavailable)
                 {
                     client.SendNotification(LormeTix.Model.ProtoNotification.CreateBuilder().SetActionShowSearchWindow(true).Build());
                 } else
@@ -1363,11 +1363,11 @@ namespace LormeTix
             contactsCache.FindContacts("");
             if (result)
             {
-                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.CacheUpdateTime) * 1000;
+                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.ReloadContactsInterval) * 1000;
             }
             else
             {
-                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.CacheUpdateFailedTime) * 1000;
+                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.ReloadContactsFailureInterval) * 1000;
             }
         }
 
@@ -1381,7 +1381,7 @@ namespace LormeTix
             catch (Exception ex)
             {
                 logger.Warn(ex, "Exeption staring update contacts cache sequence");
-                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.CacheUpdateFailedTime) * 1000;
+                UpdateCacheTimer.Interval = SettingsContainer.GetSettingInt(SettingType.ReloadContactsFailureInterval) * 1000;
             }
         }
 
@@ -1462,7 +1462,7 @@ namespace LormeTix
                     {
                         button.Image = 17;
                     }
-                    if (wrp.PhoneStatus == PhoneStatusType.NotAvailable)
+                    if (wrp.PhoneStatus == PhoneStatusType.NotRegistered)
                     {
                         button.Image = 18;
                     }
@@ -1491,7 +1491,7 @@ namespace LormeTix
             {
                 try
                 {
-                    if (LoginState != LoginStateType.Offline)
+                    if (LoginState != LoginStateType.Unavailable)
                     {
                         client.SendNotification(
                             LormeTix.Model.ProtoNotification.CreateBuilder().SetActionCallNumber(true).SetPhone(

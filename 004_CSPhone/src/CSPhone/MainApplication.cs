@@ -206,7 +206,7 @@ namespace CSPhone
                         return false;
                     }
 
-                    if (SettingsContainer.GetSettingBool(SettingType.IsDebug, true))
+                    if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
                         LogManager.EnableLogging();
                     else
                         LogManager.DisableLogging();
@@ -413,7 +413,7 @@ namespace CSPhone
             {
                 String path = SettingsContainer.RegistryPath;
                 if (Microsoft.Win32.Registry.GetValue(
-                    path, Enum.GetName(typeof(SettingType), SettingType.LoginDid), null) != null)
+                    path, Enum.GetName(typeof(SettingType), SettingType.LoginDID), null) != null)
                 {
                     logger.Info("Found previous 3.0 installation settings in: {0}", path);
                     return true;
@@ -650,28 +650,28 @@ namespace CSPhone
             // Apply changes from 2.0 installation
             if ( settings.ContainsKey("did") )
             {
-                SettingsContainer.SetSetting(SettingType.LoginDid, settings["did"], true);
+                SettingsContainer.SetSetting(SettingType.LoginDID, settings["did"], true);
 
                 string encPin = "";
                 if ( settings.ContainsKey("pin") )
                 {
                     encPin = PinEncryptor.Encrypt(PinEncryptor.Decrypt(settings["pin"]));
                 }
-                SettingsContainer.SetSetting(SettingType.LoginPassword, encPin, true);
+                SettingsContainer.SetSetting(SettingType.Password, encPin, true);
 
                 bool autoLogin = settings.ContainsKey("autoLogin") && settings["autoLogin"].ToLower().Equals("true");
-                SettingsContainer.SetSettingBool(SettingType.IsAutoLogIn, autoLogin, false);
+                SettingsContainer.SetSettingBool(SettingType.IsRememberMe, autoLogin, false);
             }
 
             if ( settings.ContainsKey("callUrl") )
             {
-                if (Regex.IsMatch(settings["callUrl"], SettingsContainer.GetSetting(SettingType.TemplateValidationRegex, false)))
+                if (Regex.IsMatch(settings["callUrl"], SettingsContainer.GetSetting(SettingType.ScreenPopURLTestPattern, false)))
                 {
-                    SettingsContainer.SetSetting(SettingType.TemplateString, settings["callUrl"], false);
+                    SettingsContainer.SetSetting(SettingType.ScreenPopURL, settings["callUrl"], false);
 
                     if (settings.ContainsKey("autoPopUrl"))
                     {
-                        SettingsContainer.SetSettingBool(SettingType.TemplateIsAutoInvoked,
+                        SettingsContainer.SetSettingBool(SettingType.AutoScreenPop,
                             settings["autoPopUrl"].ToLower().Equals("true"), false);
                     }
                 }
@@ -689,12 +689,12 @@ namespace CSPhone
                     soundCallEnabled = soundCallEnabled || settings["soundMail"].ToLower().Equals("true");
                 }
 
-                SettingsContainer.SetSettingBool(SettingType.IsSoundOn, soundCallEnabled, false);
+                SettingsContainer.SetSettingBool(SettingType.EnableSounds, soundCallEnabled, false);
             }
 
             if ( settings.ContainsKey("showAllPhones") )
             {
-                SettingsContainer.SetSettingBool(SettingType.ShowMyAccounts, 
+                SettingsContainer.SetSettingBool(SettingType.ReceptionistShowAllPhones, 
                     settings["showAllPhones"].ToLower().Equals("true"), false);
             }
 
@@ -706,7 +706,7 @@ namespace CSPhone
 
             if (settings.ContainsKey("hideUnregisteredPhones"))
             {
-                SettingsContainer.SetSettingBool(SettingType.FilterAllMyAccounts, 
+                SettingsContainer.SetSettingBool(SettingType.ReceptionistHideUnregisteredPhones, 
                     settings["hideUnregisteredPhones"].ToLower().Equals("true"), false);
             }
 
@@ -715,7 +715,7 @@ namespace CSPhone
                 int sortBy;
                 if (int.TryParse(settings["sortBy"], out sortBy))
                 {
-                    SettingsContainer.SetSettingInt(SettingType.SortMode, sortBy, false);
+                    SettingsContainer.SetSettingInt(SettingType.SortContactsViewBy, sortBy, false);
                 }
             }
 
@@ -724,19 +724,19 @@ namespace CSPhone
                 int size;
                 if (int.TryParse(settings["size"], out size))
                 {
-                    SettingsContainer.SetSettingBool(SettingType.WindowSizeType, ((size==100)? false: true), false);
+                    SettingsContainer.SetSettingBool(SettingType.ReceptionistSmallTiles, ((size==100)? false: true), false);
                 }
             }
 
             if ( settings.ContainsKey("top") )
             {
-                SettingsContainer.SetSettingBool(SettingType.ManagerWindow0OnTop,
+                SettingsContainer.SetSettingBool(SettingType.AlwaysOnTop,
                     settings["top"].ToLower().Equals("true"), false);
             }
 
             if ( settings.ContainsKey("dialpadTop") )
             {
-                SettingsContainer.SetSettingBool(SettingType.DialpadManagerWindowOnTop,
+                SettingsContainer.SetSettingBool(SettingType.DialpadAlwaysOnTop,
                     settings["dialpadTop"].ToLower().Equals("true"), false);
             }
 
@@ -845,7 +845,7 @@ namespace CSPhone
 
                 if (loginDid != null && !string.IsNullOrWhiteSpace(loginDid.ToString()))
                 {
-                    SettingsContainer.SetSetting(SettingType.LoginDid, loginDid.ToString(), true);
+                    SettingsContainer.SetSetting(SettingType.LoginDID, loginDid.ToString(), true);
 
 
                     string encPin = "";
@@ -853,13 +853,13 @@ namespace CSPhone
                     {
                         encPin = PinEncryptor.Encrypt(loginPassword.ToString());
                     }
-                    SettingsContainer.SetSetting(SettingType.LoginPassword, encPin, true);
+                    SettingsContainer.SetSetting(SettingType.Password, encPin, true);
 
 
                     bool auto = 
                         autoLogin != null && !string.IsNullOrWhiteSpace(autoLogin.ToString())
                             && autoLogin.ToString().Trim().ToLower().Equals("true");
-                    SettingsContainer.SetSettingBool(SettingType.IsAutoLogIn, auto, false);
+                    SettingsContainer.SetSettingBool(SettingType.IsRememberMe, auto, false);
 
                 }
                 else

@@ -89,9 +89,9 @@ namespace CSPhone
         /// Starts one critical period in the past, so the first auto-update tick already runs the
         /// critical check. With a period of 3600 s, the first tick sees at least 3600 s elapsed.
         /// </summary>
-        private DateTime lastCheckOfCriticalUpdate = DateTime.Now.AddSeconds(-SettingsContainer.GetSettingInt(SettingType.AutoUpdateCriticalCheckPeriod));
+        private DateTime lastCheckOfCriticalUpdate = DateTime.Now.AddSeconds(-SettingsContainer.GetSettingInt(SettingType.CriticalUpdateTimerPeriod));
 
-        private LoginStateType loginState = LoginStateType.Disconnected;
+        private LoginStateType loginState = LoginStateType.Unavailable;
 
         public enum UpdateType
         {
@@ -175,14 +175,14 @@ namespace CSPhone
             LoginView.BackHeader.OnEndMoveWindow += new Action(OnEndMoveWindow);
 
             //setup Hot Key
-            hotKeys.Add("Show " + SettingsMain.Label["AppFullName"], new UnManaged.HotKey(Key.S, KeyModifier.Shift | KeyModifier.Ctrl, hk => { OpenApp_Click(null, null); }, SettingsContainer.GetSettingBool(SettingType.GlobalHotKey)));
+            hotKeys.Add("Show " + SettingsMain.Label["AppFullName"], new UnManaged.HotKey(Key.S, KeyModifier.Shift | KeyModifier.Ctrl, hk => { OpenApp_Click(null, null); }, SettingsContainer.GetSettingBool(SettingType.EnableGlobalHotKey)));
 
             // A one-shot timer that is rearmed at the end of each tick. Ticks therefore never
             // overlap, and a changed AutoUpdatePeriod applies from the next tick. The callback
             // runs on a thread-pool thread.
             AutoUpdateTimer = new Timer(AutoUpdateTimer_Tick);
             // The setting is in seconds: 600 gives a first tick after 600,000 ms.
-            AutoUpdateTimer.Change(SettingsContainer.GetSettingInt(SettingType.AutoUpdatePeriod) * 1000, Timeout.Infinite);
+            AutoUpdateTimer.Change(SettingsContainer.GetSettingInt(SettingType.AutoUpdateTimerPeriod) * 1000, Timeout.Infinite);
             // Created disarmed. The LoginState setter starts it on entering Connecting and stops
             // it on leaving.
             checkConnectionTimer = new Timer(checkConnectionTimer_Tick);
@@ -308,7 +308,7 @@ namespace CSPhone
         private void AnyPage_AboutClick(object sender, EventArgs e)
         {
             AboutWindow window = new AboutWindow() { Icon = Icon };
-            window.AboutPage.Version = SettingsContainer.GetSetting(SettingType.DisplayedVersion);
+            window.AboutPage.Version = SettingsContainer.GetSetting(SettingType.Version);
             window.AboutPage.CheckForUpdates += new EventHandler(AboutPage_CheckForUpdates);
             window.AboutPage.ReportProblem += new EventHandler(AboutPage_ReportProblem);
             window.AboutPage.ReportLogs += new EventHandler(AboutPage_ReportLogs);
@@ -344,7 +344,7 @@ namespace CSPhone
             AboutPage page;
             try
             {
-                string filePath = Path.Combine(SettingsContainer.GetSetting(SettingType.DataFolder), "logs");
+                string filePath = Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "logs");
                 // "hh" is the 12-hour hour, so 14:05:09 gives "02-05-09".
                 fileName = string.Format("{0}_{1}.zip", SettingsMain.Label["AppName"], DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss"));
                 zipFileName = Path.Combine(filePath, fileName);
@@ -428,7 +428,7 @@ namespace CSPhone
 
         private void AutoUpdateTimer_Tick(object state)
         {
-            TimeSpan delta = new TimeSpan(0, 0, SettingsContainer.GetSettingInt(SettingType.AutoUpdateCriticalCheckPeriod));
+            TimeSpan delta = new TimeSpan(0, 0, SettingsContainer.GetSettingInt(SettingType.CriticalUpdateTimerPeriod));
                 
             // Within the critical period a plain check runs; otherwise a critical check runs and
             // the stamp resets. With AutoUpdatePeriod 600 and AutoUpdateCriticalCheckPeriod 3600,
@@ -442,13 +442,13 @@ namespace CSPhone
             }
             // Rearmed after the updater has been started, so the next interval counts from now,
             // not from the previous due time.
-            AutoUpdateTimer.Change(SettingsContainer.GetSettingInt(SettingType.AutoUpdatePeriod) * 1000, Timeout.Infinite);
+            AutoUpdateTimer.Change(SettingsContainer.GetSettingInt(SettingType.AutoUpdateTimerPeriod) * 1000, Timeout.Infinite);
         }
 
         private void checkConnectionTimer_Tick(object state)
         {
             // périodically reconnect the session if we never received Active state notification
-            if (DateTime.Now.Subtract(notificationManager.Started) > TimeSpan.FromSeconds(60) && LoginState == LoginStateType.Connecting)
+            if (DateTime.Now.Subtract(notificationManager.Started) > TimeSpan.FromSeconds(60) && LoginState == LoginStateType.Processing)
             {
                 logger.Warn("Force reconnection after timeout without Active state");
                 notificationManager.Reconnect();
@@ -471,7 +471,7 @@ namespace CSPhone
                 // request, none for the periodic check, /silentcritical -nofreqcheck for the
                 // critical check.
                 var updaterExe = "updater.exe";
-                var updaterFullPath = Path.Combine(SettingsContainer.GetSetting(SettingType.DataFolder), updaterExe);
+                var updaterFullPath = Path.Combine(SettingsContainer.GetSetting(SettingType.Path), updaterExe);
                 var updaterArgs = "";
                 switch (updateType)
                 {
@@ -565,7 +565,7 @@ namespace CSPhone
             Dictionary<string, ContactGroup> groups = SearchView.Groups;
             // Groups are offered only when connected; otherwise the view's group dictionary is
             // emptied.
-            if (LoginState == LoginStateType.Connected)
+            if (LoginState == LoginStateType.Active)
             {
                 foreach (ContactGroup group in groups.Values)
                 {
@@ -589,10 +589,10 @@ namespace CSPhone
             window.OptionsPage.HideContactsWithoutName = SettingsContainer.GetSettingBool(SettingType.HideContactsWithoutName);
             window.OptionsPage.HideContactsWithoutNumber = SettingsContainer.GetSettingBool(SettingType.HideContactsWithoutNumber);
             window.OptionsPage.HideUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.HideUnregisteredPhones);
-            window.OptionsPage.SmallTiles = SettingsContainer.GetSettingBool(SettingType.ReducedSizeTiles);
-            window.OptionsPage.OpenGroupsByDefault = SettingsContainer.GetSettingBool(SettingType.OpenGroupsByDefault);
+            window.OptionsPage.SmallTiles = SettingsContainer.GetSettingBool(SettingType.ReceptionistSmallTiles);
+            window.OptionsPage.OpenGroupsByDefault = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups);
             window.OptionsPage.SortFavoritesByName = SettingsContainer.GetSettingBool(SettingType.SortFavoritesByName);
-            window.OptionsPage.AddFavoritesToTop = SettingsContainer.GetSettingBool(SettingType.AddFavoritesToTop);
+            window.OptionsPage.AddFavoritesToTop = SettingsContainer.GetSettingBool(SettingType.AddFavoriteFirst);
             window.OptionsPage.MaxRecentListSize = SettingsContainer.GetSettingInt(SettingType.MaxRecentListSize); 
             window.OptionsPage.MaxRecentDays = SettingsContainer.GetSettingInt(SettingType.MaxRecentDays);
             window.OptionsPage.AutoOpenRecentCalls = SettingsContainer.GetSettingBool(SettingType.AutoOpenRecentCalls);
@@ -601,9 +601,9 @@ namespace CSPhone
             window.OptionsPage.ScreenPopURL = SettingsContainer.GetSetting(SettingType.ScreenPopURL);
             window.OptionsPage.UpdateRecentCallsRadioButtons();
 
-            window.OptionsPage.SortTileViewBy = SettingsContainer.GetSettingInt(SettingType.TileSortSettings);
-            window.OptionsPage.SortContactsViewBy = SettingsContainer.GetSettingInt(SettingType.ListSortSettings);
-            window.OptionsPage.HideTiledUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.HideTiledUnregisteredPhones);
+            window.OptionsPage.SortTileViewBy = SettingsContainer.GetSettingInt(SettingType.ReceptionistSortTilesBy);
+            window.OptionsPage.SortContactsViewBy = SettingsContainer.GetSettingInt(SettingType.SortContactsViewBy);
+            window.OptionsPage.HideTiledUnregisteredPhones = SettingsContainer.GetSettingBool(SettingType.ReceptionistHideUnregisteredPhones);
             window.OptionsPage.EnableSoundAlertForMonitoring = SettingsContainer.GetSettingBool(SettingType.EnableSoundAlertForMonitoring);
 
             window.OptionsPage.AutoStart = SettingsContainer.GetSettingBool(SettingType.AutoStart);
@@ -611,8 +611,8 @@ namespace CSPhone
             window.OptionsPage.EnableSounds = SettingsContainer.GetSettingBool(SettingType.EnableSounds);
             window.OptionsPage.AlwaysOnTop = SettingsContainer.GetSettingBool(SettingType.AlwaysOnTop);
             window.OptionsPage.DialpadAlwaysOnTop = SettingsContainer.GetSettingBool(SettingType.DialpadAlwaysOnTop);
-            window.OptionsPage.EnableGlobalHotKey = SettingsContainer.GetSettingBool(SettingType.GlobalHotKey);
-            window.OptionsPage.AutoLogin = SettingsContainer.GetSettingBool(SettingType.AutoLogin);
+            window.OptionsPage.EnableGlobalHotKey = SettingsContainer.GetSettingBool(SettingType.EnableGlobalHotKey);
+            window.OptionsPage.AutoLogin = SettingsContainer.GetSettingBool(SettingType.IsRememberMe);
             // Kept to detect a change of the logging switch after the dialog closes.
             bool fEnableLogging = window.OptionsPage.EnableLogging = SettingsContainer.GetSettingBool(SettingType.EnableLogging, true);
             window.OptionsPage.ClearFavoritesClick += new EventHandler(ClearFavorites_Click);
@@ -642,10 +642,10 @@ namespace CSPhone
                 SettingsContainer.SetSettingBool(SettingType.HideContactsWithoutName, window.OptionsPage.HideContactsWithoutName);
                 SettingsContainer.SetSettingBool(SettingType.HideUnregisteredPhones, window.OptionsPage.HideUnregisteredPhones);
                 SettingsContainer.SetSettingBool(SettingType.HideContactsWithoutNumber, window.OptionsPage.HideContactsWithoutNumber);
-                SettingsContainer.SetSettingBool(SettingType.OpenGroupsByDefault, window.OptionsPage.OpenGroupsByDefault);
+                SettingsContainer.SetSettingBool(SettingType.AutoOpenContactGroups, window.OptionsPage.OpenGroupsByDefault);
                 SettingsContainer.SetSettingBool(SettingType.SortFavoritesByName, window.OptionsPage.SortFavoritesByName);
 
-                SettingsContainer.SetSettingBool(SettingType.AddFavoritesToTop, window.OptionsPage.AddFavoritesToTop);
+                SettingsContainer.SetSettingBool(SettingType.AddFavoriteFirst, window.OptionsPage.AddFavoritesToTop);
                 SettingsContainer.SetSettingBool(SettingType.AutoOpenRecentCalls, window.OptionsPage.AutoOpenRecentCalls);
                 SettingsContainer.SetSettingBool(SettingType.AutoOpenLastRecentCalls, window.OptionsPage.AutoOpenLastRecentCalls);
                 SettingsContainer.SetSettingInt(SettingType.MaxRecentListSize, window.OptionsPage.MaxRecentListSize);
@@ -653,11 +653,11 @@ namespace CSPhone
                 SettingsContainer.SetSettingBool(SettingType.AutoScreenPop, window.OptionsPage.AutoScreenPop);
                 SettingsContainer.SetSetting(SettingType.ScreenPopURL, window.OptionsPage.ScreenPopURL.Trim());
 
-                SettingsContainer.SetSettingInt(SettingType.TileSortSettings, window.OptionsPage.SortTileViewBy);
-                SettingsContainer.SetSettingInt(SettingType.ListSortSettings, window.OptionsPage.SortContactsViewBy);
-                SettingsContainer.SetSettingBool(SettingType.HideTiledUnregisteredPhones, window.OptionsPage.HideTiledUnregisteredPhones);
+                SettingsContainer.SetSettingInt(SettingType.ReceptionistSortTilesBy, window.OptionsPage.SortTileViewBy);
+                SettingsContainer.SetSettingInt(SettingType.SortContactsViewBy, window.OptionsPage.SortContactsViewBy);
+                SettingsContainer.SetSettingBool(SettingType.ReceptionistHideUnregisteredPhones, window.OptionsPage.HideTiledUnregisteredPhones);
                 SettingsContainer.SetSettingBool(SettingType.EnableSoundAlertForMonitoring, window.OptionsPage.EnableSoundAlertForMonitoring);
-                SettingsContainer.SetSettingBool(SettingType.ReducedSizeTiles, window.OptionsPage.SmallTiles);
+                SettingsContainer.SetSettingBool(SettingType.ReceptionistSmallTiles, window.OptionsPage.SmallTiles);
 
                 SettingsContainer.SetSettingBool(SettingType.AutoStart, window.OptionsPage.AutoStart);
                 SettingsContainer.SetSettingBool(SettingType.EnableAlerts, window.OptionsPage.EnableAlerts);
@@ -668,7 +668,7 @@ namespace CSPhone
                 // The hot key is registered or unregistered only when the switch changes.
                 // Registration errors are swallowed so the other settings are still saved, and the
                 // new value is stored either way.
-                if (SettingsContainer.GetSettingBool(SettingType.GlobalHotKey) != window.OptionsPage.EnableGlobalHotKey)
+                if (SettingsContainer.GetSettingBool(SettingType.EnableGlobalHotKey) != window.OptionsPage.EnableGlobalHotKey)
                 {
                     foreach (var key in hotKeys.Keys)
                     {
@@ -685,25 +685,25 @@ namespace CSPhone
                             catch (Exception ) { }
                         }
                     }
-                    SettingsContainer.SetSettingBool(SettingType.GlobalHotKey, window.OptionsPage.EnableGlobalHotKey);                    
+                    SettingsContainer.SetSettingBool(SettingType.EnableGlobalHotKey, window.OptionsPage.EnableGlobalHotKey);                    
                 }
                 SettingsContainer.SetSettingBool(SettingType.EnableLogging, window.OptionsPage.EnableLogging);
-                SettingsContainer.SetSettingBool(SettingType.AutoLogin, window.OptionsPage.AutoLogin);
+                SettingsContainer.SetSettingBool(SettingType.IsRememberMe, window.OptionsPage.AutoLogin);
 
                 // Turning AutoLogin off erases the stored PIN in the else branch.
                 if (window.OptionsPage.AutoLogin)
                 {
                     //if we want to AutoLogin later, allow us to remember the pin we are logging in with, if we are already logged in                        
-                    if(LoginState != LoginStateType.LoggedOut && notificationManager != null) //logged in
+                    if(LoginState != LoginStateType.NotLoggedIn && notificationManager != null) //logged in
                     {
-                        SettingsContainer.SetSetting(SettingType.PIN, PinEncryptor.Encrypt(notificationManager.LoginPassword));
+                        SettingsContainer.SetSetting(SettingType.Password, PinEncryptor.Encrypt(notificationManager.LoginPassword));
                     } else  //not yet logged in, use saved LoignView pin
                     {
-                        SettingsContainer.SetSetting(SettingType.PIN, PinEncryptor.Encrypt(LoginView.Pin));
+                        SettingsContainer.SetSetting(SettingType.Password, PinEncryptor.Encrypt(LoginView.Pin));
                     }
                 }
                 else
-                    SettingsContainer.SetSetting(SettingType.PIN, "");
+                    SettingsContainer.SetSetting(SettingType.Password, "");
                 
                 LoginView.IsRememberMe = window.OptionsPage.AutoLogin;
                 contactCache.SortContactsViewBy = window.OptionsPage.SortContactsViewBy;
@@ -757,8 +757,8 @@ namespace CSPhone
             SettingsContainer.SetSetting(SettingType.LoginDID, page.PhoneNumber);
             // The PIN is stored encrypted only with Remember Me; otherwise any stored PIN is
             // cleared.
-            SettingsContainer.SetSetting(SettingType.PIN, page.IsRememberMe ? PinEncryptor.Encrypt(page.Pin) : "");
-            SettingsContainer.SetSettingBool(SettingType.AutoLogin, page.IsRememberMe);
+            SettingsContainer.SetSetting(SettingType.Password, page.IsRememberMe ? PinEncryptor.Encrypt(page.Pin) : "");
+            SettingsContainer.SetSettingBool(SettingType.IsRememberMe, page.IsRememberMe);
             
             LoginDID = page.PhoneNumber;
             LoginPassword = page.Pin;
@@ -829,7 +829,7 @@ namespace CSPhone
         public void Reconnect()
         {
             manualReconnect = true;
-            if (LoginState != LoginStateType.Connecting)
+            if (LoginState != LoginStateType.Processing)
             {
                 notificationManager.Reconnect();
             }
@@ -849,19 +849,19 @@ namespace CSPhone
                 {
                     loginState = value;
                     // start or cancel checkConnectionTimer
-                    if (loginState == LoginStateType.Connecting) checkConnectionTimer.Change(30000, 30000);
+                    if (loginState == LoginStateType.Processing) checkConnectionTimer.Change(30000, 30000);
                     else checkConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
                     // Every connected client learns the new state; OnServerClientConnected sends
                     // it to clients that join later.
                     server.SendNotificationToAll(new ProtoNotification.Builder().SetConnectionStatus((uint)loginState).Build());
 
-                    LoginView.IsProcessing = loginState == LoginStateType.Connecting;
+                    LoginView.IsProcessing = loginState == LoginStateType.Processing;
                     // The "server unavailable" look covers both Disconnected and Connecting.
-                    LoginView.IsServerUnavailable = loginState == LoginStateType.Disconnected || loginState == LoginStateType.Connecting;
+                    LoginView.IsServerUnavailable = loginState == LoginStateType.Unavailable || loginState == LoginStateType.Processing;
                     LoginView.ServerAddress = notificationManager.ServerAddress;
 
-                    if (loginState == LoginStateType.Connected)
+                    if (loginState == LoginStateType.Active)
                     {
                         // On connect, the contact list is emptied and favorites are reloaded
                         // before the search view is shown and refreshed.
@@ -883,7 +883,7 @@ namespace CSPhone
                     else
                         MyAccount.IsEnabled = false;
 
-                    if (loginState == LoginStateType.LoggedOut)
+                    if (loginState == LoginStateType.NotLoggedIn)
                     {
                         SwitchToView(LoginView);
                         LoginView.PhoneNumber = notificationManager.LoginDID;
@@ -898,13 +898,13 @@ namespace CSPhone
                             LoginView.Pin = "";
                             notificationManager.LoginPassword = "";
                             LoginView.IsRememberMe = false;
-                            SettingsContainer.SetSetting(SettingType.PIN, "");
+                            SettingsContainer.SetSetting(SettingType.Password, "");
                         }
                         // Reaching LoggedOut always shows the window so the user can sign in.
                         OpenApp_Click(null, null);
                     }
 
-                    if (loginState == LoginStateType.Disconnected)
+                    if (loginState == LoginStateType.Unavailable)
                     {
                         SwitchToView(LoginView);
                         // A lost connection opens the window only when the user asked to connect
@@ -916,7 +916,7 @@ namespace CSPhone
                         }
                     }
 
-                    if (loginState == LoginStateType.Connecting)
+                    if (loginState == LoginStateType.Processing)
                     {
                         SwitchToView(LoginView);
                     }
@@ -1062,7 +1062,7 @@ namespace CSPhone
         /// </summary>
         private void ResponePhoneIsNull()
         {
-            if (LoginState != LoginStateType.Connected)
+            if (LoginState != LoginStateType.Active)
             {
                 onOperationResponse(new PhoneManagerState(false, WindowTitle + " is not logged in."));
             }
@@ -1147,7 +1147,7 @@ namespace CSPhone
         {
             SwitchToView(LoginView);
             contactCache.Clean();
-            SettingsContainer.SetSetting(SettingType.PIN, "");
+            SettingsContainer.SetSetting(SettingType.Password, "");
             if (notificationManager != null)
             {
                 notificationManager.LoginPassword = "";
@@ -1244,7 +1244,7 @@ namespace CSPhone
             {
                 foreach (PhoneWrapper phone in phones.Key)
                 {
-                    phone.PhoneStatus = PhoneStatusType.Out;
+                    phone.PhoneStatus = PhoneStatusType.NotRegistered;
                 }
                 phones.Key.Clear();
             }
@@ -1288,7 +1288,7 @@ namespace CSPhone
                 KeyValuePair<LinkedList<PhoneWrapper>, ExtendedPhoneStatusType> phones = enterprisePhones[removePuid];
                 foreach (PhoneWrapper p in phones.Key)
                 {
-                    p.PhoneStatus = PhoneStatusType.Out;
+                    p.PhoneStatus = PhoneStatusType.NotRegistered;
                     if (p.Contact != null && p.Contact.IsEnterprise)
                         SearchView.EnterpriseContactList.Remove(p.Contact);
                 }
@@ -1312,7 +1312,7 @@ namespace CSPhone
             ContactWrapper wrapper = new ContactWrapper(string.IsNullOrWhiteSpace(name) ? did : name, EnterpriseName,addPuid);
             wrapper.SecondName = notificationManager.Phones[addPuid].SecondName;
             wrapper.IsEnterprise = true;
-            PhoneWrapper primaryPhone = new PhoneWrapper(wrapper, PhoneType.Work, did);
+            PhoneWrapper primaryPhone = new PhoneWrapper(wrapper, PhoneType.Business, did);
             primaryPhone.Puid = addPuid;
             primaryPhone.ExtendedPhoneStatus = newStatus;
             primaryPhone.Ext = ext;
@@ -1395,8 +1395,8 @@ namespace CSPhone
             // empty password.
             notificationManager.ServerAddress = SettingsContainer.GetSetting(SettingType.ServerAddress);
             notificationManager.LoginDID = SettingsContainer.GetSetting(SettingType.LoginDID);
-            string tmppwd = PinEncryptor.Decrypt(SettingsContainer.GetSetting(SettingType.PIN));
-            if (!SettingsContainer.GetSettingBool(SettingType.AutoLogin))
+            string tmppwd = PinEncryptor.Decrypt(SettingsContainer.GetSetting(SettingType.Password));
+            if (!SettingsContainer.GetSettingBool(SettingType.IsRememberMe))
                 tmppwd = "";
             notificationManager.LoginPassword = tmppwd;
             notificationManager.Reconnect();
@@ -1524,7 +1524,7 @@ namespace CSPhone
             }
             if(ntfy.HasActionTelNumber && ntfy.ActionTelNumber)
             {
-                if (LoginState != LoginStateType.Connected)
+                if (LoginState != LoginStateType.Active)
                 {
                     OpenApp_Click(null, null);
                 }
@@ -1539,7 +1539,7 @@ namespace CSPhone
 
         private void OnServerBind(int obj)
         {
-            SettingsContainer.SetSettingInt(SettingType.TrayServerPort, obj, true);
+            SettingsContainer.SetSettingInt(SettingType.Base_Port, obj, true);
         }
 
         /// <summary>
@@ -1550,7 +1550,7 @@ namespace CSPhone
         {
             ServerAddress = SettingsContainer.GetSetting(SettingType.ServerAddress);
             LoginDID = SettingsContainer.GetSetting(SettingType.LoginDID);
-            LoginPassword = PinEncryptor.Decrypt(SettingsContainer.GetSetting(SettingType.PIN));
+            LoginPassword = PinEncryptor.Decrypt(SettingsContainer.GetSetting(SettingType.Password));
             notificationManager.Reconnect();
         }
 
@@ -1578,7 +1578,7 @@ namespace CSPhone
                 phoneManager.Dispose();
                 phoneManager = null;
             }
-            if (state.state != LoginStateType.Connected)
+            if (state.state != LoginStateType.Active)
             {
                 EnterpriseName = "";
                 ClearEnterprisePhones();
@@ -1588,7 +1588,7 @@ namespace CSPhone
             logger.Info("State changed from " + loginState + " to " + state.state + " (" + state.commentInternal + ")");
             LoginState = state.state;
             NotifyIcon.ToolTipText = SettingsMain.Label["AppFullName"] + " - " + state.comment;
-            if (state.state == LoginStateType.Connected)
+            if (state.state == LoginStateType.Active)
                 NotifyIcon.Icon = Properties.Resources.logo;
             else
                 NotifyIcon.Icon = Properties.Resources.logo_disabled_16;
@@ -1617,9 +1617,9 @@ namespace CSPhone
             {
                 if (ps.PhoneStatus.Value)
                 {
-                    s = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ExtendedPhoneStatusType.Free;
+                    s = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ExtendedPhoneStatusType.Available;
                 }
-                else s = ExtendedPhoneStatusType.Offline;
+                else s = ExtendedPhoneStatusType.NotRegistered;
             }
             return s;
         }
@@ -2177,7 +2177,7 @@ namespace CSPhone
                 // Only balloons actually shown are tracked, so ClearActiveCalls closes exactly
                 // those.
                 activeBaloons.Add(baloon);
-                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.BalloonDuration));
+                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
             }
         }
 
@@ -2241,7 +2241,7 @@ namespace CSPhone
             if (SettingsContainer.GetSettingBool(SettingType.EnableAlerts))
             {
                 activeBaloons.Add(baloon);
-                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.BalloonDuration));
+                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
             }
         }
 
@@ -2261,7 +2261,7 @@ namespace CSPhone
                 url = url.Replace("%group_name%", call.GroupName);
                 try
                 {
-                    if (Regex.IsMatch(url, SettingsContainer.GetSetting(SettingType.ScreenPopCorrectURLMask)))
+                    if (Regex.IsMatch(url, SettingsContainer.GetSetting(SettingType.ScreenPopURLTestPattern)))
                         Process.Start(url);
                     else
                         throw new Exception();
@@ -2582,7 +2582,7 @@ namespace CSPhone
                 dialPad.Show();
                 dialPad.Activate();
             }
-            if (!String.IsNullOrWhiteSpace(number) && LoginState != LoginStateType.Connected)
+            if (!String.IsNullOrWhiteSpace(number) && LoginState != LoginStateType.Active)
                 ShowMessage("Can not dial number: " + number + "\n" + WindowTitle + " is not logged in.");
         }
         private void ShowDialPad()
@@ -2678,7 +2678,7 @@ namespace CSPhone
             if (true == wnd.ShowDialog())
             {
                 ContactWrapper contact = new ContactWrapper(wnd.AddEditContactPage.ContactName.Trim(), "My Contacts", "MyContact_" + Guid.NewGuid()) { IsMyContact = true };
-                PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Work, wnd.AddEditContactPage.PhoneNumber.Trim());
+                PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Business, wnd.AddEditContactPage.PhoneNumber.Trim());
                 LocalStorage.AddMyContact(contact);
                 contactCache.UpdateMyContacts();
                 UpdateSearchWindowCollection();
@@ -2700,7 +2700,7 @@ namespace CSPhone
             if (true == wnd.ShowDialog())
             {
                 ContactWrapper contact = new ContactWrapper(wnd.AddEditContactPage.ContactName.Trim(), "My Contacts", obj.Id) { IsMyContact = true };
-                PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Work, wnd.AddEditContactPage.PhoneNumber.Trim());
+                PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Business, wnd.AddEditContactPage.PhoneNumber.Trim());
                 LocalStorage.RemoveMyContact(obj);
                 LocalStorage.AddMyContact(contact);
                 contactCache.UpdateMyContacts();
@@ -3188,7 +3188,7 @@ namespace CSPhone
                                     if (!String.IsNullOrWhiteSpace(number) && !String.IsNullOrWhiteSpace(name))
                                     {
                                         ContactWrapper contact = new ContactWrapper(name, "My Contacts", "MyContact_" + Guid.NewGuid()) { IsMyContact = true, SecondName = information[1].Trim() };
-                                        PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Work, number);
+                                        PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Business, number);
                                         if (LocalStorage.AddMyContactNoDuplicate(contact)) accepted++;
                                         else duplicated++;
                                     }
@@ -3260,7 +3260,7 @@ namespace CSPhone
                 .Cast<Match>().Select(match => match.Groups[1]).ToList();
             string sipstr = String.Join(", ", sip);
             SearchView.SearchField = sipstr;
-            if (LoginState != LoginStateType.Connected)
+            if (LoginState != LoginStateType.Active)
                 ShowMessage("Can not dial contact: " + sipstr + "\n" + WindowTitle + " is not logged in.");
         }
     }

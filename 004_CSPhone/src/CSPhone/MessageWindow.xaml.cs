@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CSPhone.Common;
 using CSPhoneSettings;
-using CSPhone.Common.EventArgs;
 
 namespace CSPhone
 {
@@ -36,7 +35,7 @@ namespace CSPhone
             this.Title = WindowTitle;
             // One-shot timer: fires once after the configured lifetime in milliseconds, never
             // repeats.
-            timer = new System.Threading.Timer(TimerTick, null, SettingsContainer.GetSettingInt(SettingType.SN_MESSAGE_WINDOW_LIFETIME, false), System.Threading.Timeout.Infinite);
+            timer = new System.Threading.Timer(TimerTick, null, SettingsContainer.GetSettingInt(SettingType.ErrorMessageTimeout, false), System.Threading.Timeout.Infinite);
             // Only a PluginApplication host supplies a message; otherwise the view keeps its own.
             if ((Application.Current as PluginApplication) != null)
             {

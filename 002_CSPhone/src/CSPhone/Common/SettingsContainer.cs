@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using CSPhoneSettings;
 using System.IO;
+using System.Reflection;
 using NLog;
 
 namespace CSPhone.Common
@@ -69,7 +70,11 @@ namespace CSPhone.Common
         WindowListHeight,
         WindowTileWidth,                    // last size in tile view
         WindowTileHeight,
-        WindowMaximized                     // false | true
+        WindowMaximized,                    // false | true
+        ViewTileByDefault,                  // false = contact list, true = tiles
+        WindowVisibility_ContactView,       // not empty: the call balloon offers View Contact
+        MESSAGE_WINDOW_WIDTH,               // default from the exe's SettingDefaultString
+        MESSAGE_WINDOW_HEIGHT
     }
 
     /// <summary>
@@ -78,6 +83,8 @@ namespace CSPhone.Common
     /// </summary>
     public class SettingsContainer
     {
+        public enum SortContactsViewBy { Name, FirtsPhone }
+
         private const string TRUE  = "true";
         private const string FALSE = "false";
 
@@ -207,9 +214,19 @@ namespace CSPhone.Common
 
         public static string GetDefaultSetting(SettingType setting)
         {
-            // Throws KeyNotFoundException for a setting with no entry in defaultSetting, such as
-            // DialpadAlwaysOnTop's neighbours HideUnregisteredPhones, AutoOpenContactGroups, and
-            // so on are present, but every new enum member needs an entry here.
+            // A setting with no entry in defaultSetting takes its default from a
+            // SettingDefaultString attribute of a loaded assembly; with neither it throws
+            // KeyNotFoundException.
+            if (!defaultSetting.ContainsKey(setting))
+            {
+                foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    foreach (SettingDefaultStringAttribute attribute in assembly.GetCustomAttributes(typeof(SettingDefaultStringAttribute), false))
+                    {
+                        if (attribute.Setting == setting) defaultSetting[setting] = attribute.Value;
+                    }
+                }
+            }
             return defaultSetting[setting];
         }
 
@@ -224,7 +241,7 @@ namespace CSPhone.Common
             }
             else
             {
-                value = RegistryGetString(Enum.GetName(typeof(SettingType), setting), defaultSetting[setting]);
+                value = RegistryGetString(Enum.GetName(typeof(SettingType), setting), GetDefaultSetting(setting));
                 cachedSetting[setting] = value;
             }
             return value;
@@ -242,7 +259,7 @@ namespace CSPhone.Common
             }
             else
             {
-                string strValue = RegistryGetString(Enum.GetName(typeof(SettingType), setting), defaultSetting[setting]);
+                string strValue = RegistryGetString(Enum.GetName(typeof(SettingType), setting), GetDefaultSetting(setting));
                 if( String.Equals( strValue, TRUE, StringComparison.CurrentCultureIgnoreCase )) 
                 {
                     value = true;
@@ -254,10 +271,10 @@ namespace CSPhone.Common
                 else
                 {
                     logger.Warn("Cannot read boolean setting \"{0}\" from registry. It must be either \"{1}\" or \"{2}\". Current value is \"{3}\". Using default \"{4}\"",
-                        Enum.GetName(typeof(SettingType), setting), TRUE, FALSE, strValue, defaultSetting[setting]);
+                        Enum.GetName(typeof(SettingType), setting), TRUE, FALSE, strValue, GetDefaultSetting(setting));
                     // Any value other than true or false (case ignored) falls back to the default,
                     // and the fallback is cached, so later reads do not warn again.
-                    value = String.Equals( defaultSetting[setting], TRUE, StringComparison.CurrentCultureIgnoreCase);
+                    value = String.Equals( GetDefaultSetting(setting), TRUE, StringComparison.CurrentCultureIgnoreCase);
                 }
                 cachedSetting[setting] = (value ? TRUE : FALSE);
             }
@@ -275,7 +292,7 @@ namespace CSPhone.Common
             }
             else
             {
-                value = RegistryGetInt(Enum.GetName(typeof(SettingType), setting), defaultSetting[setting]);
+                value = RegistryGetInt(Enum.GetName(typeof(SettingType), setting), GetDefaultSetting(setting));
                 cachedSetting[setting] = value.ToString();
             }
 
@@ -380,7 +397,9 @@ namespace CSPhone.Common
             { SettingType.WindowListHeight         , "0" },
             { SettingType.WindowTileWidth          , "0" },
             { SettingType.WindowTileHeight         , "0" },
-            { SettingType.WindowMaximized          , FALSE }
+            { SettingType.WindowMaximized          , FALSE },
+            { SettingType.ViewTileByDefault        , FALSE },
+            { SettingType.WindowVisibility_ContactView, "" }
         };
 
         private static Dictionary<SettingType, string> cachedSetting = new Dictionary<SettingType, string>();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using CSPhone.Controller;
-using CSPhone.View;
 using CSPhone.Common;
 using System.Windows;
 using System.Threading;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 
 using ZeroMQ;
-using CSPhone.View;
 using System.Linq;
 using CSPhone.Common;
 using CSPhone.Model;

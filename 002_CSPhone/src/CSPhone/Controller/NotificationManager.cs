@@ -100,7 +100,7 @@ namespace CSPhone.Controller
                     logger.Info("Connecting to NEXUS server: "+serverAddress);
                     State = new NotificationManagerState(LoginStateType.Processing, "Connecting...");
                     ws = new WebSocket(serverAddress);
-                    ws.AllowUnstrustedCertificate = false;
+                    ws.Security.AllowUnstrustedCertificate = false;
                     ws.AutoSendPingInterval = keepAliveInterval;
                     ws.EnableAutoSendPing = true;
                     ws.MessageReceived += wsMessageReceived;

@@ -1,11 +1,9 @@
-using CSPhoneLib.Platform;
 using CSPhoneLib.Model;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
 using System.ComponentModel;
-using CSPhoneLib.Telephony;
 
 namespace CSPhone.Model
 {
@@ -99,7 +97,7 @@ namespace CSPhone.Model
         /// <summary>
         /// Picks the number to show or dial. It takes the first number whose digits start or end
         /// with OrderNumber, so "0123" picks "5550123". Failing that, it takes the first number
-        /// whose status is not OK, and then the first in PhoneType order. It returns null when
+        /// whose status is known (not None), and then the first in PhoneType order. It returns null when
         /// there are no phones.
         /// </summary>
         public PhoneWrapper FirstPhone
@@ -116,7 +114,7 @@ namespace CSPhone.Model
                     }
                     if (statusMatch == null)
                     {
-                        if (pw.PhoneStatus != PhoneStatus.OK)
+                        if (pw.PhoneStatus != PhoneStatusType.None)
                         {
                             statusMatch = pw;
                         }

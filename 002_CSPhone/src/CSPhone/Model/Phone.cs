@@ -1,7 +1,5 @@
 using NLog;
-using CSPhone.Utils;
 using Newtonsoft.Json;
-using ZMQ;
 using System.Collections.ObjectModel;
 
 namespace CSPhone.Model

@@ -9,8 +9,8 @@ namespace CSPhoneLib.Model
     }
 
     /// <summary>
-    /// Same first four members and order as PhoneStatusType, plus Ringing, so casts between the two
-    /// line up for those values.
+    /// Same first four members and order as PhoneStatusType, plus Ringing and DND, so casts between
+    /// the two line up for those values.
     /// </summary>
     public enum ExtendedPhoneStatusType
     {
@@ -18,6 +18,7 @@ namespace CSPhoneLib.Model
         NotRegistered,
         Busy,
         Available,
-        Ringing
+        Ringing,
+        DND
     }
 }

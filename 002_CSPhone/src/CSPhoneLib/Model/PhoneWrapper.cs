@@ -35,7 +35,7 @@ namespace CSPhoneLib.Model
             {
                 _phoneStatusType = value;
                 // Going Online always clears the extension.
-                if (_phoneStatusType == PhoneStatusType.Online)
+                if (_phoneStatusType == PhoneStatusType.Available)
                 {
                     Ext = "";
                 }
