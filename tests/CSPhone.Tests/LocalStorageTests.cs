@@ -1,0 +1,97 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using CSPhone.Common;
+using CSPhone.Model;
+using CSPhoneLib.Model;
+using Xunit;
+
+namespace CSPhone.Tests
+{
+    public class LocalStorageTests
+    {
+        // LocalStorage keeps its file under ApplicationData, which Mono takes from
+        // XDG_CONFIG_HOME; it is set before LocalStorage's first use.
+        private static readonly string folder = Path.Combine(Path.GetTempPath(), "csphone-tests-" + Guid.NewGuid().ToString("N"));
+
+        public LocalStorageTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Assert.True(LocalStorage.InitDatabase());
+        }
+
+        [Fact]
+        public void InitDatabaseCreatesTheSchema()
+        {
+            string file = Directory.GetFiles(folder, "settings.db", SearchOption.AllDirectories).Single();
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + file))
+            using (SQLiteCommand cmd = new SQLiteCommand("SELECT group_concat(name) FROM (SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite%' ORDER BY name);", conn))
+            {
+                conn.Open();
+                Assert.Equal("favoriteContact,filteredGroup,filteredPhone,monitoredPhone,myContact,myPhone,recentCall,settings", cmd.ExecuteScalar());
+            }
+            Assert.True(LocalStorage.OpenExistingDatabase());
+        }
+
+        [Fact]
+        public void MyContactIsAddedListedRefusedAsDuplicateAndRemoved()
+        {
+            ContactWrapper ann = new ContactWrapper("Ann", "My Contacts", "ann-1");
+            new PhoneWrapper(ann, PhoneType.Mobile, "+1 (555) 123-4567");
+            Assert.True(LocalStorage.AddMyContactNoDuplicate(ann));
+
+            ContactWrapper stored = LocalStorage.GetMyContacts().Single();
+            Assert.Equal("ann-1", stored.Id);
+            Assert.True(stored.IsMyContact);
+            Assert.Equal("5551234567", stored.Phones[PhoneType.Mobile].Number);
+
+            // Same name and number under another identity is a duplicate.
+            ContactWrapper again = new ContactWrapper("Ann", "My Contacts", "ann-2");
+            new PhoneWrapper(again, PhoneType.Home, "555.123.4567");
+            Assert.False(LocalStorage.AddMyContactNoDuplicate(again));
+
+            LocalStorage.RemoveMyContact(stored);
+            Assert.Empty(LocalStorage.GetMyContacts());
+        }
+
+        [Fact]
+        public void RecentCallsComeNewestFirstAndAreTrimmed()
+        {
+            LocalStorage.ClearRecentCalls();
+            SettingsContainer.SetSettingInt(SettingType.MaxRecentListSize, 2);
+            try
+            {
+                DateTime now = DateTime.Now;
+                LocalStorage.AddRecentCall("Old", "5550000001", now.AddHours(-3), true);
+                LocalStorage.AddRecentCall("Newest", "5550000002", now.AddHours(-1), false);
+                LocalStorage.AddRecentCall("Middle", "5550000003", now.AddHours(-2), true);
+                // Older than MaxRecentDays (31).
+                LocalStorage.AddRecentCall("Stale", "5550000004", now.AddDays(-40), true);
+
+                Assert.Equal(new[] { "Newest", "Middle" }, LocalStorage.GetRecentCalls().Select(c => c.Name));
+                Assert.False(LocalStorage.GetRecentCalls()[0].IsIncoming);
+            }
+            finally
+            {
+                SettingsContainer.SetSettingInt(SettingType.MaxRecentListSize, 100);
+            }
+        }
+
+        [Fact]
+        public void FavoritesAreAddedAndCleared()
+        {
+            ContactWrapper bob = new ContactWrapper("Bob", "Company", "bob") { FavoriteOrder = 2 };
+            ContactWrapper eve = new ContactWrapper("Eve", "Company", "eve") { FavoriteOrder = 1 };
+            LocalStorage.AddFavorite(bob);
+            LocalStorage.AddFavorite(eve);
+            // Adding again replaces the row instead of adding a second one.
+            LocalStorage.AddFavorite(bob);
+
+            Assert.Equal(new[] { "eve", "bob" }, LocalStorage.GetFavorites().Keys);
+
+            LocalStorage.ClearFavorites();
+            Assert.Empty(LocalStorage.GetFavorites());
+        }
+    }
+}
