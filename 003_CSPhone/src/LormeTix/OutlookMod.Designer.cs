@@ -17,7 +17,7 @@ namespace LormeTix
     /// <summary>
     ///   Add-in Express Outlook Add-in
     /// </summary>
-    [GuidAttribute("BCB2F667-6D6F-456E-90CC-1B7A562D9A2F"), ProgId("OblaVel.AddinModule")]
+    [GuidAttribute("BCB2F667-6D6F-456E-90CC-1B7A562D9A2F"), ProgId("CSPhoneOutlookPlugin.AddinModule")]
     public class OutlookMod : AddinExpress.MSO.ADXAddinModule
     {
         private AddinExpress.MSO.ADXRibbonContextMenu adxRibbonContextMenu1;
