@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CSPhone.Tests
 {
-    public class LocalStorageTests
+    public class LocalStorageTests : IDisposable
     {
         // LocalStorage keeps its file under ApplicationData, which Mono takes from
         // XDG_CONFIG_HOME; it is set before LocalStorage's first use.
@@ -19,6 +19,11 @@ namespace CSPhone.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             Assert.True(LocalStorage.InitDatabase());
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
         }
 
         [Fact]
