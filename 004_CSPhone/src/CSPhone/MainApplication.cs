@@ -41,6 +41,8 @@ namespace CSPhone
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
         public static void Main()
         {
+            // NLog.config writes to logDir: the logs folder of the Path setting, where "send logs" looks.
+            LogManager.Configuration.Variables["logDir"] = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "logs");
             String[] arguments = Environment.GetCommandLineArgs();
             if (arguments.Length == 1) // no cmd args
             {
@@ -206,9 +208,9 @@ namespace CSPhone
                         return false;
                     }
 
-                    if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
-                        LogManager.EnableLogging();
-                    else
+                    // NLog counts EnableLogging/DisableLogging calls (on at 0 and above), so only the
+                    // off switch is applied: the count stays 0 (on) or -1 (off) for Options to toggle.
+                    if (!SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
                         LogManager.DisableLogging();
 
                     try

@@ -766,7 +766,7 @@ namespace CSPhone
             // number and status.
             SearchView.LoginName = LoginDID;
             SearchView.LoginNumber = "";
-            SearchView.LoginStatus = ExtendedPhoneStatusType.Busy;
+            SearchView.LoginStatus = ExtendedPhoneStatusType.NotRegistered;
             // A PIN of "0000" is the temporary PIN named in the message. Login stops there and no
             // connection is attempted. With Remember Me checked, that PIN has already been stored
             // above.
@@ -1607,19 +1607,16 @@ namespace CSPhone
         }
 
         /// <summary>
-        /// An unknown status (null) shows as Busy. true means online, shown as Ringing or Free;
-        /// false means Offline.
+        /// PhoneState.PhoneStatus is null for an unknown or unregistered phone (NotRegistered),
+        /// true for a phone in a call (Busy, the state SearchPage allows a transfer in) and false
+        /// for an idle one (Available); a ringing phone shows as Ringing.
         /// </summary>
         public ExtendedPhoneStatusType getExtendedPhoneStatusByPhoneState(PhoneState ps)
         {
-            ExtendedPhoneStatusType s = ExtendedPhoneStatusType.Busy;
+            ExtendedPhoneStatusType s = ExtendedPhoneStatusType.NotRegistered;
             if (ps.PhoneStatus.HasValue)
             {
-                if (ps.PhoneStatus.Value)
-                {
-                    s = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ExtendedPhoneStatusType.Available;
-                }
-                else s = ExtendedPhoneStatusType.NotRegistered;
+                s = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ps.PhoneStatus.Value ? ExtendedPhoneStatusType.Busy : ExtendedPhoneStatusType.Available;
             }
             return s;
         }
@@ -2450,7 +2447,6 @@ namespace CSPhone
         /// </summary>
         public void EnablePlugin()
         {
-            bool loggingEnabled = LogManager.IsLoggingEnabled();
             LogManager.EnableLogging();
 
             logger.Info("Tray application requested to enable Outlook plug-in...");
@@ -2465,13 +2461,8 @@ namespace CSPhone
             }
 
             LogManager.Flush();
-            if (loggingEnabled)
-            {
-                LogManager.EnableLogging();
-            } else
-            {
-                LogManager.DisableLogging();
-            }
+            // Undoes the EnableLogging above: NLog counts the calls, so this restores the previous state.
+            LogManager.DisableLogging();
             UpdateEnableDisablePluginMenuStatus();
         }
 
@@ -2490,7 +2481,6 @@ namespace CSPhone
         /// </summary>
         public void DisablePlugin()
         {
-            bool loggingEnabled = LogManager.IsLoggingEnabled();
             LogManager.EnableLogging();
 
             logger.Info("Tray application requested to disable Outlook plug-in...");
@@ -2507,13 +2497,8 @@ namespace CSPhone
             }
 
             LogManager.Flush();
-            if (loggingEnabled)
-            {
-                LogManager.EnableLogging();
-            } else
-            {
-                LogManager.DisableLogging();
-            }
+            // Undoes the EnableLogging above: NLog counts the calls, so this restores the previous state.
+            LogManager.DisableLogging();
 
             UpdateEnableDisablePluginMenuStatus();
         }
@@ -2598,9 +2583,10 @@ namespace CSPhone
         private void ShowMonitoringPad()
         {
             monitoringPad.Hide();            
-            monitoringPad.Left = Screen.PrimaryScreen.WorkingArea.Right - monitoringPad.Width;
-            monitoringPad.Top = Screen.PrimaryScreen.WorkingArea.Top;            
+            // Shown first: ActualWidth is known only once the pad has been laid out.
             monitoringPad.Show();
+            monitoringPad.Left = Screen.PrimaryScreen.WorkingArea.Right - monitoringPad.ActualWidth;
+            monitoringPad.Top = Screen.PrimaryScreen.WorkingArea.Top;            
         }
         #endregion
 
@@ -2701,7 +2687,9 @@ namespace CSPhone
             {
                 ContactWrapper contact = new ContactWrapper(wnd.AddEditContactPage.ContactName.Trim(), "My Contacts", obj.Id) { IsMyContact = true };
                 PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Business, wnd.AddEditContactPage.PhoneNumber.Trim());
-                LocalStorage.RemoveMyContact(obj);
+                // Removed through a wrapper not flagged IsMyContact, so the favourite row of the
+                // same Id is kept.
+                LocalStorage.RemoveMyContact(new ContactWrapper(obj.Name, "My Contacts", obj.Id));
                 LocalStorage.AddMyContact(contact);
                 contactCache.UpdateMyContacts();
                 UpdateSearchWindowCollection();

@@ -49,8 +49,8 @@ namespace CSPhone
 
 
         /// <summary>
-        /// Runs once on a thread-pool thread, either one second after startup or at once via
-        /// timer.Change when the message was sent. The work is marshalled to the dispatcher because
+        /// Runs once on a thread-pool thread, either one second after startup or half a second
+        /// after the message was sent (timer.Change). The work is marshalled to the dispatcher because
         /// window creation and Shutdown need the UI thread.
         /// </summary>
         private void TimerTick(Object state)
@@ -113,9 +113,9 @@ namespace CSPhone
                         .SetActionLyncContacts(true).SetLyncContacts(Message).Build());
                 }
                 messageSent = true;
-                // Due time zero fires TimerTick right away, so the application closes without
-                // waiting out the rest of the second.
-                timer.Change(0, Timeout.Infinite);
+                // TimerTick disposes the client, whose socket drops unsent messages (zero linger),
+                // so it fires half a second later, once the message has left, not right away.
+                timer.Change(500, Timeout.Infinite);
             }
         }
     }
