@@ -124,7 +124,7 @@ namespace CSPhone
 
         /// <summary>
         /// True at start, so the first failed connection attempt opens the window. Reconnect sets
-        /// it, and a Connected or handled Disconnected state clears it.
+        /// it, and an Active or handled Unavailable state clears it.
         /// </summary>
         private bool manualReconnect = true;
 
@@ -183,7 +183,7 @@ namespace CSPhone
             AutoUpdateTimer = new Timer(AutoUpdateTimer_Tick);
             // The setting is in seconds: 600 gives a first tick after 600,000 ms.
             AutoUpdateTimer.Change(SettingsContainer.GetSettingInt(SettingType.AutoUpdateTimerPeriod) * 1000, Timeout.Infinite);
-            // Created disarmed. The LoginState setter starts it on entering Connecting and stops
+            // Created disarmed. The LoginState setter starts it on entering Processing and stops
             // it on leaving.
             checkConnectionTimer = new Timer(checkConnectionTimer_Tick);
             // Showing and hiding at once creates the window handle now. OnSourceInitialized then
@@ -822,8 +822,8 @@ namespace CSPhone
         }
 
         /// <summary>
-        /// Marks the attempt as user-started, so a resulting Disconnected state brings the window
-        /// up. An attempt already Connecting is left running; checkConnectionTimer restarts stalled
+        /// Marks the attempt as user-started, so a resulting Unavailable state brings the window
+        /// up. An attempt already Processing is left running; checkConnectionTimer restarts stalled
         /// ones.
         /// </summary>
         public void Reconnect()
@@ -844,7 +844,7 @@ namespace CSPhone
             set
             {
                 // Everything below runs only on a real change, so repeating a state does nothing.
-                // An initial Disconnected from the notification manager does not open the window.
+                // An initial Unavailable from the notification manager does not open the window.
                 if (loginState != value)
                 {
                     loginState = value;
@@ -857,7 +857,7 @@ namespace CSPhone
                     server.SendNotificationToAll(new ProtoNotification.Builder().SetConnectionStatus((uint)loginState).Build());
 
                     LoginView.IsProcessing = loginState == LoginStateType.Processing;
-                    // The "server unavailable" look covers both Disconnected and Connecting.
+                    // The "server unavailable" look covers both Unavailable and Processing.
                     LoginView.IsServerUnavailable = loginState == LoginStateType.Unavailable || loginState == LoginStateType.Processing;
                     LoginView.ServerAddress = notificationManager.ServerAddress;
 
@@ -875,7 +875,7 @@ namespace CSPhone
                         if (this.IsVisible)
                             OpenApp_Click(null, null);
 
-                        // Cleared so that a later unexpected Disconnected pops the window only if
+                        // Cleared so that a later unexpected Unavailable pops the window only if
                         // it is visible.
                         manualReconnect = false;
                         MyAccount.IsEnabled = true;
@@ -888,7 +888,7 @@ namespace CSPhone
                         SwitchToView(LoginView);
                         LoginView.PhoneNumber = notificationManager.LoginDID;
                         LoginView.Pin = notificationManager.LoginPassword;
-                        // A non-empty password on reaching LoggedOut is treated as a rejected PIN.
+                        // A non-empty password on reaching NotLoggedIn is treated as a rejected PIN.
                         // The PIN is then cleared from the page, the session and storage, and
                         // Remember Me is unset. Logout empties the password beforehand, so this
                         // does not fire there.
@@ -900,7 +900,7 @@ namespace CSPhone
                             LoginView.IsRememberMe = false;
                             SettingsContainer.SetSetting(SettingType.Password, "");
                         }
-                        // Reaching LoggedOut always shows the window so the user can sign in.
+                        // Reaching NotLoggedIn always shows the window so the user can sign in.
                         OpenApp_Click(null, null);
                     }
 
@@ -1141,7 +1141,7 @@ namespace CSPhone
         /// <summary>
         /// The view switches first, so the contact list is no longer shown while the cache is
         /// cleaned. Clearing the stored PIN and the session password before Reconnect also keeps
-        /// the LoggedOut branch of LoginState from flagging an invalid PIN.
+        /// the NotLoggedIn branch of LoginState from flagging an invalid PIN.
         /// </summary>
         public void Logout()
         {
@@ -1567,7 +1567,7 @@ namespace CSPhone
         }
         /// <summary>
         /// Any state change drops the phone manager; onPhoneStatusChanged recreates it when the own
-        /// phone reports as registered. Leaving Connected also clears enterprise data and balloons.
+        /// phone reports as registered. Leaving Active also clears enterprise data and balloons.
         /// </summary>
         public void onStateChanged(NotificationManagerState state)
         {
