@@ -337,26 +337,28 @@ namespace CSPhoneControls
         }
 
 
+        public enum PageIndex { General = 0, User = 1, TileView = 2, Monitoring = 3 }
+
         /// <summary>
         /// Pages are 0 General, 1 User, 2 Receptionist and 3 Monitoring. Any other value leaves the
         /// current page shown. Checking one radio unchecks the rest of the group, and each page's
         /// Visibility follows its radio.
         /// </summary>
-        public void SwitchToView(int page)
+        public void SwitchToView(PageIndex page)
         {
-            if (page == 0)
+            if (page == PageIndex.General)
             {
                 GeneralView.IsChecked = true;
             }
-            if (page == 1)
+            if (page == PageIndex.User)
             {
                 UserView.IsChecked = true;
             }
-            if (page == 2)
+            if (page == PageIndex.TileView)
             {
                 ReceptionistView.IsChecked = true;
             }
-            if (page == 3)
+            if (page == PageIndex.Monitoring)
             {
                 MonitoringView.IsChecked = true;
             }
