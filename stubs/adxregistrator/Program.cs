@@ -3,23 +3,22 @@
 // arguments PluginManager passes:
 //   /install="<add-in dll>" /privileges=user /returnExitCode=true /LogFileLocation="<log file>"
 //   /uninstall="<add-in dll>" /privileges=user /returnExitCode=true /LogFileLocation="<log file>"
-// /install writes HKCU\Software\Microsoft\Office\Outlook\Addins\<ProgId of the add-in module> with the
-// values Outlook reads (LoadBehavior 3 = load at startup), /uninstall removes that key. The add-in
-// module is found by reflection (the public class with a ProgId deriving from ADXAddinModule); the
-// add-in itself is not run. Exit code 0 on success, 1 on failure.
+// It finds the add-in module in the dll by reflection (the public class with a ProgId deriving from
+// ADXAddinModule) and, as regasm does, calls the module's [ComRegisterFunction] / [ComUnregisterFunction]
+// method, which hands on to ADXAddinModule.ADXRegister / ADXUnregister: they write / remove
+// HKCU\Software\Microsoft\Office\Outlook\Addins\<ProgId> (LoadBehavior 3 and the values Outlook reads).
+// The add-in module itself is not created. Appends to the log file; exit code 0 on success, 1 on failure.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 
 namespace AddinExpress.Registrator
 {
     static class Program
     {
-        private const string addinsKey = @"Software\Microsoft\Office\Outlook\Addins\";
         private const string moduleBaseType = "AddinExpress.MSO.ADXAddinModule";
 
         static int Main(string[] args)
@@ -48,23 +47,15 @@ namespace AddinExpress.Registrator
                 {
                     throw new ApplicationException("No add-in module with a ProgId in " + dll);
                 }
-                string keyName = addinsKey + module.GetCustomAttribute<ProgIdAttribute>().Value;
-
-                if (install)
+                Type registerAttribute = install ? typeof(ComRegisterFunctionAttribute) : typeof(ComUnregisterFunctionAttribute);
+                MethodInfo register = module.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                    .FirstOrDefault(m => m.IsDefined(registerAttribute));
+                if (register == null)
                 {
-                    string friendlyName = assembly.GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? assembly.GetName().Name;
-                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(keyName))
-                    {
-                        key.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
-                        key.SetValue("FriendlyName", friendlyName, RegistryValueKind.String);
-                        key.SetValue("Description", assembly.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description ?? "", RegistryValueKind.String);
-                    }
+                    throw new ApplicationException(string.Format("{0} has no {1} method", module.FullName, registerAttribute.Name));
                 }
-                else
-                {
-                    Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
-                }
-                Log(logFile, string.Format("{0} {1}: HKEY_CURRENT_USER\\{2}", install ? "Registered" : "Unregistered", module.FullName, keyName));
+                register.Invoke(null, new object[] { module });
+                Log(logFile, string.Format("{0} {1}", install ? "Registered" : "Unregistered", module.FullName));
                 return 0;
             }
             catch (Exception e)
