@@ -235,7 +235,7 @@ class Nexus
         events.Add((p, CallEvent(p, c)));
     }
 
-    private Phone Find(string number) => phones.FirstOrDefault(p => p.Did == number || p.Ext == number || p.Puid == number);
+    private Phone Find(string number) => phones.FirstOrDefault(p => p.Did == number || p.Ext == number);
 
     // A Dial from a desk phone: an outgoing call on it, and an incoming ringing call on the
     // directory phone dialled, if any.
@@ -243,7 +243,7 @@ class Nexus
     {
         lock (gate) {
             var events = new List<(Phone, JsonObject)>();
-            var to = phones.FirstOrDefault(p => p.Did == number || p.Ext == number);
+            var to = Find(number);
             var gid = Guid.NewGuid().ToString("N");
             StartCall(events, from, new Call { Gid = gid, Num = number, Name = to?.FullName ?? "", Internal = to != null });
             if (to != null && to != from)
