@@ -304,6 +304,7 @@ namespace CSPhone.Controller
                         socket = ctx.CreateSocket(SocketType.DEALER);
                         socket.Linger = TimeSpan.Zero;
                         socket.ReceiveReady += socket_ReceiveReady;
+                        disposed = false;
                         
                         poller = new Poller();
                         poller.ClearSockets();
@@ -335,8 +336,8 @@ namespace CSPhone.Controller
                     log.WarnException("Exception handling connection loop", e);                
                 }
                 lock (this) {
-                    // disposed is set after the first teardown and never cleared, so later
-                    // reconnect passes skip closing and just drop their sockets.
+                    // disposed is set once this pass's socket and poller are closed (here or by
+                    // Dispose) and cleared when the next pass creates new ones.
                     if (!disposed) {
                         try {
                             socket.Disconnect(url);
