@@ -1,4 +1,4 @@
-namespace LormeTix
+namespace CSPhone
 {
     using System;
     using System.Collections.Generic;
@@ -9,10 +9,10 @@ namespace LormeTix
     using System.Windows.Forms;
     using AddinExpress.MSO;
     using AddinExpress.OL;
-    using LormeTix.Common;
-    using LormeTix.Controller;
-    using LormeTixLib.Model;
-    using LormeTixSettings;
+    using CSPhone.Common;
+    using CSPhone.Controller;
+    using CSPhoneLib.Model;
+    using CSPhoneSettings;
 
     /// <summary>
     ///   Add-in Express Outlook Add-in
@@ -65,7 +65,7 @@ namespace LormeTix
         /// </summary>
         private System.Threading.SynchronizationContext synchronizationContext;
         public ContactCache contactsCache;
-        private LormeTix.Controller.NMQClient client;
+        private CSPhone.Controller.NMQClient client;
         private LoginStateType loginState = LoginStateType.Unavailable;
         /// <summary>
         /// Phones statuses got from server 
@@ -540,7 +540,7 @@ namespace LormeTix
             return subject;
         }
 
-        public List<LormeTix.Model.Contact> GetContacts(object ExplorerOrInspector)
+        public List<CSPhone.Model.Contact> GetContacts(object ExplorerOrInspector)
         {
             Microsoft.Office.Interop.Outlook.MailItem mailItem = null;
 
@@ -556,7 +556,7 @@ namespace LormeTix
 
             if (mailItem != null)
             {
-                List<LormeTix.Model.Contact> result = GetMailContacts(mailItem);
+                List<CSPhone.Model.Contact> result = GetMailContacts(mailItem);
                 Marshal.ReleaseComObject(mailItem);
                 return result;
             }
@@ -609,17 +609,17 @@ namespace LormeTix
             return "[Email1Address] = \"" + (emailAddress ?? "").Replace("\"", "\"\"") + "\"";
         }
 
-        private List<LormeTix.Model.Contact> GetMailContacts(Microsoft.Office.Interop.Outlook.MailItem mailItem)
+        private List<CSPhone.Model.Contact> GetMailContacts(Microsoft.Office.Interop.Outlook.MailItem mailItem)
         {
             Microsoft.Office.Interop.Outlook.MAPIFolder contactsFolder = OutlookApp.Session.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
-            List<LormeTix.Model.Contact> contacts = new List<LormeTix.Model.Contact>();
+            List<CSPhone.Model.Contact> contacts = new List<CSPhone.Model.Contact>();
 
             Microsoft.Office.Interop.Outlook.ContactItem contactItem = contactsFolder.Items.Find(EmailFilter(mailItem.Sender.Address)) as Microsoft.Office.Interop.Outlook.ContactItem;
             if (contactItem != null)
             {
                 if (contactItem.FullName != null && contactItem.BusinessTelephoneNumber != null)
                 {
-                    contacts.Add(new LormeTix.Model.Contact(contactItem.FullName, contactItem.BusinessTelephoneNumber));
+                    contacts.Add(new CSPhone.Model.Contact(contactItem.FullName, contactItem.BusinessTelephoneNumber));
                 }
                 Marshal.ReleaseComObject(contactItem);
             }
@@ -642,7 +642,7 @@ namespace LormeTix
                         {
                             if (contactItem2.FullName != null && contactItem2.BusinessTelephoneNumber != null)
                             {
-                                contacts.Add(new LormeTix.Model.Contact(contactItem2.FullName, contactItem2.BusinessTelephoneNumber));
+                                contacts.Add(new CSPhone.Model.Contact(contactItem2.FullName, contactItem2.BusinessTelephoneNumber));
                             }
                             Marshal.ReleaseComObject(contactItem2);
                         }
@@ -730,7 +730,7 @@ namespace LormeTix
                 logger.Debug("Initializing Outlook plug-in...");
 
                 //rename Menu elements
-                string appName = LormeTixSettings.SettingsMain.Label["AppName"];
+                string appName = CSPhoneSettings.SettingsMain.Label["AppName"];
                 adxRibbonGroup2.Caption = adxRibbonGroup5.Caption = adxRibbonGroup6.Caption = adxRibbonGroup7.Caption = adxRibbonGroup4.Caption = appName;
                 adxRibbonMenuCallContact.Caption = "Call via " + appName;
 
@@ -749,7 +749,7 @@ namespace LormeTix
                     logger.Error("Unexpected error: final SynchronizationContext.Current is null");
                 }
 
-                client = new LormeTix.Controller.NMQClient(System.Threading.SynchronizationContext.Current);
+                client = new CSPhone.Controller.NMQClient(System.Threading.SynchronizationContext.Current);
                 client.OnReceiveNotification += OnClientReceiveNotification;
                 client.OnStateChanged += OnClientStateChanged;
 
@@ -808,7 +808,7 @@ namespace LormeTix
             }
         }
 
-        void OnClientReceiveNotification(LormeTix.Model.ProtoNotification ntfy)
+        void OnClientReceiveNotification(CSPhone.Model.ProtoNotification ntfy)
         {
             try
             {
@@ -830,13 +830,13 @@ namespace LormeTix
 
                 if (ntfy.HasConnectionStatus)
                 {
-                    LoginState = (LormeTix.Controller.LoginStateType)Enum.GetValues(typeof(LormeTix.Controller.LoginStateType)).GetValue(ntfy.ConnectionStatus);
+                    LoginState = (CSPhone.Controller.LoginStateType)Enum.GetValues(typeof(CSPhone.Controller.LoginStateType)).GetValue(ntfy.ConnectionStatus);
                 }
 
                 if (ntfy.HasActionReplaceGroup && ntfy.ActionReplaceGroup)
                 {
                     //clean up statuses
-                    foreach (LormeTix.Model.ProtoGroupWrapper group in ntfy.GroupsList)
+                    foreach (CSPhone.Model.ProtoGroupWrapper group in ntfy.GroupsList)
                     {
                         // group_name represents source enterprise phone book for phone
                         List<string> numbersToRemove = new List<string>();
@@ -852,12 +852,12 @@ namespace LormeTix
                             enterprisePhonesStatuses.Remove(number);
                         }
 
-                        foreach (LormeTix.Model.ProtoContactWrapper protoContact in group.ContactsList)
+                        foreach (CSPhone.Model.ProtoContactWrapper protoContact in group.ContactsList)
                         {
-                            LormeTix.Model.ContactWrapper contact = new LormeTix.Model.ContactWrapper(protoContact.Name, group.Name, protoContact.Uniqueid);
+                            CSPhone.Model.ContactWrapper contact = new CSPhone.Model.ContactWrapper(protoContact.Name, group.Name, protoContact.Uniqueid);
                             contact.IsOutlookContact = protoContact.IsOutlookContact;
                             contact.LyncAddress = (protoContact.HasLyncAddress) ? protoContact.LyncAddress : "";
-                            foreach (LormeTix.Model.ProtoPhoneWrapper protoPhone in protoContact.PhonesList)
+                            foreach (CSPhone.Model.ProtoPhoneWrapper protoPhone in protoContact.PhonesList)
                             {
                                 PhoneWrapper phone = new PhoneWrapper(contact, (PhoneType)Enum.GetValues(typeof(PhoneType)).GetValue(protoPhone.Phonetype), protoPhone.Number);
                                 if (protoPhone.HasStatus)
@@ -882,7 +882,7 @@ namespace LormeTix
                 {
                     foreach (var phoneStatus in ntfy.PhonesList)
                     {
-                        string normalizedNumber = LormeTix.Controller.PhoneManager.NormalizePhoneNoException(phoneStatus.Number);
+                        string normalizedNumber = CSPhone.Controller.PhoneManager.NormalizePhoneNoException(phoneStatus.Number);
                         PhoneWrapper phone;
                         if (enterprisePhonesStatuses.TryGetValue(normalizedNumber, out phone))
                         {
@@ -989,15 +989,15 @@ namespace LormeTix
         /// <summary>
         /// Send new contacts details to other (tray) application
         /// </summary>
-        private void ContactsFound(string searchString, System.Object searchParam, List<LormeTix.Model.ContactWrapper> contacts)
+        private void ContactsFound(string searchString, System.Object searchParam, List<CSPhone.Model.ContactWrapper> contacts)
         {
             logger.Trace("New contacts are ready to be send...");
             if (client.Connected)
             {
-                LormeTix.Model.ProtoNotification.Builder ntfy = LormeTix.Model.ProtoNotification.CreateBuilder();
+                CSPhone.Model.ProtoNotification.Builder ntfy = CSPhone.Model.ProtoNotification.CreateBuilder();
                 ntfy.SetActionReplaceGroup(true);
-                LormeTix.Model.ProtoGroupWrapper.Builder gr = null;
-                foreach (LormeTix.Model.ContactWrapper contact in contacts)
+                CSPhone.Model.ProtoGroupWrapper.Builder gr = null;
+                foreach (CSPhone.Model.ContactWrapper contact in contacts)
                 {
                     if (gr != null && !gr.Uniqueid.Equals(contact.GroupName))
                     {
@@ -1007,11 +1007,11 @@ namespace LormeTix
 
                     if (gr == null)
                     {
-                        gr = LormeTix.Model.ProtoGroupWrapper.CreateBuilder();
+                        gr = CSPhone.Model.ProtoGroupWrapper.CreateBuilder();
                         gr.SetUniqueid(contact.GroupName);
                         gr.SetName(contact.GroupName);
                     }
-                    LormeTix.Model.ProtoContactWrapper.Builder con = LormeTix.Model.ProtoContactWrapper.CreateBuilder();
+                    CSPhone.Model.ProtoContactWrapper.Builder con = CSPhone.Model.ProtoContactWrapper.CreateBuilder();
                     con.SetName(contact.Name);
                     con.SetUniqueid(contact.Id);
                     con.SetIsOutlookContact(contact.IsOutlookContact);
@@ -1019,7 +1019,7 @@ namespace LormeTix
 
                     foreach (PhoneWrapper phone in contact.Phones.Values)
                     {
-                        LormeTix.Model.ProtoPhoneWrapper.Builder ph = LormeTix.Model.ProtoPhoneWrapper.CreateBuilder();
+                        CSPhone.Model.ProtoPhoneWrapper.Builder ph = CSPhone.Model.ProtoPhoneWrapper.CreateBuilder();
                         ph.SetNumber(phone.Number);
                         ph.SetExt(phone.Ext);
                         ph.SetPhonetype((uint)phone.Type);
@@ -1315,7 +1315,7 @@ namespace LormeTix
 
         private void showWarningServiceUnavailable()
         {
-            string appName = LormeTixSettings.SettingsMain.Label["AppName"];
+            string appName = CSPhoneSettings.SettingsMain.Label["AppName"];
             if (DialogResult.Yes == MessageBox.Show(new OutlookWin32Window(this.OutlookApp.ActiveWindow()), "No connection to " + appName + " application. The connection could be blocked or no " + appName + " started.\n\nStart " + appName + " now?", appName + " Outlook plug-in", MessageBoxButtons.YesNo))
             {
                 string path = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "CSTrayApp.exe");
@@ -1344,7 +1344,7 @@ namespace LormeTix
             {
                 if (LoginState != LoginStateType.Unavailable)
                 {
-                    client.SendNotification(LormeTix.Model.ProtoNotification.CreateBuilder().SetActionShowSearchWindow(true).Build());
+                    client.SendNotification(CSPhone.Model.ProtoNotification.CreateBuilder().SetActionShowSearchWindow(true).Build());
                 } else
                 {
                     showWarningServiceUnavailable();
@@ -1441,8 +1441,8 @@ namespace LormeTix
             {
                 AddinExpress.MSO.ADXRibbonButton button = new ADXRibbonButton();
                 button.ImageList = imageList16;
-                string normalizedNo = LormeTix.Controller.PhoneManager.NormalizePhoneNoException(dict[key]);
-                button.Caption = key + ": " + (String.IsNullOrWhiteSpace(normalizedNo) ? dict[key] : LormeTix.Controller.PhoneManager.DisplayPhoneNoException(normalizedNo));
+                string normalizedNo = CSPhone.Controller.PhoneManager.NormalizePhoneNoException(dict[key]);
+                button.Caption = key + ": " + (String.IsNullOrWhiteSpace(normalizedNo) ? dict[key] : CSPhone.Controller.PhoneManager.DisplayPhoneNoException(normalizedNo));
                 button.Description = dict[key];
 
                 button.Id = "ButtonContextMenuCall_" + ButtonContextMenuCallCounter++;
@@ -1450,7 +1450,7 @@ namespace LormeTix
                 button.OnClick += ContextMenuCall_OnClick;
                 button.Image = -1;
                 //add status with color
-                string number = LormeTix.Controller.PhoneManager.NormalizePhoneNoException(dict[key]);
+                string number = CSPhone.Controller.PhoneManager.NormalizePhoneNoException(dict[key]);
                 PhoneWrapper wrp;
                 if (enterprisePhonesStatuses.TryGetValue(number, out wrp))
                 {
@@ -1494,8 +1494,8 @@ namespace LormeTix
                     if (LoginState != LoginStateType.Unavailable)
                     {
                         client.SendNotification(
-                            LormeTix.Model.ProtoNotification.CreateBuilder().SetActionCallNumber(true).SetPhone(
-                                LormeTix.Model.ProtoPhoneWrapper.CreateBuilder().SetNumber(button.Description).SetPhonetype(6u))
+                            CSPhone.Model.ProtoNotification.CreateBuilder().SetActionCallNumber(true).SetPhone(
+                                CSPhone.Model.ProtoPhoneWrapper.CreateBuilder().SetNumber(button.Description).SetPhonetype(6u))
                                 .Build());
                     } else
                     {
