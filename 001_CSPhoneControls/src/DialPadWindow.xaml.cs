@@ -14,6 +14,7 @@ namespace CSPhoneControls {
         }
         public DialPadWindow() {
             InitializeComponent();
+            PadWindow.HideOnUserClose(this);
         }
 
         private void DialPadView_CancelClick(object sender, EventArgs e) {

@@ -14,6 +14,7 @@ namespace CSPhoneControls {
         }
         public DropWindow() {
             InitializeComponent();
+            PadWindow.HideOnUserClose(this);
         }
         private void DropView_CancelClick(object sender, EventArgs e) {
             Hide();

@@ -226,17 +226,23 @@ namespace CSPhoneControls
         /// <param name="ctp">Информация о журналируемом звонке</param>
         public void HideCTP(CallToPhone ctp)
         {
-            // ContainerFromItem gives null for an item with no generated container. In that case
-            // nothing fades and the call stays listed.
+            // ContainerFromItem gives null for an item with no generated container (the pad was
+            // not shown). Such a call is removed at once, without the fade.
             var cp = callItemsControl.ItemContainerGenerator.ContainerFromItem(ctp) as ContentPresenter;
+            Border connectionStateBorder = null;
             if (cp != null)
             {
                 // The template must be applied before FindName can locate AnimatedBorder inside
                 // it.
                 cp.ApplyTemplate();
-                var connectionStateBorder = cp.ContentTemplate.FindName("AnimatedBorder", cp) as Border;
-                if (connectionStateBorder != null)
-                    StartCloseAnimation(connectionStateBorder, ctp);
+                connectionStateBorder = cp.ContentTemplate.FindName("AnimatedBorder", cp) as Border;
+            }
+            if (connectionStateBorder != null)
+                StartCloseAnimation(connectionStateBorder, ctp);
+            else
+            {
+                ctp.Deleted = true;
+                hideAnimation_Completed(null, ctp);
             }
         }
 

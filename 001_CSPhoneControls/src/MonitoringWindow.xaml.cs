@@ -25,6 +25,7 @@ namespace CSPhoneControls
         public MonitoringWindow()
         {
             InitializeComponent();
+            PadWindow.HideOnUserClose(this);
 
             // Load the storyboards.
             sbFadeIn = (Storyboard)this.FindResource("FadeIn");

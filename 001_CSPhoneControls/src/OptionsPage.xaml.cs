@@ -469,8 +469,8 @@ namespace CSPhoneControls
                 if (_sortContactsViewBy != value)
                 {
                     _sortContactsViewBy = value;
-                    // Index 0 is first name and 1 is last name, matching the cbSortContactsViewBy
-                    // items.
+                    // Index 0 is name and 1 is first phone, matching the cbSortContactsViewBy
+                    // items and SettingsContainer.SortContactsViewBy, which AContactCache sorts by.
                     cbSortContactsViewBy.SelectedIndex = _sortContactsViewBy;
                     OnPropertyChanged("SortContactsViewBy");
                 }
