@@ -1845,7 +1845,10 @@ namespace CSPhone
             enterprisePhones.Add(puid, new KeyValuePair<LinkedList<PhoneWrapper>, ExtendedPhoneStatusType>(phones.Key, newStatus));
             foreach (PhoneWrapper p in phones.Key)
             {
+                // Available clears the extension (PhoneWrapper), which tiles and pickup still need.
+                string ext = p.Ext;
                 p.ExtendedPhoneStatus = newStatus;
+                p.Ext = ext;
             }
             if (notificationManager != null && !notificationManager.DirtyEnterpriseEvent)
             {

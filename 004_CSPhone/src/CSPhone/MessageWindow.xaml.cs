@@ -33,6 +33,8 @@ namespace CSPhone
         {
             this.InitializeComponent();
             this.Title = WindowTitle;
+            this.Width = SettingsContainer.GetSettingInt(SettingType.MESSAGE_WINDOW_WIDTH);
+            this.Height = SettingsContainer.GetSettingInt(SettingType.MESSAGE_WINDOW_HEIGHT);
             // One-shot timer: fires once after the configured lifetime in milliseconds, never
             // repeats.
             timer = new System.Threading.Timer(TimerTick, null, SettingsContainer.GetSettingInt(SettingType.ErrorMessageTimeout, false), System.Threading.Timeout.Infinite);
