@@ -448,7 +448,7 @@ namespace CSPhoneControls
             set
             {
                 _LoginStatus = value;
-                // Leaving the Connected state ends transfer mode.
+                // Leaving the in-call (Busy) state ends transfer mode.
                 if (_LoginStatus != ExtendedPhoneStatusType.Busy)
                     IsTransferring = false;
                 OnPropertyChanged("LoginStatus");
