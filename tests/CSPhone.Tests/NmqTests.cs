@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using CSPhone.Common;
+using CSPhone.Controller;
+using CSPhone.Model;
+using CSPhoneLib.Model;
+using Xunit;
+
+namespace CSPhone.Tests
+{
+    /// <summary>
+    /// Run after the parallel tests: AContactCache reads LocalStorage, whose file LocalStorageTests
+    /// places by being first to use it.
+    /// </summary>
+    [CollectionDefinition("NMQ", DisableParallelization = true)]
+    public class NmqCollection { }
+
+    /// <summary>
+    /// The tray's NMQServer and an NMQClient (tel: handler, Outlook add-in) on 127.0.0.1; the client
+    /// finds the server through the Base_Port setting that the tray saves on bind.
+    /// </summary>
+    [Collection("NMQ")]
+    public class NmqTests : IDisposable
+    {
+        private static readonly TimeSpan wait = TimeSpan.FromSeconds(20);
+        private readonly SynchronizationContext context = new SynchronizationContext();
+        private readonly NMQServer server;
+        private readonly NMQClient client;
+        private string clientKey;
+        private readonly BlockingCollection<KeyValuePair<string, ProtoNotification>> serverReceived = new BlockingCollection<KeyValuePair<string, ProtoNotification>>();
+        private readonly BlockingCollection<ProtoNotification> clientReceived = new BlockingCollection<ProtoNotification>();
+
+        public NmqTests()
+        {
+            try
+            {
+                var bound = new ManualResetEventSlim();
+                var connected = new ManualResetEventSlim();
+                server = new NMQServer(context);
+                // As MainWindow.OnServerBind.
+                server.OnBind += port => { SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true); bound.Set(); };
+                server.OnClientConnected += key => clientKey = key;
+                server.OnReceiveNotification += (key, ntfy) => serverReceived.Add(new KeyValuePair<string, ProtoNotification>(key, ntfy));
+                Assert.True(bound.Wait(wait), "server did not bind");
+
+                client = new NMQClient(context);
+                client.OnStateChanged += state => { if (state == "Connected") connected.Set(); };
+                client.OnReceiveNotification += ntfy => clientReceived.Add(ntfy);
+                Assert.True(connected.Wait(wait), "client did not connect");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (client != null) client.Dispose();
+            if (server != null) server.Dispose();
+        }
+
+        private KeyValuePair<string, ProtoNotification> ServerReceives()
+        {
+            KeyValuePair<string, ProtoNotification> received;
+            Assert.True(serverReceived.TryTake(out received, wait), "server received nothing");
+            return received;
+        }
+
+        [Fact]
+        public void TelLinkIsHandedToTheTray()
+        {
+            // As TelHandlerApplication.OnClientStateChanged.
+            client.SendNotification(ProtoNotification.CreateBuilder()
+                .SetActionTelNumber(true).SetTelNumber("tel:+15551234567").Build());
+
+            var received = ServerReceives();
+            Assert.Equal(clientKey, received.Key);
+            Assert.True(received.Value.HasActionTelNumber && received.Value.ActionTelNumber);
+            Assert.Equal("tel:+15551234567", received.Value.TelNumber);
+        }
+
+        [Fact]
+        public void ConnectionStatusZeroReachesTheClient()
+        {
+            // As MainWindow's broadcast; Processing is the first state, sent as 0.
+            server.SendNotificationToAll(new ProtoNotification.Builder().SetConnectionStatus((uint)LoginStateType.Processing).Build());
+
+            ProtoNotification received;
+            Assert.True(clientReceived.TryTake(out received, wait), "client received nothing");
+            Assert.True(received.HasConnectionStatus);
+            Assert.Equal(0u, received.ConnectionStatus);
+            Assert.False(received.HasActionReplaceGroup);
+        }
+
+        [Fact]
+        public void OutlookContactsAreFoundByNameAndNumber()
+        {
+            // As OutlookMod.ContactsFound builds it.
+            ProtoNotification.Builder ntfy = ProtoNotification.CreateBuilder();
+            ntfy.SetActionReplaceGroup(true);
+            ProtoGroupWrapper.Builder gr = ProtoGroupWrapper.CreateBuilder();
+            gr.SetUniqueid("Outlook");
+            gr.SetName("Outlook");
+            ProtoContactWrapper.Builder con = ProtoContactWrapper.CreateBuilder();
+            con.SetName("Ann Smith");
+            con.SetUniqueid("entry-1");
+            con.SetIsOutlookContact(true);
+            con.SetLyncAddress("");
+            con.AddPhones(ProtoPhoneWrapper.CreateBuilder().SetNumber("(555) 123-4567").SetExt("").SetPhonetype((uint)PhoneType.Mobile));
+            gr.AddContacts(con);
+            ntfy.AddGroups(gr);
+            client.SendNotification(ntfy.Build());
+
+            // As MainWindow.OnServerReceiveNotification.
+            var received = ServerReceives().Value;
+            Assert.True(received.HasActionReplaceGroup && received.ActionReplaceGroup);
+            var found = new BlockingCollection<List<ContactWrapper>>();
+            using (AContactCache contactCache = new AContactCache(context))
+            {
+                contactCache.OnContactsFound += (search, param, contacts) => found.Add(contacts);
+                contactCache.ReplaceGroups(received.GroupsList);
+
+                foreach (string search in new[] { "smith", "5551234567" })
+                {
+                    contactCache.FindContacts(search, new List<ContactWrapper>(), null);
+                    List<ContactWrapper> contacts;
+                    Assert.True(found.TryTake(out contacts, wait), "search did not finish");
+                    ContactWrapper ann = Assert.Single(contacts);
+                    Assert.Equal("Ann Smith", ann.Name);
+                    Assert.Equal("Outlook", ann.GroupName);
+                    Assert.True(ann.IsOutlookContact);
+                    Assert.Equal("(555) 123-4567", ann.Phones[PhoneType.Mobile].Number);
+                }
+            }
+        }
+    }
+
+    public class ProtoNotificationTests
+    {
+        [Fact]
+        public void GroupWithoutNameIsRefused()
+        {
+            // groups (field 2) holding a group with uniqueid "g" (field 1), then also name "G" (field 2).
+            byte[] withName = { 0x12, 0x06, 0x0A, 0x01, (byte)'g', 0x12, 0x01, (byte)'G' };
+            byte[] withoutName = { 0x12, 0x03, 0x0A, 0x01, (byte)'g' };
+            Assert.Equal("G", ProtoNotification.ParseFrom(withName).GroupsList.Single().Name);
+            Assert.ThrowsAny<Exception>(() => ProtoNotification.ParseFrom(withoutName));
+        }
+    }
+}
