@@ -724,7 +724,14 @@ namespace CSPhone
         {
             try
             {
-                System.Diagnostics.PresentationTraceSources.DataBindingSource.Switch.Level = System.Diagnostics.SourceLevels.Critical;
+                try
+                {
+                    System.Diagnostics.PresentationTraceSources.DataBindingSource.Switch.Level = System.Diagnostics.SourceLevels.Critical;
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono's WindowsBase has no WPF trace sources; the add-in itself shows no WPF
+                }
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
                 logger.Debug("Initializing Outlook plug-in...");
