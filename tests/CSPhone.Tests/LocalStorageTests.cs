@@ -11,13 +11,11 @@ namespace CSPhone.Tests
 {
     public class LocalStorageTests : IDisposable
     {
-        // LocalStorage keeps its file under ApplicationData, which Mono takes from
-        // XDG_CONFIG_HOME; it is set before LocalStorage's first use.
-        private static readonly string folder = Path.Combine(Path.GetTempPath(), "csphone-tests-" + Guid.NewGuid().ToString("N"));
+        // LocalStorage keeps its file under ApplicationData: TestEnvironment points it at a temporary folder.
+        private static readonly string folder = TestEnvironment.ConfigFolder;
 
         public LocalStorageTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             Assert.True(LocalStorage.InitDatabase());
         }
 

@@ -89,7 +89,7 @@ namespace CSPhone.Tests
         const string BobDid = "5550100102", BobPin = "1022";       // p102, Cisco_SPA504
 
         private readonly NexusServerFixture server;
-        private readonly PumpContext context = new PumpContext();
+        private readonly UiThread context = new UiThread();
         private NotificationManager nm;
         private PhoneManager pm;
         private volatile NotificationManagerState lastState;
@@ -265,41 +265,6 @@ namespace CSPhone.Tests
             });
             // A NEW_CALL goes only to the phone's own user.
             Assert.False(Has(lastCallChanged, "p103"));
-        }
-
-        /// <summary>Stands for the program's UI thread: runs what is posted, one at a time, in order.</summary>
-        private sealed class PumpContext : SynchronizationContext, IDisposable
-        {
-            private readonly BlockingCollection<KeyValuePair<SendOrPostCallback, object>> queue = new BlockingCollection<KeyValuePair<SendOrPostCallback, object>>();
-
-            public PumpContext()
-            {
-                new Thread(() => {
-                    foreach (var work in queue.GetConsumingEnumerable()) {
-                        try { work.Key(work.Value); } catch (Exception e) { Console.WriteLine(e); }
-                    }
-                }) { IsBackground = true }.Start();
-            }
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                try { queue.Add(new KeyValuePair<SendOrPostCallback, object>(d, state)); } catch (InvalidOperationException) { }
-            }
-
-            /// <summary>Runs the action on the pump and waits for it; its exception comes back here.</summary>
-            public void Run(Action action)
-            {
-                Exception error = null;
-                var done = new ManualResetEventSlim();
-                Post(_ => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } }, null);
-                Assert.True(done.Wait(10000), "Timed out on the context");
-                if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-            }
-
-            public void Dispose()
-            {
-                queue.CompleteAdding();
-            }
         }
     }
 }

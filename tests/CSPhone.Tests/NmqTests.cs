@@ -26,8 +26,8 @@ namespace CSPhone.Tests
     public class NmqTests : IDisposable
     {
         private static readonly TimeSpan wait = TimeSpan.FromSeconds(20);
-        private readonly SynchronizationContext context = new SynchronizationContext();
-        private readonly NMQServer server;
+        private readonly UiThread context = new UiThread();
+        private NMQServer server;
         private readonly NMQClient client;
         private string clientKey;
         private readonly BlockingCollection<KeyValuePair<string, ProtoNotification>> serverReceived = new BlockingCollection<KeyValuePair<string, ProtoNotification>>();
@@ -39,11 +39,15 @@ namespace CSPhone.Tests
             {
                 var bound = new ManualResetEventSlim();
                 var connected = new ManualResetEventSlim();
-                server = new NMQServer(context);
-                // As MainWindow.OnServerBind.
-                server.OnBind += port => { SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true); bound.Set(); };
-                server.OnClientConnected += key => clientKey = key;
-                server.OnReceiveNotification += (key, ntfy) => serverReceived.Add(new KeyValuePair<string, ProtoNotification>(key, ntfy));
+                // Created and subscribed on the tray's UI thread, so OnBind, posted there, finds its handler.
+                context.Run(() =>
+                {
+                    server = new NMQServer(context);
+                    // As MainWindow.OnServerBind.
+                    server.OnBind += port => { SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true); bound.Set(); };
+                    server.OnClientConnected += key => clientKey = key;
+                    server.OnReceiveNotification += (key, ntfy) => serverReceived.Add(new KeyValuePair<string, ProtoNotification>(key, ntfy));
+                });
                 Assert.True(bound.Wait(wait), "server did not bind");
 
                 client = new NMQClient(context);
@@ -62,6 +66,7 @@ namespace CSPhone.Tests
         {
             if (client != null) client.Dispose();
             if (server != null) server.Dispose();
+            context.Dispose();
         }
 
         private KeyValuePair<string, ProtoNotification> ServerReceives()

@@ -83,6 +83,8 @@ namespace CSPhone.Tests
         {
             if (module != null) ui.Run(() => { module.OnBeginShutdown(); module.OnDisconnection(); });
             if (server != null) server.Dispose();
+            ui.Dispose();
+            tray.Dispose();
         }
 
         private ProtoNotification ServerReceives()
@@ -159,46 +161,6 @@ namespace CSPhone.Tests
                 Thread.Sleep(100);
             }
             Assert.Equal(1, ann.DisplayCount);
-        }
-
-        /// <summary>Stands for a program's UI thread (Outlook's, the tray's): runs what is sent or posted to it, one at a time, in order.</summary>
-        private sealed class UiThread : SynchronizationContext
-        {
-            private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
-            private readonly Thread thread;
-
-            public UiThread()
-            {
-                thread = new Thread(() =>
-                {
-                    SetSynchronizationContext(this);
-                    foreach (Action work in queue.GetConsumingEnumerable())
-                    {
-                        try { work(); } catch (Exception e) { Console.WriteLine(e); }
-                    }
-                }) { IsBackground = true };
-                thread.Start();
-            }
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                queue.Add(() => d(state));
-            }
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Thread.CurrentThread == thread) d(state); else Run(() => d(state));
-            }
-
-            /// <summary>Runs the action on this thread and waits for it; its exception comes back here.</summary>
-            public void Run(Action action)
-            {
-                Exception error = null;
-                var done = new ManualResetEventSlim();
-                queue.Add(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
-                Assert.True(done.Wait(wait), "Timed out on the UI thread");
-                if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-            }
         }
     }
 }
