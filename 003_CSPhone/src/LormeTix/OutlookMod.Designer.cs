@@ -1325,7 +1325,7 @@ namespace CSPhone
             string appName = CSPhoneSettings.SettingsMain.Label["AppName"];
             if (DialogResult.Yes == MessageBox.Show(new OutlookWin32Window(this.OutlookApp.ActiveWindow()), "No connection to " + appName + " application. The connection could be blocked or no " + appName + " started.\n\nStart " + appName + " now?", appName + " Outlook plug-in", MessageBoxButtons.YesNo))
             {
-                string path = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "CSTrayApp.exe");
+                string path = System.IO.Path.Combine(SettingsContainer.GetSetting(SettingType.Path), "CSPhone.exe");
                 try
                 {
                     logger.Debug("Starting tray application: " + path);
