@@ -787,9 +787,12 @@ namespace CSPhoneControls
             set
             {
                 // SearchFieldChanged is raised only when the value changes through this setter.
+                // A value set from code (clear button, view switch, drop pad, Lync) is shown in
+                // the box too; the box's own TextChanged then finds it unchanged.
                 if (SearchField != value)
                 {
                     SetValue(SearchFieldProperty, value);
+                    if (mSearchField.Text.Trim() != value) mSearchField.Text = value;
                     if (SearchFieldChanged != null)
                         SearchFieldChanged(this, null);                        
                 }
