@@ -82,10 +82,9 @@ namespace CSPhone
         /// </summary>
         public OutlookMod()
         {
-            if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
-            {
-                NLog.LogManager.EnableLogging();
-            } else
+            // NLog counts EnableLogging/DisableLogging calls (on at 0 and above), so only the off
+            // switch is applied: the count stays 0 (on) or -1 (off) for SettingChanged to toggle.
+            if (!SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
             {
                 NLog.LogManager.DisableLogging();
             }
@@ -819,7 +818,8 @@ namespace CSPhone
         {
             try
             {
-                if (ntfy.HasSettingChanged)
+                // SettingChanged comes with every saved option: logging is switched only when it changed.
+                if (ntfy.HasSettingChanged && SettingsContainer.GetSettingBool(SettingType.EnableLogging, true) != NLog.LogManager.IsLoggingEnabled())
                 {
                     if (SettingsContainer.GetSettingBool(SettingType.EnableLogging, true))
                     {
