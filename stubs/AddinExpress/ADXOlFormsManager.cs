@@ -1,5 +1,5 @@
 // Stands in for Add-in Express's AddinExpress.OL.ADXOlFormsManager, the manager of forms embedded in
-// Outlook's windows; the add-in declares one and gives it no forms, so it only keeps its owner.
+// Outlook's windows; the add-in declares one and gives it no forms, so there is nothing to manage.
 using System.ComponentModel;
 using AddinExpress.MSO;
 
@@ -12,11 +12,8 @@ namespace AddinExpress.OL
             container.Add(this);
         }
 
-        public ADXAddinModule Owner { get; private set; }
-
         public void SetOwner(ADXAddinModule owner)
         {
-            Owner = owner;
         }
     }
 }

@@ -16,7 +16,6 @@ namespace AddinExpress.MSO
 
     public enum ADXRibbonXControlSize
     {
-        Regular,
         Large
     }
 
@@ -52,7 +51,6 @@ namespace AddinExpress.MSO
     /// <summary>The control Office hands to a callback, with the context it was used in (a Selection, a contact card...).</summary>
     public interface IRibbonControl
     {
-        string Id { get; }
         object Context { get; }
     }
 
