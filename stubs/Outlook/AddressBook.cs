@@ -7,20 +7,20 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlAddressListType
     {
-        olExchangeGlobalAddressList = 0,
-        olExchangeContainer = 1,
-        olOutlookAddressList = 2
+        olExchangeGlobalAddressList,
+        olExchangeContainer,
+        olOutlookAddressList
     }
 
     public enum OlAddressEntryUserType
     {
-        olExchangeUserAddressEntry = 0,
-        olExchangeRemoteUserAddressEntry = 5
+        olExchangeUserAddressEntry,
+        olExchangeRemoteUserAddressEntry
     }
 
     public enum OlDisplayType
     {
-        olUser = 0
+        olUser
     }
 
     public class AddressLists : List<AddressList>
@@ -97,8 +97,8 @@ namespace Microsoft.Office.Core
 {
     public enum MsoContactCardAddressType
     {
-        msoContactCardAddressTypeOutlook = 1,
-        msoContactCardAddressTypeSMTP = 2
+        msoContactCardAddressTypeOutlook,
+        msoContactCardAddressTypeSMTP
     }
 
     /// <summary>The contact card a context menu is opened on.</summary>

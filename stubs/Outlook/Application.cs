@@ -12,7 +12,7 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlDefaultFolders
     {
-        olFolderContacts = 10
+        olFolderContacts
     }
 
     public interface _Application

@@ -136,11 +136,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
             get { return recipients[index - 1]; }
         }
-
-        public void Add(Recipient recipient)
-        {
-            recipients.Add(recipient);
-        }
     }
 
     public class Recipient
