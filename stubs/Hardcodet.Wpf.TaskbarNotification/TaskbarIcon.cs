@@ -19,10 +19,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
     /// </summary>
     public enum BalloonIcon
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info
     }
 
     public class TaskbarIcon : FrameworkElement
@@ -110,19 +107,12 @@ namespace Hardcodet.Wpf.TaskbarNotification
         }
 
         /// <summary>
-        /// Shows a standard balloon tip (a system notification) with a title and a message.
+        /// Shows a standard balloon tip (a system notification) with a title, a message and the
+        /// H.NotifyIcon symbol of the same name.
         /// </summary>
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            NotificationIcon notificationIcon;
-            switch (symbol)
-            {
-                case BalloonIcon.Info: notificationIcon = NotificationIcon.Info; break;
-                case BalloonIcon.Warning: notificationIcon = NotificationIcon.Warning; break;
-                case BalloonIcon.Error: notificationIcon = NotificationIcon.Error; break;
-                default: notificationIcon = NotificationIcon.None; break;
-            }
-            icon.ShowNotification(title, message, notificationIcon);
+            icon.ShowNotification(title, message, (NotificationIcon)Enum.Parse(typeof(NotificationIcon), symbol.ToString()));
         }
 
         /// <summary>
