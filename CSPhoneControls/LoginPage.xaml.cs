@@ -24,6 +24,9 @@ namespace CSPhoneControls
         public LoginPage()
         {
             InitializeComponent();
+            // Remember Me starts as stored (MainWindow keeps it in step from then on), so logging in
+            // again after a logout does not silently turn it off.
+            IsRememberMe = CSPhone.Common.SettingsContainer.GetSettingBool(CSPhone.Common.SettingType.IsRememberMe);
         }
 
         protected void OnPropertyChanged(string name)
