@@ -21,12 +21,18 @@ namespace CSPhone.Tests
     /// </summary>
     public class NexusServerFixture : IDisposable
     {
-        private readonly Process process;
+        private Process process;
         private readonly StringBuilder output = new StringBuilder();
         public readonly int Port = FreePort();
         public string WsAddress { get { return "ws://127.0.0.1:" + Port + "/nexus"; } }
 
         public NexusServerFixture()
+        {
+            Start();
+        }
+
+        /// <summary>Starts the stand-in on Port and waits until it answers.</summary>
+        public void Start()
         {
             // The test project builds it first (ProjectReference); its output is under stubs/NexusServer/bin.
             string dir = Path.GetDirectoryName(typeof(NexusServerFixture).Assembly.Location);
@@ -73,9 +79,15 @@ namespace CSPhone.Tests
             return JObject.Parse(Http("GET", "/phones/" + puid))["commands"].ToList();
         }
 
-        public void Dispose()
+        /// <summary>The server goes down as a crashed process does: its connections drop.</summary>
+        public void Stop()
         {
             try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            Stop();
         }
     }
 
@@ -87,6 +99,7 @@ namespace CSPhone.Tests
         // From stubs/NexusServer/nexus-data.json.
         const string AliceDid = "5550100101", AlicePin = "1011";   // p101, Polycom_VVX500
         const string BobDid = "5550100102", BobPin = "1022";       // p102, Cisco_SPA504
+        const string CarolDid = "5550100103", CarolPin = "1033";   // p103, Yealink_T46G
 
         private readonly NexusServerFixture server;
         private readonly UiThread context = new UiThread();
@@ -96,14 +109,15 @@ namespace CSPhone.Tests
         private volatile bool enterpriseDone;
         private readonly List<string> lastCallChanged = new List<string>(), callsChanged = new List<string>();
         private readonly List<PhoneManagerState> responses = new List<PhoneManagerState>();
+        /// <summary>Set by every event the tests wait for.</summary>
+        private readonly AutoResetEvent changed = new AutoResetEvent(false);
+        private int commandsBefore;
 
         public NexusTests(NexusServerFixture server)
         {
             this.server = server;
             SettingsContainer.SetSetting(SettingType.ServerAddress, server.WsAddress);
             SettingsContainer.SetSettingInt(SettingType.ClickToCallDelay, 0);
-            SettingsContainer.SetSettingInt(SettingType.AnswerDelay, 0);
-            SettingsContainer.SetSettingInt(SettingType.ReleaseDelay, 0);
             SettingsContainer.SetSettingInt(SettingType.ConnectToPhoneTimeout, 5000);
         }
 
@@ -115,10 +129,21 @@ namespace CSPhone.Tests
             foreach (var puid in new[] { "p101", "p102", "p103" }) server.Http("POST", "/phones/" + puid + "/hangup");
         }
 
-        private static void Until(Func<bool> condition, string what, int ms = 10000)
+        /// <summary>Waits, up to 20 s, for a condition that the manager's events make true.</summary>
+        private void Until(Func<bool> condition, string what)
         {
-            for (DateTime until = DateTime.Now.AddMilliseconds(ms); !condition() && DateTime.Now < until; ) Thread.Sleep(50);
-            Assert.True(condition(), "Timed out waiting for " + what);
+            DateTime until = DateTime.Now.AddSeconds(20);
+            while (!condition())
+            {
+                TimeSpan left = until - DateTime.Now;
+                Assert.True(left > TimeSpan.Zero && changed.WaitOne(left) || condition(), "Timed out waiting for " + what);
+            }
+        }
+
+        private void Changed<T>(List<T> list, T item)
+        {
+            lock (list) list.Add(item);
+            changed.Set();
         }
 
         /// <summary>As MainWindow: handlers, then address and DID from settings, the PIN, Reconnect.</summary>
@@ -126,10 +151,10 @@ namespace CSPhone.Tests
         {
             SettingsContainer.SetSetting(SettingType.LoginDID, did);
             nm = new NotificationManager(context);
-            nm.OnStateChanged += s => lastState = s;
-            nm.OnAfterEnterpriseEvent += () => enterpriseDone = true;
-            nm.OnPhoneLastCallChanged += puid => { lock (lastCallChanged) lastCallChanged.Add(puid); };
-            nm.OnPhoneCallsChanged += puid => { lock (callsChanged) callsChanged.Add(puid); };
+            nm.OnStateChanged += s => { lastState = s; changed.Set(); };
+            nm.OnAfterEnterpriseEvent += () => { enterpriseDone = true; changed.Set(); };
+            nm.OnPhoneLastCallChanged += puid => Changed(lastCallChanged, puid);
+            nm.OnPhoneCallsChanged += puid => Changed(callsChanged, puid);
             nm.ServerAddress = SettingsContainer.GetSetting(SettingType.ServerAddress);
             nm.LoginDID = SettingsContainer.GetSetting(SettingType.LoginDID);
             nm.LoginPassword = pin;
@@ -147,17 +172,30 @@ namespace CSPhone.Tests
         /// <summary>As MainWindow.SetDialPhone: registration's prvIp, dialData and model of the user's phone.</summary>
         private void MakePhoneManager(string puid, string password = null)
         {
+            // The stand-in keeps what each phone was told for the whole run.
+            commandsBefore = server.Commands(puid).Count;
             context.Run(() => {
                 var phone = nm.Phones[puid];
                 pm = new PhoneManager(context, phone.Registration.privateIp, phone.Data.dialData.username,
                     password ?? phone.Data.dialData.password, phone.Data.model, puid);
-                pm.OnOperationResponse += s => { lock (responses) responses.Add(s); };
+                pm.OnOperationResponse += s => Changed(responses, s);
             });
         }
 
         private bool Has(List<string> list, string puid)
         {
             lock (list) return list.Contains(puid);
+        }
+
+        /// <summary>What the desk phone was told during this test.</summary>
+        private List<JToken> Commands(string puid)
+        {
+            return server.Commands(puid).Skip(commandsBefore).ToList();
+        }
+
+        private PhoneManagerState[] Responses()
+        {
+            lock (responses) return responses.ToArray();
         }
 
         [Fact]
@@ -197,42 +235,72 @@ namespace CSPhone.Tests
         }
 
         [Fact]
-        public void PlaceCallReachesDeskPhoneAndCallEventsComeBack()
+        public void LostServerIsLoggedInAgainWhenItComesBack()
         {
             LogInActive(AliceDid, AlicePin);
-            MakePhoneManager("p101");
-            context.Run(() => pm.PlaceCall("102"));
-            Until(() => responses.Count > 0, "the phone's response");
-            Assert.True(responses[0].success, responses[0].comment);
+            enterpriseDone = false;
+            server.Stop();
+            Until(() => lastState.state == LoginStateType.Unavailable, "Unavailable");
+            server.Start();
+            // The first retry comes 5 s after the loss.
+            Until(() => enterpriseDone && lastState.state == LoginStateType.Active, "the login again");
+        }
 
-            var command = server.Commands("p101").Single();
-            Assert.Equal("application/x-com-polycom-spipx", (string)command["contentType"]);
-            Assert.Equal("<PolycomIPPhone><Data priority='Critical'>tel://102;Line1</Data></PolycomIPPhone>", (string)command["body"]);
-
-            Until(() => Has(lastCallChanged, "p101") && Has(callsChanged, "p101"), "the CALL events");
+        /// <summary>Each vendor's dial command, with a pause ('p') in the number, as MainWindow.PlaceCall calls it.</summary>
+        [Theory]
+        [InlineData(AliceDid, AlicePin, "p101", "102p5", "Bob Baker", "application/x-com-polycom-spipx",
+            "<PolycomIPPhone><Data priority='Critical'>tel://102;postd=,5;Line1</Data></PolycomIPPhone>")]
+        [InlineData(BobDid, BobPin, "p102", "103p5", "Carol Cole", "application/x-www-form-urlencoded",
+            "XML=<CiscoIPPhoneExecute><ExecuteItem Priority=\"0\" URL=\"Dial:103 ,5\" /></CiscoIPPhoneExecute>")]
+        [InlineData(CarolDid, CarolPin, "p103", "101p5", "Alice Archer", "text/xml",
+            "xml=<YealinkIPPhoneExecute><ExecuteItem URI=\"Dial:101 ,5\"/></YealinkIPPhoneExecute>\n")]
+        public void PlaceCallReachesDeskPhoneAndCallEventsComeBack(string did, string pin, string puid, string number, string callee, string contentType, string body)
+        {
+            LogInActive(did, pin);
+            MakePhoneManager(puid);
+            string placing = null;
             context.Run(() => {
-                var lastCall = nm.Phones["p101"].LastCall;
-                Assert.Equal("102", lastCall.RemotePartyNumber);
-                Assert.Equal("Bob Baker", lastCall.RemotePartyName);
+                pm.OnPlacingCall += (n, name) => placing = n + "/" + name;
+                pm.PlaceCallWithName(number, callee);
+            });
+            Assert.Equal(number + "/" + callee, placing);
+            Until(() => Responses().Length > 0, "the phone's response");
+            Assert.True(Responses()[0].success, Responses()[0].comment);
+
+            var command = Commands(puid).Single();
+            Assert.Equal(contentType, (string)command["contentType"]);
+            Assert.Equal(body, (string)command["body"]);
+
+            Until(() => Has(lastCallChanged, puid) && Has(callsChanged, puid), "the CALL events");
+            context.Run(() => {
+                var lastCall = nm.Phones[puid].LastCall;
+                Assert.Equal(number.Substring(0, 3), lastCall.RemotePartyNumber);
+                Assert.Equal(callee, lastCall.RemotePartyName);
                 Assert.False(lastCall.IncomingCall);
-                var call = nm.Phones["p101"].Calls.Single();
+                var call = nm.Phones[puid].Calls.Single();
                 Assert.Equal(CSPhone.Model.CallEvent.CallStatus.early, call.status);
-                Assert.True(nm.Phones["p101"].Status.busy);
+                Assert.True(nm.Phones[puid].Status.busy);
             });
         }
 
         [Fact]
-        public void TransferToSendsTheKeySequenceStepByStep()
+        public void TransferSendsTheKeySequenceStepByStepThenCompletes()
         {
             LogInActive(BobDid, BobPin);
             MakePhoneManager("p102");
-            context.Run(() => pm.TransferTo("103"));
-            Until(() => responses.Count > 0, "the phone's response");
-            Thread.Sleep(200);
+            // As MainWindow: transfer, then Complete; a Complete while the sequence runs is refused.
+            context.Run(() => { pm.TransferToWithName("103", "Carol Cole"); pm.CompleteTransfer(); });
+            Until(() => Responses().Length == 2, "the sequence's response");
+            Assert.Equal("Another request to the phone is still running.", Responses()[0].comment);
             // One response for the whole sequence, after its last step.
-            Assert.True(responses.Single().success, responses[0].comment);
+            Assert.True(Responses()[1].success, Responses()[1].comment);
             Assert.Equal(new[] { "Key:Soft4", "Key:KeyPad1", "Key:KeyPad0", "Key:KeyPad3", "Key:Soft1" },
-                server.Commands("p102").Select(c => (string)c["command"]));
+                Commands("p102").Select(c => (string)c["command"]));
+
+            context.Run(() => pm.CompleteTransfer());
+            Until(() => Responses().Length == 3, "Complete's response");
+            Assert.True(Responses()[2].success, Responses()[2].comment);
+            Assert.Equal("Key:Soft4", (string)Commands("p102").Last()["command"]);
         }
 
         [Fact]
@@ -241,10 +309,10 @@ namespace CSPhone.Tests
             LogInActive(AliceDid, AlicePin);
             MakePhoneManager("p101", "wrong");
             context.Run(() => pm.PlaceCall("102"));
-            Until(() => responses.Count > 0, "the phone's response");
-            Assert.False(responses[0].success);
-            Assert.StartsWith("Unable to connect to the phone.", responses[0].comment);
-            Assert.Empty(server.Commands("p101"));
+            Until(() => Responses().Length > 0, "the phone's response");
+            Assert.False(Responses()[0].success);
+            Assert.StartsWith("Unable to connect to the phone.", Responses()[0].comment);
+            Assert.Empty(Commands("p101"));
         }
 
         [Fact]
