@@ -1240,7 +1240,7 @@ namespace CSPhone
             CheckAndAdd(phones, "Assistant", contact.AssistantTelephoneNumber);
             CheckAndAdd(phones, "Radio", contact.RadioTelephoneNumber);
             CheckAndAdd(phones, "TTY/DDT", contact.TTYTDDTelephoneNumber);
-            CheckAndAdd(phones, "BussinexFax", contact.BusinessFaxNumber);
+            CheckAndAdd(phones, "BusinessFax", contact.BusinessFaxNumber);
             CheckAndAdd(phones, "HomeFax", contact.HomeFaxNumber);
             CheckAndAdd(phones, "OtherFax", contact.OtherFaxNumber);
             return phones;
