@@ -12,8 +12,8 @@ using Xunit;
 namespace CSPhone.Tests
 {
     /// <summary>
-    /// Run after the parallel tests: AContactCache reads LocalStorage, whose file LocalStorageTests
-    /// places by being first to use it.
+    /// Each tray these classes start saves its port in the one Base_Port setting its clients read:
+    /// they never run side by side.
     /// </summary>
     [CollectionDefinition("NMQ", DisableParallelization = true)]
     public class NmqCollection { }
@@ -32,26 +32,16 @@ namespace CSPhone.Tests
         private string clientKey;
         private readonly BlockingCollection<KeyValuePair<string, ProtoNotification>> serverReceived = new BlockingCollection<KeyValuePair<string, ProtoNotification>>();
         private readonly BlockingCollection<ProtoNotification> clientReceived = new BlockingCollection<ProtoNotification>();
+        private readonly BlockingCollection<string> clientStates = new BlockingCollection<string>();
 
         public NmqTests()
         {
             try
             {
-                var bound = new ManualResetEventSlim();
+                server = StartTray();
                 var connected = new ManualResetEventSlim();
-                // Created and subscribed on the tray's UI thread, so OnBind, posted there, finds its handler.
-                context.Run(() =>
-                {
-                    server = new NMQServer(context);
-                    // As MainWindow.OnServerBind.
-                    server.OnBind += port => { SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true); bound.Set(); };
-                    server.OnClientConnected += key => clientKey = key;
-                    server.OnReceiveNotification += (key, ntfy) => serverReceived.Add(new KeyValuePair<string, ProtoNotification>(key, ntfy));
-                });
-                Assert.True(bound.Wait(wait), "server did not bind");
-
                 client = new NMQClient(context);
-                client.OnStateChanged += state => { if (state == "Connected") connected.Set(); };
+                client.OnStateChanged += state => { clientStates.Add(state); if (state == "Connected") connected.Set(); };
                 client.OnReceiveNotification += ntfy => clientReceived.Add(ntfy);
                 Assert.True(connected.Wait(wait), "client did not connect");
             }
@@ -60,6 +50,23 @@ namespace CSPhone.Tests
                 Dispose();
                 throw;
             }
+        }
+
+        /// <summary>The tray's server, created and subscribed on its UI thread as MainWindow does, so OnBind, posted there, finds its handler.</summary>
+        private NMQServer StartTray()
+        {
+            NMQServer tray = null;
+            var bound = new ManualResetEventSlim();
+            context.Run(() =>
+            {
+                tray = new NMQServer(context);
+                // As MainWindow.OnServerBind.
+                tray.OnBind += port => { SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true); bound.Set(); };
+                tray.OnClientConnected += key => clientKey = key;
+                tray.OnReceiveNotification += (key, ntfy) => serverReceived.Add(new KeyValuePair<string, ProtoNotification>(key, ntfy));
+            });
+            Assert.True(bound.Wait(wait), "server did not bind");
+            return tray;
         }
 
         public void Dispose()
@@ -87,6 +94,20 @@ namespace CSPhone.Tests
             Assert.Equal(clientKey, received.Key);
             Assert.True(received.Value.HasActionTelNumber && received.Value.ActionTelNumber);
             Assert.Equal("tel:+15551234567", received.Value.TelNumber);
+        }
+
+        [Fact]
+        public void ClientFollowsTheTrayToItsNewPort()
+        {
+            // A new tray binds another port and saves it; the old one stops, telling its clients.
+            NMQServer old = server;
+            server = StartTray();
+            old.Dispose();
+
+            string state;
+            do Assert.True(clientStates.TryTake(out state, wait), "client did not reconnect"); while (state != "Disconnected");
+            do Assert.True(clientStates.TryTake(out state, wait), "client did not reconnect"); while (state != "Connected");
+            TelLinkIsHandedToTheTray();
         }
 
         [Fact]
