@@ -60,7 +60,6 @@ class Call
 
 class Session
 {
-    public WebSocket Ws;
     public string Did;   // set once logged in
     public readonly Channel<string> Out = Channel.CreateUnbounded<string>();
     public readonly HashSet<string> Pending = new HashSet<string>();
@@ -100,7 +99,7 @@ class Nexus
 
     public async Task RunSessionAsync(WebSocket ws)
     {
-        var s = new Session { Ws = ws };
+        var s = new Session();
         lock (gate) sessions.Add(s);
         var sender = Task.Run(async () => {
             try {
