@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -24,17 +25,67 @@ namespace CSPhone.Tests
             Directory.Delete(folder, true);
         }
 
-        [Fact]
-        public void InitDatabaseCreatesTheSchema()
+        private const string Schema = "favoriteContact,filteredGroup,filteredPhone,monitoredPhone,myContact,myPhone,recentCall,settings";
+
+        /// <summary>Runs SQL on the database file; returns the first column of the last statement's first row.</summary>
+        private static object Sql(string sql)
         {
             string file = Directory.GetFiles(folder, "settings.db", SearchOption.AllDirectories).Single();
             using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + file))
-            using (SQLiteCommand cmd = new SQLiteCommand("SELECT group_concat(name) FROM (SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite%' ORDER BY name);", conn))
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
             {
                 conn.Open();
-                Assert.Equal("favoriteContact,filteredGroup,filteredPhone,monitoredPhone,myContact,myPhone,recentCall,settings", cmd.ExecuteScalar());
+                return cmd.ExecuteScalar();
             }
+        }
+
+        private static object Tables()
+        {
+            return Sql("SELECT group_concat(name) FROM (SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite%' ORDER BY name);");
+        }
+
+        [Fact]
+        public void InitDatabaseCreatesTheSchema()
+        {
+            Assert.Equal(Schema, Tables());
             Assert.True(LocalStorage.OpenExistingDatabase());
+        }
+
+        [Fact]
+        public void OlderDatabaseIsUpgradedKeepingItsContacts()
+        {
+            ContactWrapper ann = new ContactWrapper("Ann", "My Contacts", "ann-1");
+            new PhoneWrapper(ann, PhoneType.Mobile, "5551234567");
+            Assert.True(LocalStorage.AddMyContactNoDuplicate(ann));
+            // Back to the version 3 layout: favoritePhone still there, no filteredGroup or monitoredPhone.
+            Sql("DROP TABLE filteredGroup; DROP TABLE monitoredPhone; CREATE TABLE favoritePhone (id INTEGER PRIMARY KEY);" +
+                "UPDATE settings SET setting_value='3' WHERE setting_name='DatabaseVersion';");
+            Assert.Equal("3", Sql("SELECT setting_value FROM settings WHERE setting_name='DatabaseVersion';"));
+
+            Assert.True(LocalStorage.InitDatabase());
+            Assert.Equal(Schema, Tables());
+            Assert.Equal("6", Sql("SELECT setting_value FROM settings WHERE setting_name='DatabaseVersion';"));
+            Assert.Equal("Ann", LocalStorage.GetMyContacts().Single().Name);
+        }
+
+        [Fact]
+        public void MonitoredAndHiddenPhonesSurviveARestart()
+        {
+            // As MainWindow's options and monitoring pad, then the next start's cache.
+            using (UiThread ui = new UiThread())
+            {
+                using (AContactCache cache = new AContactCache(ui))
+                {
+                    cache.SetMonitoredPhones(new List<string> { "p102", "p103" });
+                    cache.SetFilteredPhones(new List<string> { "p101" });
+                    cache.SetMonitoredPhones(new List<string> { "p103" });
+                }
+                using (AContactCache next = new AContactCache(ui))
+                {
+                    Assert.Equal(new[] { "p103" }, next.MonitoredPhones);
+                    Assert.Equal(new[] { "p101" }, next.FilteredPhones);
+                }
+            }
         }
 
         [Fact]
