@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CSPhone.Controller;
 using Xunit;
 
@@ -24,6 +25,29 @@ namespace CSPhone.Tests
         public void DefaultRulesRejectNumber(string typed)
         {
             Assert.Equal("", PhoneManager.NormalizePhoneNoException(typed));
+        }
+    
+        /// <summary>PlaceCall refuses, through OnOperationResponse, a number the rules reject and a phone model it has no command for.</summary>
+        [Theory]
+        [InlineData("Polycom_VVX500", "12", "Incorrect number specified. Please check the number and try again.")]
+        [InlineData("Acme_X1", "102", "\nYour phone model does not support click-to-call.\nPlease contact your administrator.")]
+        public void CallThatCannotBePlacedIsRefused(string model, string number, string comment)
+        {
+            var responses = new BlockingCollection<PhoneManagerState>();
+            using (UiThread ui = new UiThread())
+            {
+                ui.Run(() =>
+                {
+                    // No phone listens at this address.
+                    PhoneManager pm = new PhoneManager(ui, "127.0.0.1:1", "user", "pin", model, "p9");
+                    pm.OnOperationResponse += responses.Add;
+                    pm.PlaceCallWithName(number, "Name");
+                });
+                PhoneManagerState response;
+                Assert.True(responses.TryTake(out response, 20000), "no response");
+                Assert.False(response.success);
+                Assert.Equal(comment, response.comment);
+            }
         }
     }
 }
