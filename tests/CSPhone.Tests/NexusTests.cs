@@ -316,7 +316,7 @@ namespace CSPhone.Tests
         }
 
         [Fact]
-        public void IncomingCallOnMonitoredPhoneArrivesThroughOnPhoneCallsChanged()
+        public void IncomingCallOnMonitoredPhoneRingsThenEnds()
         {
             LogInActive(AliceDid, AlicePin);
             server.Http("POST", "/phones/p103/ring?from=5551234567&name=Dana%20Doe");
@@ -333,6 +333,15 @@ namespace CSPhone.Tests
             });
             // A NEW_CALL goes only to the phone's own user.
             Assert.False(Has(lastCallChanged, "p103"));
+
+            // The caller hangs up: the call leaves the phone.
+            lock (callsChanged) callsChanged.Clear();
+            server.Http("POST", "/phones/p103/hangup");
+            Until(() => Has(callsChanged, "p103"), "the end of the call");
+            context.Run(() => {
+                Assert.Empty(nm.Phones["p103"].Calls);
+                Assert.False(nm.Phones["p103"].IsRinging);
+            });
         }
     }
 }

@@ -59,9 +59,14 @@ namespace CSPhone.Tests
             Directory.CreateDirectory(installFolder);
             File.Copy(Path.Combine(testFolder, "adxregistrator.exe"), Path.Combine(installFolder, "adxregistrator.exe"));
             RunInstalledIn(testFolder, Disable);
-
-            Assert.Equal((false, false), RunInstalledIn(installFolder, Enable));
-            Directory.Delete(installFolder, true);
+            try
+            {
+                Assert.Equal((false, false), RunInstalledIn(installFolder, Enable));
+            }
+            finally
+            {
+                Directory.Delete(installFolder, true);
+            }
         }
     }
 }
