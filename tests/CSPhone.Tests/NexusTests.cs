@@ -216,12 +216,15 @@ namespace CSPhone.Tests
             });
         }
 
-        [Fact]
-        public void WrongPinEndsNotLoggedInWithClientError()
+        /// <summary>A wrong PIN, and no PIN at all (as after Logout), which is not even sent.</summary>
+        [Theory]
+        [InlineData("9999", "Client error: 401 Unauthorized")]
+        [InlineData("", "Logged Out")]
+        public void WrongOrNoPinEndsNotLoggedIn(string pin, string comment)
         {
-            LogIn(AliceDid, "9999");
+            LogIn(AliceDid, pin);
             Until(() => lastState != null && lastState.state == LoginStateType.NotLoggedIn, "NotLoggedIn");
-            Assert.Equal("Client error: 401 Unauthorized", lastState.comment);
+            Assert.Equal(comment, lastState.comment);
             Assert.Empty(nm.Phones);
         }
 
