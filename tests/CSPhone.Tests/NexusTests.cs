@@ -243,8 +243,14 @@ namespace CSPhone.Tests
             LogInActive(AliceDid, AlicePin);
             enterpriseDone = false;
             server.Stop();
-            Until(() => lastState.state == LoginStateType.Unavailable, "Unavailable");
-            server.Start();
+            try
+            {
+                Until(() => lastState.state == LoginStateType.Unavailable, "Unavailable");
+            }
+            finally
+            {
+                server.Start();
+            }
             // The first retry comes 5 s after the loss.
             Until(() => enterpriseDone && lastState.state == LoginStateType.Active, "the login again");
         }
