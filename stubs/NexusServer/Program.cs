@@ -9,6 +9,7 @@
 //   GET  /phones, /phones/{puid}            each phone's prvIp, live calls and the commands it was told
 //   POST /phones/{puid}/ring?from=N&name=X  an incoming call rings on that phone
 //   POST /phones/{puid}/hangup              ends that phone's calls
+//   POST /phones/{puid}/mwi?unread=N&...    new voicemail counts for that phone (MWI event)
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -32,6 +33,9 @@ app.MapGet("/phones", () => nexus.Describe(null));
 app.MapGet("/phones/{puid}", (string puid) => nexus.Describe(puid) is JsonNode n ? Results.Text(n.ToJsonString(), "application/json") : Results.NotFound());
 app.MapPost("/phones/{puid}/ring", (string puid, string from, string name) => nexus.Ring(puid, from, name ?? "") is string gid ? Results.Text(gid) : Results.NotFound());
 app.MapPost("/phones/{puid}/hangup", (string puid) => nexus.Hangup(puid) ? Results.Ok() : Results.NotFound());
+app.MapPost("/phones/{puid}/mwi", (string puid, int? unread, int? read, int? unreadUrg, int? readurg, int? unreadFax, int? readFax) =>
+    nexus.Mwi(puid, new JsonObject { ["unread"] = unread ?? 0, ["read"] = read ?? 0, ["unreadUrg"] = unreadUrg ?? 0,
+        ["readurg"] = readurg ?? 0, ["unreadFax"] = unreadFax ?? 0, ["readFax"] = readFax ?? 0 }) ? Results.Ok() : Results.NotFound());
 app.Run();
 
 class Phone
@@ -50,6 +54,14 @@ class Phone
     // The push path each vendor's phone answers on (the path the client posts to).
     public string PushPath => Model.StartsWith("Polycom", StringComparison.OrdinalIgnoreCase) ? "/push"
         : Model.StartsWith("Cisco", StringComparison.OrdinalIgnoreCase) ? "/CGI/Execute" : "/";
+    // The keys PhoneManager sends this model: answer, release, then the transfer's start, confirm
+    // (after its digits), complete and cancel.
+    public string[] Keys => Regex.IsMatch(Model, "^Polycom_IP33[15]", RegexOptions.IgnoreCase) ? new[] { "softkey2", "softkey1", "softkey2", "softkey1", "softkey1", "softkey2" }
+        : Model.StartsWith("Polycom", StringComparison.OrdinalIgnoreCase) ? new[] { "softkey1", "softkey2", "softkey3", "softkey1", "softkey3", "softkey2" }
+        : Model.StartsWith("Cisco_SPA525", StringComparison.OrdinalIgnoreCase) ? new[] { "Soft1", "Soft2", "Soft3", "Soft1", "Soft4", "Soft2" }
+        : Model.StartsWith("Cisco", StringComparison.OrdinalIgnoreCase) ? new[] { "Soft1", "Soft2", "Soft4", "Soft1", "Soft4", "Soft2" }
+        : new[] { "HOTKEY1", "HOTKEY4", "HOTKEY1", "OK", "HOTKEY1", "CANCEL" };
+    public int Transfer;   // 0: none, 1: its digits are keyed, 2: confirmed, until complete or cancel
 }
 
 class Call
@@ -210,14 +222,14 @@ class Nexus
         ["busy"] = p.Calls.Count > 0, ["ringing"] = c.Ringing, ["status"] = c.Status, ["gid"] = c.Gid, ["sipId"] = "", ["tid"] = "",
     };
 
-    // Sends each logged-in session one NOTIFY_REQUEST. NEW_CALL goes only to the phone's own user;
-    // CALL goes to everyone. Called under the gate, so sequence numbers reach clients in order.
+    // Sends each logged-in session one NOTIFY_REQUEST. NEW_CALL and MWI go only to the phone's own
+    // user; CALL goes to everyone. Called under the gate, so sequence numbers reach clients in order.
     private void Push(List<(Phone phone, JsonObject ev)> events)
     {
         foreach (var s in sessions.Where(x => x.Did != null)) {
             var list = new JsonArray();
             foreach (var (phone, ev) in events)
-                if ((string)ev["event"] != "NEW_CALL" || phone.Did == s.Did) list.Add(ev.DeepClone());
+                if ((string)ev["event"] == "CALL" || phone.Did == s.Did) list.Add(ev.DeepClone());
             if (list.Count == 0) continue;
             var id = Guid.NewGuid().ToString("N");
             s.Pending.Add(id);
@@ -236,12 +248,35 @@ class Nexus
 
     private Phone Find(string number) => phones.FirstOrDefault(p => p.Did == number || p.Ext == number);
 
+    // Answers every call of that gid that is not yet connected (both ends).
+    private void Connect(List<(Phone, JsonObject)> events, string gid)
+    {
+        foreach (var q in phones)
+            foreach (var c in q.Calls.Where(c => c.Gid == gid && c.Status != "confirmed")) {
+                c.Status = "confirmed";
+                c.Ringing = false;
+                events.Add((q, CallEvent(q, c)));
+            }
+    }
+
     // A Dial from a desk phone: an outgoing call on it, and an incoming ringing call on the
-    // directory phone dialled, if any.
+    // directory phone dialled, if any. *95<ext> while that phone rings picks its call up.
     private void Dial(Phone from, string number)
     {
         lock (gate) {
             var events = new List<(Phone, JsonObject)>();
+            var ringing = number.StartsWith("*95") ? Find(number.Substring(3)) : null;
+            if (ringing?.Calls.FirstOrDefault(c => c.Ringing) is Call picked) {
+                ringing.Calls.Remove(picked);
+                picked.Status = "terminated";
+                picked.Ringing = false;
+                events.Add((ringing, CallEvent(ringing, picked)));
+                if (ringing.Calls.Count == 0) ringing.Transfer = 0;
+                StartCall(events, from, new Call { Gid = picked.Gid, Num = picked.Num, Name = picked.Name, Internal = picked.Internal, Incoming = true, Status = "confirmed" });
+                Connect(events, picked.Gid);
+                Push(events);
+                return;
+            }
             var to = Find(number);
             var gid = Guid.NewGuid().ToString("N");
             StartCall(events, from, new Call { Gid = gid, Num = number, Name = to?.FullName ?? "", Internal = to != null });
@@ -269,16 +304,59 @@ class Nexus
         lock (gate) {
             var p = phones.FirstOrDefault(x => x.Puid == puid);
             if (p == null) return false;
-            var gids = p.Calls.Select(c => c.Gid).ToList();
+            EndCalls(p);
+            return true;
+        }
+    }
+
+    // Ends the phone's calls at both ends. Called under the gate.
+    private void EndCalls(Phone p)
+    {
+        var gids = p.Calls.Select(c => c.Gid).ToList();
+        var events = new List<(Phone, JsonObject)>();
+        foreach (var q in phones)
+            foreach (var c in q.Calls.Where(c => gids.Contains(c.Gid)).ToList()) {
+                q.Calls.Remove(c);
+                c.Status = "terminated";
+                c.Ringing = false;
+                events.Add((q, CallEvent(q, c)));
+                if (q.Calls.Count == 0) q.Transfer = 0;
+            }
+        Push(events);
+    }
+
+    // A key pressed on the desk phone. Answer takes the ringing call, release ends the calls; the
+    // keys of a transfer sequence (start, digits, confirm, complete or cancel) are only recorded.
+    private void Key(Phone p, string key)
+    {
+        lock (gate) {
+            var keys = p.Keys;
+            bool Is(int i) => string.Equals(key, keys[i], StringComparison.OrdinalIgnoreCase);
             var events = new List<(Phone, JsonObject)>();
-            foreach (var q in phones)
-                foreach (var c in q.Calls.Where(c => gids.Contains(c.Gid)).ToList()) {
-                    q.Calls.Remove(c);
-                    c.Status = "terminated";
-                    c.Ringing = false;
-                    events.Add((q, CallEvent(q, c)));
-                }
-            Push(events);
+            if (p.Transfer == 1) {
+                if (Is(3)) p.Transfer = 2;
+            } else if (p.Transfer == 2) {
+                if (Is(4) || Is(5)) p.Transfer = 0;
+            } else if (Is(0) && p.Calls.FirstOrDefault(c => c.Ringing) is Call c) {
+                Connect(events, c.Gid);
+                Push(events);
+            } else if (Is(2) && p.Calls.Count > 0) {
+                p.Transfer = 1;
+            } else if (Is(1) && p.Calls.Count > 0) {
+                EndCalls(p);
+            }
+        }
+    }
+
+    public bool Mwi(string puid, JsonObject counts)
+    {
+        lock (gate) {
+            var p = phones.FirstOrDefault(x => x.Puid == puid);
+            if (p == null) return false;
+            counts["event"] = "MWI";
+            counts["puid"] = p.Puid;
+            counts["sn"] = ++sn;
+            Push(new List<(Phone, JsonObject)> { (p, counts) });
             return true;
         }
     }
@@ -322,7 +400,9 @@ class Nexus
         lock (gate) p.Commands.Add(new JsonObject { ["contentType"] = ctx.Request.ContentType, ["body"] = body, ["command"] = command });
         Console.WriteLine($"Desk phone {p.Puid}: {command}");
         var dial = Regex.Match(command, "^(?:tel://|Dial:)([^;, ]+)", RegexOptions.IgnoreCase);
+        var key = Regex.Match(command, "^Key:(.+)$", RegexOptions.IgnoreCase);
         if (dial.Success) Dial(p, dial.Groups[1].Value);
+        else if (key.Success) Key(p, key.Groups[1].Value);
         ctx.Response.StatusCode = 200;
     }
 
