@@ -107,7 +107,7 @@ namespace CSPhone.Tests
         private PhoneManager pm;
         private volatile NotificationManagerState lastState;
         private volatile bool enterpriseDone;
-        private readonly List<string> lastCallChanged = new List<string>(), callsChanged = new List<string>();
+        private readonly List<string> lastCallChanged = new List<string>(), callsChanged = new List<string>(), mwiChanged = new List<string>();
         private readonly List<PhoneManagerState> responses = new List<PhoneManagerState>();
         /// <summary>Set by every event the tests wait for.</summary>
         private readonly AutoResetEvent changed = new AutoResetEvent(false);
@@ -118,6 +118,8 @@ namespace CSPhone.Tests
             this.server = server;
             SettingsContainer.SetSetting(SettingType.ServerAddress, server.WsAddress);
             SettingsContainer.SetSettingInt(SettingType.ClickToCallDelay, 0);
+            SettingsContainer.SetSettingInt(SettingType.AnswerDelay, 0);
+            SettingsContainer.SetSettingInt(SettingType.ReleaseDelay, 0);
             SettingsContainer.SetSettingInt(SettingType.ConnectToPhoneTimeout, 5000);
         }
 
@@ -155,6 +157,7 @@ namespace CSPhone.Tests
             nm.OnAfterEnterpriseEvent += () => { enterpriseDone = true; changed.Set(); };
             nm.OnPhoneLastCallChanged += puid => Changed(lastCallChanged, puid);
             nm.OnPhoneCallsChanged += puid => Changed(callsChanged, puid);
+            nm.OnPhoneMwiChanged += puid => Changed(mwiChanged, puid);
             nm.ServerAddress = SettingsContainer.GetSetting(SettingType.ServerAddress);
             nm.LoginDID = SettingsContainer.GetSetting(SettingType.LoginDID);
             nm.LoginPassword = pin;
@@ -350,6 +353,67 @@ namespace CSPhone.Tests
             context.Run(() => {
                 Assert.Empty(nm.Phones["p103"].Calls);
                 Assert.False(nm.Phones["p103"].IsRinging);
+            });
+        }
+
+        [Fact]
+        public void VoicemailCountsReachTheUsersPhone()
+        {
+            LogInActive(AliceDid, AlicePin);
+            server.Http("POST", "/phones/p101/mwi?unread=2&unreadUrg=1");
+            Until(() => Has(mwiChanged, "p101"), "OnPhoneMwiChanged");
+            context.Run(() => {
+                Assert.Equal(2, nm.Phones["p101"].Mwi.unreadVms);
+                Assert.Equal(1, nm.Phones["p101"].Mwi.unreadUrgentVms);
+            });
+        }
+
+        /// <summary>As the call balloon's Answer and the Release command.</summary>
+        [Fact]
+        public void IncomingCallAnsweredThenReleased()
+        {
+            LogInActive(AliceDid, AlicePin);
+            MakePhoneManager("p101");
+            server.Http("POST", "/phones/p101/ring?from=5551234567&name=Dana%20Doe");
+            Until(() => Has(callsChanged, "p101"), "the ringing call");
+
+            lock (callsChanged) callsChanged.Clear();
+            context.Run(() => pm.Answer());
+            Until(() => Has(callsChanged, "p101"), "the answered call");
+            context.Run(() => {
+                var call = nm.Phones["p101"].Calls.Single();
+                Assert.Equal(CSPhone.Model.CallEvent.CallStatus.confirmed, call.status);
+                Assert.False(call.ringing);
+                Assert.False(nm.Phones["p101"].IsRinging);
+            });
+
+            lock (callsChanged) callsChanged.Clear();
+            context.Run(() => pm.Hangup());
+            Until(() => Has(callsChanged, "p101"), "the released call");
+            context.Run(() => {
+                Assert.Empty(nm.Phones["p101"].Calls);
+                Assert.False(nm.Phones["p101"].Status.busy);
+            });
+        }
+
+        /// <summary>As MainWindow's Pickup: *95 and the ringing phone's extension.</summary>
+        [Fact]
+        public void PickupEndsTheRingingOfTheOtherPhone()
+        {
+            LogInActive(AliceDid, AlicePin);
+            MakePhoneManager("p101");
+            server.Http("POST", "/phones/p103/ring?from=5551234567&name=Dana%20Doe");
+            Until(() => Has(callsChanged, "p103"), "the ringing call");
+
+            lock (callsChanged) callsChanged.Clear();
+            context.Run(() => pm.PlaceCallWithName("*95103", "Pickup 103"));
+            Until(() => Has(callsChanged, "p103") && Has(callsChanged, "p101"), "the picked up call");
+            context.Run(() => {
+                Assert.Empty(nm.Phones["p103"].Calls);
+                Assert.False(nm.Phones["p103"].IsRinging);
+                var call = nm.Phones["p101"].Calls.Single();
+                Assert.Equal("5551234567", call.RemotePartyNumber);
+                Assert.Equal(CSPhone.Model.CallEvent.CallStatus.confirmed, call.status);
             });
         }
     }

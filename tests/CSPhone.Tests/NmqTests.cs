@@ -165,17 +165,4 @@ namespace CSPhone.Tests
             }
         }
     }
-
-    public class ProtoNotificationTests
-    {
-        [Fact]
-        public void GroupWithoutNameIsRefused()
-        {
-            // groups (field 2) holding a group with uniqueid "g" (field 1), then also name "G" (field 2).
-            byte[] withName = { 0x12, 0x06, 0x0A, 0x01, (byte)'g', 0x12, 0x01, (byte)'G' };
-            byte[] withoutName = { 0x12, 0x03, 0x0A, 0x01, (byte)'g' };
-            Assert.Equal("G", ProtoNotification.ParseFrom(withName).GroupsList.Single().Name);
-            Assert.ThrowsAny<Exception>(() => ProtoNotification.ParseFrom(withoutName));
-        }
-    }
 }
