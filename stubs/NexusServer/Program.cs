@@ -267,11 +267,7 @@ class Nexus
             var events = new List<(Phone, JsonObject)>();
             var ringing = number.StartsWith("*95") ? Find(number.Substring(3)) : null;
             if (ringing?.Calls.FirstOrDefault(c => c.Ringing) is Call picked) {
-                ringing.Calls.Remove(picked);
-                picked.Status = "terminated";
-                picked.Ringing = false;
-                events.Add((ringing, CallEvent(ringing, picked)));
-                if (ringing.Calls.Count == 0) ringing.Transfer = 0;
+                End(events, ringing, picked);
                 StartCall(events, from, new Call { Gid = picked.Gid, Num = picked.Num, Name = picked.Name, Internal = picked.Internal, Incoming = true, Status = "confirmed" });
                 Connect(events, picked.Gid);
                 Push(events);
@@ -315,14 +311,18 @@ class Nexus
         var gids = p.Calls.Select(c => c.Gid).ToList();
         var events = new List<(Phone, JsonObject)>();
         foreach (var q in phones)
-            foreach (var c in q.Calls.Where(c => gids.Contains(c.Gid)).ToList()) {
-                q.Calls.Remove(c);
-                c.Status = "terminated";
-                c.Ringing = false;
-                events.Add((q, CallEvent(q, c)));
-                if (q.Calls.Count == 0) q.Transfer = 0;
-            }
+            foreach (var c in q.Calls.Where(c => gids.Contains(c.Gid)).ToList()) End(events, q, c);
         Push(events);
+    }
+
+    // Ends one call on one phone; a phone left without calls ends its transfer sequence too.
+    private void End(List<(Phone, JsonObject)> events, Phone q, Call c)
+    {
+        q.Calls.Remove(c);
+        c.Status = "terminated";
+        c.Ringing = false;
+        events.Add((q, CallEvent(q, c)));
+        if (q.Calls.Count == 0) q.Transfer = 0;
     }
 
     // A key pressed on the desk phone. Answer takes the ringing call, release ends the calls; the
