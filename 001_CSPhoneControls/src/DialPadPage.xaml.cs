@@ -126,7 +126,7 @@ namespace CSPhoneControls
                     PhoneNumber = digits;
                     CallNumber_Click(null, null);
                 } else if (validNumberFound  && !String.IsNullOrEmpty(signer)) {
-                    ShowDropPad(signer, false);
+                    if (ShowDropPad != null) ShowDropPad(signer, false);
                 } else if (ShowMessage != null) {
                     ShowMessage("The text you have dropped contains no valid phone number.");
                 }
@@ -219,7 +219,7 @@ namespace CSPhoneControls
                 PhoneNumber = digits;
                 CallNumber_Click(null, null);
             } else if (validNumberFound && !String.IsNullOrEmpty(signer)) {
-                ShowDropPad(signer, true);
+                if (ShowDropPad != null) ShowDropPad(signer, true);
             } else if (ShowMessage != null) {
                 ShowMessage("The text you have dropped contains no valid phone number.");
             }
