@@ -455,7 +455,7 @@ namespace CSPhoneControls
                     _sortViewBy = value;
                     // Index 0 is Extension and 1 is Name, matching the cbSortViewBy items.
                     cbSortViewBy.SelectedIndex = _sortViewBy;
-                    OnPropertyChanged("SortViewBy");
+                    OnPropertyChanged("SortTileViewBy");
                 }
             }
         }
