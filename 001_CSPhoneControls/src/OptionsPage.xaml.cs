@@ -371,7 +371,7 @@ namespace CSPhoneControls
         /// Pairs by position with defaultMaxDaysHistory: "Max one day" is 1, "Max one week" is 7,
         /// and so on.
         /// </summary>
-        public static List<String> defaultMaxDaysHistory_String = new List<String>() { "Max one day", "Max one week", "Max two weeks", "Max one month" };
+        public static List<String> defaultMaxDaysHistory_String = new List<String>() { "Max one day", "Max one week", "Max two weeks", "Max one month", "Max one year" };
 
         int _maxRecentListSize;
         public int MaxRecentListSize
