@@ -289,9 +289,9 @@ namespace CSPhoneControls
             get { return _dialpadAlwaysOnTop || AlwaysOnTop; }
             set
             {
-                // The stored flag also absorbs AlwaysOnTop. Turning AlwaysOnTop on and then off
-                // leaves the dialpad on top if any DialpadAlwaysOnTop write happened in between.
-                _dialpadAlwaysOnTop = value || AlwaysOnTop;
+                // Only the user's own choice is stored, so turning AlwaysOnTop off again leaves
+                // the dialpad as the user set it.
+                _dialpadAlwaysOnTop = value;
                 OnPropertyChanged("DialpadAlwaysOnTop");
             }
         }
