@@ -1035,7 +1035,7 @@ namespace CSPhoneControls
                     object dataContext = (sender as Button).DataContext;
                     if (dataContext != null)
                     {
-                        if (dataContext is ContactWrapper)
+                        if (dataContext is ContactWrapper && !(dataContext is ContactGroup))
                         {
                             // While a transfer is in progress, clicking a contact transfers to it
                             // instead of calling it.
@@ -1045,8 +1045,8 @@ namespace CSPhoneControls
                                 { if (CallContact != null) CallContact(dataContext as ContactWrapper); }
                         }
 
-                        // A ContactGroup also passes the ContactWrapper check above, because
-                        // groups are stored in ContactWrapper collections.
+                        // A ContactGroup is also a ContactWrapper, so the check above leaves it
+                        // out: its row's button only opens or closes the group.
                         if (dataContext is ContactGroup)
                             ExpandOrCollapse(dataContext as ContactGroup);
                     }
@@ -1121,7 +1121,7 @@ namespace CSPhoneControls
             }
 
             // Key handler on contacts specific behaviour
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && !e.Handled)
             {
                 // Enter assign contact, call it (like double click)
                 if (CallContact != null)
