@@ -744,9 +744,10 @@ namespace CSPhoneControls
                         {
                             groupedContactList.Remove(removedItem);
                             ContactGroup cg;
-                            if (groups.TryGetValue(removedItem.GroupName, out cg))
+                            if (IsContactOrGroupVisible(removedItem) && groups.TryGetValue(removedItem.GroupName, out cg))
                             {
-                                // The header stays even when its size drops to zero.
+                                // Only visible contacts were counted. The header stays even
+                                // when its size drops to zero.
                                 cg.GroupSize--;
                             }
                         }
