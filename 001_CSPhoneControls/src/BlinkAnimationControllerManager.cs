@@ -70,12 +70,12 @@ namespace CSPhoneControls
         }
 
         /// <summary>
-        /// Raises on the stored instance whichever object changed, and does nothing when no
-        /// instance is stored.
+        /// Raises only for the stored instance's own changes, so an instance dropped by a reset
+        /// no longer reaches listeners.
         /// </summary>
         private static void ChangedCallBack(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
-            if (_blinkAnimationController == null)
+            if (o != _blinkAnimationController)
             {
                 return;
             }
