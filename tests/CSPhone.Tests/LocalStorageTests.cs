@@ -52,7 +52,7 @@ namespace CSPhone.Tests
         }
 
         [Fact]
-        public void OlderDatabaseIsUpgradedKeepingItsContacts()
+        public void OlderDatabaseIsUpgradedAndANewerOneKeptWithItsContacts()
         {
             ContactWrapper ann = new ContactWrapper("Ann", "My Contacts", "ann-1");
             new PhoneWrapper(ann, PhoneType.Mobile, "5551234567");
@@ -65,6 +65,11 @@ namespace CSPhone.Tests
             Assert.True(LocalStorage.InitDatabase());
             Assert.Equal(Schema, Tables());
             Assert.Equal("6", Sql("SELECT setting_value FROM settings WHERE setting_name='DatabaseVersion';"));
+            Assert.Equal("Ann", LocalStorage.GetMyContacts().Single().Name);
+
+            // A version this build does not know fails the start and is not created anew over.
+            Sql("UPDATE settings SET setting_value='7' WHERE setting_name='DatabaseVersion';");
+            Assert.False(LocalStorage.InitDatabase());
             Assert.Equal("Ann", LocalStorage.GetMyContacts().Single().Name);
         }
 

@@ -36,10 +36,11 @@ namespace CSPhoneLib.Model
 
         public static bool InitDatabase()
         {
-            // The existing file is tried first. A new database is created only when
-            // OpenExistingDatabase returns false: no readable version row, a failed upgrade, or a
-            // version newer than this build supports.
-            return OpenExistingDatabase() || CreateNewDatabase();
+            // The existing file is tried first. A new database is created only where there is
+            // none: no file, or an empty one (opening a missing file leaves it empty). A file with
+            // no readable version row, a failed upgrade, or a version newer than this build
+            // supports is kept, and false is returned as when the creation fails.
+            return OpenExistingDatabase() || ( ( !File.Exists( LocalStorage.dbFileName ) || new FileInfo( LocalStorage.dbFileName ).Length == 0 ) && CreateNewDatabase() );
         }
 
         public static bool OpenExistingDatabase()
@@ -104,7 +105,7 @@ namespace CSPhoneLib.Model
                     catch( Exception ex )
                     {
                         // Both upgrade failures and "newer than supported" end here with retVal
-                        // still false. That makes InitDatabase fall through to CreateNewDatabase.
+                        // still false. InitDatabase then keeps the file and fails.
                         logger.WarnException( String.Format( "Failed to upgrade existing database from version \"{0}\" to \"{1}\"", existingVersion, SettingsContainer.GetDefaultSetting( SettingType.DatabaseVersion ) ), ex );
                     }
                 }
