@@ -530,7 +530,7 @@ namespace CSPhoneLib.Model
         /// A contact counts as a duplicate when a stored contact has the same name and a phone
         /// equal to this contact's first phone. The normalized number is used if present, otherwise
         /// the raw number, which matches how numbers are stored. In that case nothing is written
-        /// and false is returned.
+        /// and false is returned, as when the contact cannot be written.
         /// </summary>
         public static Boolean AddMyContactNoDuplicate(ContactWrapper contact)
         {
@@ -578,6 +578,7 @@ namespace CSPhoneLib.Model
                 catch( Exception ex )
                 {
                     LocalStorage.logger.ErrorException( "Cannot add MyContact to database", ex );
+                    added = false;
                 }
             }
             return added;
