@@ -28,9 +28,9 @@ namespace CSPhone.Tests
         [Fact]
         public void MultiLineRulesSurviveTheRegistry()
         {
-            // Stored as REG_MULTI_SZ and read back with "\n" after each line.
+            // Stored as REG_MULTI_SZ and read back as written, with no newline added after the last line.
             SettingsContainer.SetSetting(SettingType.DaDFindSequenceRegex, "a\nb");
-            Assert.Equal("a\nb\n", SettingsContainer.GetSetting(SettingType.DaDFindSequenceRegex, true));
+            Assert.Equal("a\nb", SettingsContainer.GetSetting(SettingType.DaDFindSequenceRegex, true));
             SettingsContainer.SetSetting(SettingType.DaDFindSequenceRegex, SettingsContainer.GetDefaultSetting(SettingType.DaDFindSequenceRegex));
         }
 

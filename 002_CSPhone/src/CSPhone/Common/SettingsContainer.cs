@@ -416,17 +416,11 @@ namespace CSPhone.Common
             try
             {
                 Object value = Registry.GetValue(registryPath, keyname, defaultValue);
-                // A multi-string value is joined with "\n" after each line, so the result keeps a
-                // trailing newline that RegistrySetString would store as an extra empty line.
+                // A multi-string value is joined with "\n" between its lines, as RegistrySetString
+                // splits it, so a value read and written back stays the same.
                 if (value is String[])
                 {
-                    String[] vv = (value as String[]);
-                    String val = "";
-                    foreach (String s in vv)
-                    {
-                        val += s + "\n";
-                    }
-                    return val;
+                    return String.Join("\n", (value as String[]));
                 }
                 // Registry.GetValue returns null when the key itself is missing, so that case also
                 // gives the default.
