@@ -1054,8 +1054,8 @@ namespace CSPhoneLib.Model
             }
         }
         /// <summary>
-        /// Returns null on any error. Rows arrive sorted by name and are grouped into one
-        /// ContactWrapper per run of consecutive rows with the same identity.
+        /// Returns null on any error. Rows arrive sorted by name and identity and are grouped into
+        /// one ContactWrapper per run of consecutive rows with the same identity.
         /// </summary>
         private static List<ContactWrapper> LoadMyContacts()
         {
@@ -1072,7 +1072,7 @@ namespace CSPhoneLib.Model
                                   ", phoneType" +
                                   ", number" +
                                   ", extension" +
-                                  " FROM myContact LEFT JOIN myPhone ON (myContact.id = myPhone.myContactId) ORDER BY name;";
+                                  " FROM myContact LEFT JOIN myPhone ON (myContact.id = myPhone.myContactId) ORDER BY name, identity;";
                     using( SQLiteCommand cmd = new SQLiteCommand( stmt, conn ) )
                     {
                         using( SQLiteDataReader reader = cmd.ExecuteReader() )
@@ -1080,10 +1080,9 @@ namespace CSPhoneLib.Model
                             ContactWrapper contactW = null;
                             while( reader.Read() )
                             {
-                                // A change of identity closes the current contact. Two contacts
-                                // with the same name but different identities can interleave in
-                                // the sort, in which case one identity may produce more than one
-                                // ContactWrapper.
+                                // A change of identity closes the current contact. Rows are
+                                // sorted by identity within a name, so each identity's rows are
+                                // consecutive and give one ContactWrapper.
                                 if( contactW != null && reader[ "identity" ].ToString() != contactW.Id )
                                 {
                                     result.Add( contactW );
@@ -1103,7 +1102,7 @@ namespace CSPhoneLib.Model
                                     // enum without any range check.
                                     PhoneType phoneType = (PhoneType)(long)reader[ "phoneType" ];
                                     PhoneWrapper phoneW = new PhoneWrapper( contactW, phoneType, reader[ "number" ].ToString() );
-                                    if( reader[ "extension" ] != null )
+                                    if( reader[ "extension" ] != DBNull.Value )
                                     {
                                         phoneW.Ext = reader[ "extension" ].ToString();
                                     }
