@@ -8,7 +8,7 @@ namespace CSPhoneLib.Model
     public class PhoneWrapper : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        public string Ext { get { return _ext;} set { _ext = value; OnPropertyChanged("Ext"); } }
+        public string Ext { get { return _ext;} set { _ext = value; OnPropertyChanged("Ext"); OnPropertyChanged("DisplayNumberExt"); } }
         public ContactWrapper Contact { get; private set; }
         public string Number { get; private set; }
         public string NormalizedNumber { get; private set; }
@@ -22,7 +22,7 @@ namespace CSPhoneLib.Model
             { 
                 _phoneType = value;
                 OnPropertyChanged("Type");
-                OnPropertyChanged("TypeString");
+                OnPropertyChanged("TypeInt");
             } 
         }
         public string TypeInt { get { return Type.ToString(); } }
