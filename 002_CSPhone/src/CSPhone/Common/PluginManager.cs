@@ -55,7 +55,10 @@ namespace CSPhone.Common
                 RegistryKey key = rootKey;
                 for (int i = 0; key != null && i < keyPathEntityList.Length; i++)
                 {
+                    RegistryKey parent = key;
                     key = key.OpenSubKey(keyPathEntityList[i], writable && (i == keyPathEntityList.Length - 1));
+                    // Each key opened on the way is closed once its child is open; the root stays open.
+                    if (parent != rootKey) parent.Dispose();
                 }
 
                 return key;
@@ -76,10 +79,12 @@ namespace CSPhone.Common
             {
                 try
                 {
-                    RegistryKey branch = GetRegistryKey(Microsoft.Win32.Registry.CurrentUser, registryBranch);
-                    // Only a DWORD LoadBehavior of 3 counts as enabled; a missing value or any
-                    // other type or number gives false.
-                    return (branch != null) && (branch.GetValue("LoadBehavior", null) as int? == 3);
+                    using (RegistryKey branch = GetRegistryKey(Microsoft.Win32.Registry.CurrentUser, registryBranch))
+                    {
+                        // Only a DWORD LoadBehavior of 3 counts as enabled; a missing value or any
+                        // other type or number gives false.
+                        return (branch != null) && (branch.GetValue("LoadBehavior", null) as int? == 3);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -96,19 +101,21 @@ namespace CSPhone.Common
         private static void RunRegistratorProcess(string param)
         {
             logger.Debug("Running registrator process: {0} {1}", registratorPath, param);
-            Process p = Process.Start(registratorPath, param);
-            if (p == null)
+            using (Process p = Process.Start(registratorPath, param))
             {
-                throw new ApplicationException("Cannot create plug-in registrator process");
-            }
-            if (!p.WaitForExit(registratorTimeoutMs))
-            {
-                p.Kill();
-                throw new ApplicationException(string.Format("Plug-in registrator process is not exited in {0} ms", registratorTimeoutMs));
-            }
-            if (p.ExitCode != 0)
-            {
-                throw new ApplicationException(string.Format("Plug-in registrator process exited with exit code {0}", p.ExitCode));
+                if (p == null)
+                {
+                    throw new ApplicationException("Cannot create plug-in registrator process");
+                }
+                if (!p.WaitForExit(registratorTimeoutMs))
+                {
+                    p.Kill();
+                    throw new ApplicationException(string.Format("Plug-in registrator process is not exited in {0} ms", registratorTimeoutMs));
+                }
+                if (p.ExitCode != 0)
+                {
+                    throw new ApplicationException(string.Format("Plug-in registrator process exited with exit code {0}", p.ExitCode));
+                }
             }
         }
 
