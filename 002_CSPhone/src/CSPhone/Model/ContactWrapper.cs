@@ -231,6 +231,7 @@ namespace CSPhone.Model
                     // non-ASCII letters depends on the machine's settings.
                     var data = Encoding.Default.GetBytes(sb.ToString());
                     var hashBytes = md5.ComputeHash(data);
+                    md5.Dispose();
 
                     var text = new StringBuilder();
                     for (int i = 0; i < hashBytes.Length; i++)
