@@ -152,6 +152,19 @@ namespace CSPhone.Tests
         }
 
         [Fact]
+        public void MailContactsNameTheSenderAndNoneForADraft()
+        {
+            ann.Email1Address = "ann@example.com";
+            List<Contact> contacts = null;
+            var received = new Outlook.MailItem { Sender = new Outlook.AddressEntry { Address = "Ann@Example.com" } };
+            ui.Run(() => contacts = module.GetContacts(new Outlook.Inspector { CurrentItem = received }));
+            Assert.Equal(new[] { "Ann Smith/(555) 010-1001" }, contacts.Select(c => c.name + "/" + c.phone));
+            // A mail being composed has no sender yet.
+            ui.Run(() => contacts = module.GetContacts(new Outlook.Inspector { CurrentItem = new Outlook.MailItem() }));
+            Assert.Empty(contacts);
+        }
+
+        [Fact]
         public void ShowContactCardDisplaysThatContact()
         {
             server.SendNotification(clientKey, ProtoNotification.CreateBuilder().SetShowContactCard(true).SetEntryID(ann.EntryID).Build());

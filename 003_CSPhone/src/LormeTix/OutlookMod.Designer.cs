@@ -613,7 +613,8 @@ namespace CSPhone
             Microsoft.Office.Interop.Outlook.MAPIFolder contactsFolder = OutlookApp.Session.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
             List<CSPhone.Model.Contact> contacts = new List<CSPhone.Model.Contact>();
 
-            Microsoft.Office.Interop.Outlook.ContactItem contactItem = contactsFolder.Items.Find(EmailFilter(mailItem.Sender.Address)) as Microsoft.Office.Interop.Outlook.ContactItem;
+            // A mail being composed has no sender yet: only its recipients are looked up
+            Microsoft.Office.Interop.Outlook.ContactItem contactItem = mailItem.Sender == null ? null : contactsFolder.Items.Find(EmailFilter(mailItem.Sender.Address)) as Microsoft.Office.Interop.Outlook.ContactItem;
             if (contactItem != null)
             {
                 if (contactItem.FullName != null && contactItem.BusinessTelephoneNumber != null)
