@@ -139,5 +139,39 @@ namespace CSPhone.Tests
                 Assert.True(all.All(c => c.IsOutlookContact));
             }
         }
+
+        [Fact]
+        public void OverlappingNumberSearchesShowTheirOwnNumber()
+        {
+            Outlook.MAPIFolder folder = new Outlook.MAPIFolder("Contacts");
+            for (int i = 0; i < 20000; i++)
+            {
+                folder.Items.Add(new Outlook.ContactItem { FullName = "Name " + i, BusinessTelephoneNumber = "5550" + i.ToString("D5") });
+            }
+            Outlook.Application outlook = new Outlook.Application();
+            outlook.Session.AddressLists.Add(new Outlook.AddressList("Contacts", Outlook.OlAddressListType.olOutlookAddressList, folder));
+            using (UiThread ui = new UiThread())
+            {
+                var updated = new BlockingCollection<bool>();
+                // For each search as it is shown: the contacts that carry another search's number.
+                var shown = new BlockingCollection<int>();
+                ContactCache cache = null;
+                ui.Run(() =>
+                {
+                    cache = new ContactCache(ui, outlook);
+                    cache.OnUpdated += ok => updated.Add(ok);
+                    cache.OnContactsFound += (search, param, contacts) => shown.Add(contacts.Count(c => c.OrderNumber != search));
+                    cache.Update();
+                });
+                bool success;
+                Assert.True(updated.TryTake(out success, wait), "no update");
+                // Typed one key after the other: the first matches every contact, the second one.
+                ui.Run(() => { cache.FindContacts("5"); cache.FindContacts("555000123"); });
+                int last = -1;
+                Assert.True(shown.TryTake(out last, wait) && shown.TryTake(out last, wait), "searches did not finish");
+                ui.Run(() => cache.Dispose());
+                Assert.Equal(0, last);
+            }
+        }
     }
 }

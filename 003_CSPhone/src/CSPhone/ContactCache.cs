@@ -27,6 +27,7 @@ namespace CSPhone
         private Thread threadCollect;
         private bool shouldStopThreadCollect;
         private Dictionary<Thread, bool> threadFindContacts = new Dictionary<Thread, bool>();
+        private readonly object searchLock = new object();
         public int updateSequence;
         private Outlook._Application OutlookApp;
 
@@ -110,38 +111,50 @@ namespace CSPhone
             List<ContactWrapper> favorites = arg.searchParam as List<ContactWrapper>;
             List<ContactWrapper> contacts = new List<ContactWrapper>();
             bool emptySearchString = false;
-            // A non-null searchParam that is not a favorites list switches to a phone number
-            // lookup by normalized number. searchString is then matched whole and never trimmed or
-            // lowercased.
-            if (arg.searchParam != null && favorites == null)
+            lock (arg.contactCache.searchLock)
             {
-                foreach (var contact in arg.contactScope)
+                // A non-null searchParam that is not a favorites list switches to a phone number
+                // lookup by normalized number. searchString is then matched whole and never trimmed or
+                // lowercased.
+                if (arg.searchParam != null && favorites == null)
                 {
-                    if (contact.LookForNormalizedNumber(arg.searchString))
+                    foreach (var contact in arg.contactScope)
                     {
-                        contacts.Add(contact);
+                        if (contact.LookForNormalizedNumber(arg.searchString))
+                        {
+                            contacts.Add(contact);
+                        }
                     }
                 }
-            }
-            else
-            {
-                // The digit test runs on the trimmed string, so " 123 " searches phone numbers
-                // with "123". A string with "+" or "-" in it does not match and is searched as a
-                // name instead.
-                bool lookForNumbersOnly = Regex.IsMatch(arg.searchString.Trim(), @"^\d+$");
-                string normalizedSearchString = arg.searchString.Trim();
-                // The lowercase copy is not trimmed, so "ann " only matches names that contain a
-                // trailing space after "ann".
-                string searchStringLowerCase = arg.searchString.ToLower();
-                if (lookForNumbersOnly)
+                else
                 {
-                    if (favorites != null)
+                    // The digit test runs on the trimmed string, so " 123 " searches phone numbers
+                    // with "123". A string with "+" or "-" in it does not match and is searched as a
+                    // name instead.
+                    bool lookForNumbersOnly = Regex.IsMatch(arg.searchString.Trim(), @"^\d+$");
+                    string normalizedSearchString = arg.searchString.Trim();
+                    // The lowercase copy is not trimmed, so "ann " only matches names that contain a
+                    // trailing space after "ann".
+                    string searchStringLowerCase = arg.searchString.ToLower();
+                    if (lookForNumbersOnly)
                     {
-                        foreach (var contact in favorites)
+                        if (favorites != null)
                         {
-                            // OrderNumber is written on contacts shared with the cache and with
-                            // other search threads. A concurrent search can overwrite it before
-                            // this result is shown.
+                            foreach (var contact in favorites)
+                            {
+                                // OrderNumber is written on contacts shared with the cache and with
+                                // other search threads. Searches hold searchLock until their result
+                                // is posted, so results are posted in the order the numbers were
+                                // written and the last one shown carries its own number.
+                                contact.OrderNumber = normalizedSearchString;
+                                if (contact.LookForDigitalNumber(normalizedSearchString))
+                                {
+                                    contacts.Add(contact);
+                                }
+                            }
+                        }
+                        foreach (var contact in arg.contactScope)
+                        {
                             contact.OrderNumber = normalizedSearchString;
                             if (contact.LookForDigitalNumber(normalizedSearchString))
                             {
@@ -149,37 +162,37 @@ namespace CSPhone
                             }
                         }
                     }
-                    foreach (var contact in arg.contactScope)
+                    else if (String.IsNullOrWhiteSpace(searchStringLowerCase))
                     {
-                        contact.OrderNumber = normalizedSearchString;
-                        if (contact.LookForDigitalNumber(normalizedSearchString))
+                        emptySearchString = true;
+                        if (favorites != null)
                         {
-                            contacts.Add(contact);
+                            foreach (var contact in favorites)
+                            {
+                                contact.OrderNumber = "";
+                                contacts.Add(contact);
+                            }
                         }
-                    }
-                }
-                else if (String.IsNullOrWhiteSpace(searchStringLowerCase))
-                {
-                    emptySearchString = true;
-                    if (favorites != null)
-                    {
-                        foreach (var contact in favorites)
+                        foreach (var contact in arg.contactScope)
                         {
                             contact.OrderNumber = "";
                             contacts.Add(contact);
                         }
                     }
-                    foreach (var contact in arg.contactScope)
+                    else
                     {
-                        contact.OrderNumber = "";
-                        contacts.Add(contact);
-                    }
-                }
-                else
-                {
-                    if (favorites != null)
-                    {
-                        foreach (var contact in favorites)
+                        if (favorites != null)
+                        {
+                            foreach (var contact in favorites)
+                            {
+                                contact.OrderNumber = "";
+                                if (contact.NameLowerCase.Contains(searchStringLowerCase))
+                                {
+                                    contacts.Add(contact);
+                                }
+                            }
+                        }
+                        foreach (var contact in arg.contactScope)
                         {
                             contact.OrderNumber = "";
                             if (contact.NameLowerCase.Contains(searchStringLowerCase))
@@ -188,47 +201,39 @@ namespace CSPhone
                             }
                         }
                     }
-                    foreach (var contact in arg.contactScope)
-                    {
-                        contact.OrderNumber = "";
-                        if (contact.NameLowerCase.Contains(searchStringLowerCase))
-                        {
-                            contacts.Add(contact);
-                        }
-                    }
                 }
-            }
 
-            if (emptySearchString)
-            {
-                // Only an empty search sorts by group name first, giving the full list grouped by
-                // address book. A non-empty search sorts by name alone, so matches from different
-                // books mix.
-                contacts.Sort((contact1, contact2) =>
+                if (emptySearchString)
                 {
-                    int groupComparison = contact1.GroupName.CompareTo(contact2.GroupName);
-                    if (groupComparison != 0)
+                    // Only an empty search sorts by group name first, giving the full list grouped by
+                    // address book. A non-empty search sorts by name alone, so matches from different
+                    // books mix.
+                    contacts.Sort((contact1, contact2) =>
                     {
-                        return groupComparison;
-                    }
-                    return contact1.NameLowerCase.CompareTo(contact2.NameLowerCase);
-                });
-            }
-            else
-            {
-                // Deduplicates by Id, keeping the first match; favorites were added before the
-                // cache, so a contact found in both keeps its favorites entry. The empty-search
-                // branch skips this step, so there a favorite can appear twice.
-                contacts = contacts.GroupBy(contact => contact.Id).Select(grp => grp.First()).ToList();
-                contacts.Sort((contact1, contact2) => contact1.NameLowerCase.CompareTo(contact2.NameLowerCase));
-            }
+                        int groupComparison = contact1.GroupName.CompareTo(contact2.GroupName);
+                        if (groupComparison != 0)
+                        {
+                            return groupComparison;
+                        }
+                        return contact1.NameLowerCase.CompareTo(contact2.NameLowerCase);
+                    });
+                }
+                else
+                {
+                    // Deduplicates by Id, keeping the first match; favorites were added before the
+                    // cache, so a contact found in both keeps its favorites entry. The empty-search
+                    // branch skips this step, so there a favorite can appear twice.
+                    contacts = contacts.GroupBy(contact => contact.Id).Select(grp => grp.First()).ToList();
+                    contacts.Sort((contact1, contact2) => contact1.NameLowerCase.CompareTo(contact2.NameLowerCase));
+                }
 
-            // contactScope is reused to carry the results back to FinishFindContacts once the scan
-            // is done.
-            arg.contactScope = contacts;
-            // Results are posted to the captured context, so OnContactsFound runs on that context
-            // and not on the worker thread.
-            arg.contactCache.context.Post(FinishFindContacts, arg);
+                // contactScope is reused to carry the results back to FinishFindContacts once the scan
+                // is done.
+                arg.contactScope = contacts;
+                // Results are posted to the captured context, so OnContactsFound runs on that context
+                // and not on the worker thread.
+                arg.contactCache.context.Post(FinishFindContacts, arg);
+            }
         }
 
         private static void CollectContactsRun(object obj)
