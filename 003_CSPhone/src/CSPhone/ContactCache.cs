@@ -345,6 +345,7 @@ namespace CSPhone
                                 else
                                 {
                                     logger.Debug("Can't cast Item to ContactItem");
+                                    Marshal.ReleaseComObject(item);
                                 }
                                 if (shouldStopThreadCollect)
                                 {

@@ -1312,6 +1312,11 @@ namespace CSPhone
                             //silently ignore issues for that method
                         }
                     }
+
+                    if (defaultContactsFolder != null)
+                    {
+                        Marshal.ReleaseComObject(defaultContactsFolder);
+                    }
                 }
                 catch (Exception ex)
                 {
