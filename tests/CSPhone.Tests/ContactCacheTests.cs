@@ -72,6 +72,31 @@ namespace CSPhone.Tests
             Assert.Equal(new[] { "Bob Outlook" }, Find("5557654321", enterprise, new NewCallEvent()));
             Assert.Equal(new[] { "Ann Company" }, Find("101", enterprise, new NewCallEvent()));
         }
+
+        [Fact]
+        public void TheSearchShownPicksTheNumberItMatched()
+        {
+            // Company contacts with a business number ending in their index and a common mobile.
+            var enterprise = new List<ContactWrapper>();
+            for (int i = 0; i < 50000; i++)
+            {
+                ContactWrapper contact = new ContactWrapper("Person " + i, "Company", "p" + i) { IsEnterprise = true };
+                new PhoneWrapper(contact, PhoneType.Business, "555" + i.ToString("D7"));
+                new PhoneWrapper(contact, PhoneType.Mobile, "1299999999");
+                enterprise.Add(contact);
+            }
+            var results = new ConcurrentDictionary<string, List<ContactWrapper>>();
+            cache.OnContactsFound += (search, param, contacts) => results[search] = contacts;
+
+            // The user types "555, 12" and then "123" while the first search still runs; the list
+            // shown is the second one's, and its contacts must show the number that matched it.
+            cache.FindContacts("555, 12", enterprise, null);
+            cache.FindContacts("123", enterprise, null);
+            List<ContactWrapper> contacts;
+            Assert.True(found.TryTake(out contacts, wait) && found.TryTake(out contacts, wait), "search did not finish");
+            Assert.Equal(50, results["123"].Count);
+            Assert.All(results["123"], c => Assert.EndsWith("123", c.FirstPhone.Number));
+        }
     }
 
     /// <summary>The add-in's Outlook contact cache over the stand-in Outlook, updated and searched as OutlookMod does.</summary>

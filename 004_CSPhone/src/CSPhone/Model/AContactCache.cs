@@ -75,6 +75,11 @@ namespace CSPhone.Model
         private Dictionary<Thread, bool> threadFindContacts = new Dictionary<Thread, bool>();
 
         /// <summary>
+        /// Searches write OrderNumber on contacts they share, so one search scans at a time.
+        /// </summary>
+        private readonly object findLock = new object();
+
+        /// <summary>
         /// Type of sort by - ATTENTION - values must be equal
         /// SettingsContainer.SortContactsViewBy enum values
         /// </summary>
@@ -273,6 +278,7 @@ namespace CSPhone.Model
             SearchContact sc = (SearchContact)obj;
 
             List<ContactWrapper> contacts = new List<ContactWrapper>();
+            lock (sc.contactCache.findLock)
             {
                 // A NewCallEvent parameter switches to number matching for an incoming call; any
                 // other parameter means a search typed by the user.
@@ -389,7 +395,8 @@ namespace CSPhone.Model
                             foreach (ContactWrapper extra in sc.additionalList)
                             {
                                 // OrderNumber is set on every contact scanned, matching or not, so
-                                // after the scan it holds the last term searched.
+                                // after the scan it holds the last term searched. Searches scan one at
+                                // a time (findLock), so no other search writes it during this scan.
                                 extra.OrderNumber = searchNumber;
                                 if (extra.LookForDigitalNumber(searchNumber)) { contacts.Add(extra); }
                             }
