@@ -1580,8 +1580,9 @@ namespace CSPhone
             }
             if (state.state != LoginStateType.Active)
             {
-                EnterpriseName = "";
+                // Cleared first, so the empty group sent to the clients still has the enterprise's id.
                 ClearEnterprisePhones();
+                EnterpriseName = "";
                 ClearActiveCalls();
             }
             // Logged before LoginState is assigned, so loginState still holds the old state.
