@@ -2093,10 +2093,12 @@ namespace CSPhone
                     }
                 }
             }
-            // With no contact found, the call is recorded under the name the event reported.
-            if (contact == null && baloon == null)
+            // With no balloon for the call (alerts off, or it closed), the call is recorded here, under
+            // the name a balloon would take, or the name the event reported when no contact was found.
+            if (baloon == null)
             {
-                SearchView.AddRecentCall(call.RemotePartyName, call.RemotePartyNumber, DateTime.Now, call.IncomingCall);
+                SearchView.AddRecentCall(contact != null && (call.IncomingCall || String.IsNullOrWhiteSpace(call.RemotePartyName)) ? contact.Name : call.RemotePartyName,
+                    call.RemotePartyNumber, DateTime.Now, call.IncomingCall);
             }
             contactCache.UpdateRecents();
         }
