@@ -3156,7 +3156,7 @@ namespace CSPhone
             char[] deviders = { ',' };
             try
             {
-                using (FileStream file = new FileStream(fileName, FileMode.Open))
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     using (StreamReader reader = new StreamReader(file))
                     {
