@@ -360,6 +360,7 @@ namespace CSPhone
             catch (Exception ex)
             {
                 logger.Warn(ex, "Cannot Elevate UAC <" + fileName + "> with params <" + arguments + ">");
+                return enable ? LyncCTCManager.messageEnableFailure : LyncCTCManager.messageDisableFailure;
             }
 
             return "";

@@ -47,8 +47,8 @@ namespace CSPhone
 
         void TimerTick(object state)
         {
-            // Stops the timer so a late or repeated tick cannot queue a second close.
-            timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            // Disposes the timer so a late or repeated tick cannot queue a second close.
+            timer.Dispose();
             // The tick runs on a thread-pool thread, so closing must be marshalled to the window's
             // dispatcher.
             this.Dispatcher.BeginInvoke(new Action(() => this.Close()), System.Windows.Threading.DispatcherPriority.Input, null);
@@ -56,6 +56,7 @@ namespace CSPhone
 
         private void MessageView_CancelClick(object sender, EventArgs e)
         {
+            timer.Dispose();
             this.Close();
         }
     }

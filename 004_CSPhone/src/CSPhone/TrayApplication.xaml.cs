@@ -71,8 +71,10 @@ namespace CSPhone
                     // OpenSubKey returns null when the Run key is absent, and the resulting
                     // exception ends up in the warning below. DeleteValue with false does not
                     // throw when the value is missing.
-                    Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run",
-                        true).DeleteValue(SettingsMain.Label["AppName"], false);
+                    using (RegistryKey run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+                    {
+                        run.DeleteValue(SettingsMain.Label["AppName"], false);
+                    }
                 }
             }
             catch (Exception ex)
