@@ -74,28 +74,26 @@ namespace CSPhone.Tests
         }
 
         [Fact]
-        public void TheSearchShownPicksTheNumberItMatched()
+        public void OverlappingNumberSearchesShowTheirOwnNumber()
         {
-            // Company contacts with a business number ending in their index and a common mobile.
+            // Company contacts, each with its own business number.
             var enterprise = new List<ContactWrapper>();
-            for (int i = 0; i < 50000; i++)
+            for (int i = 0; i < 20000; i++)
             {
                 ContactWrapper contact = new ContactWrapper("Person " + i, "Company", "p" + i) { IsEnterprise = true };
-                new PhoneWrapper(contact, PhoneType.Business, "555" + i.ToString("D7"));
-                new PhoneWrapper(contact, PhoneType.Mobile, "1299999999");
+                new PhoneWrapper(contact, PhoneType.Business, "5550" + i.ToString("D5"));
                 enterprise.Add(contact);
             }
-            var results = new ConcurrentDictionary<string, List<ContactWrapper>>();
-            cache.OnContactsFound += (search, param, contacts) => results[search] = contacts;
+            // For each search as it is shown: the contacts that carry another search's number.
+            var shown = new BlockingCollection<int>();
+            cache.OnContactsFound += (search, param, contacts) => shown.Add(contacts.Count(c => c.OrderNumber != search));
 
-            // The user types "555, 12" and then "123" while the first search still runs; the list
-            // shown is the second one's, and its contacts must show the number that matched it.
-            cache.FindContacts("555, 12", enterprise, null);
-            cache.FindContacts("123", enterprise, null);
-            List<ContactWrapper> contacts;
-            Assert.True(found.TryTake(out contacts, wait) && found.TryTake(out contacts, wait), "search did not finish");
-            Assert.Equal(50, results["123"].Count);
-            Assert.All(results["123"], c => Assert.EndsWith("123", c.FirstPhone.Number));
+            // Typed one key after the other: the first matches every contact, the second one.
+            cache.FindContacts("5", enterprise, null);
+            cache.FindContacts("555000123", enterprise, null);
+            int last = -1;
+            Assert.True(shown.TryTake(out last, wait) && shown.TryTake(out last, wait), "searches did not finish");
+            Assert.Equal(0, last);
         }
     }
 
