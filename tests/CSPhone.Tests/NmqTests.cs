@@ -28,7 +28,7 @@ namespace CSPhone.Tests
         private static readonly TimeSpan wait = TimeSpan.FromSeconds(20);
         private readonly UiThread context = new UiThread();
         private NMQServer server;
-        private readonly NMQClient client;
+        private NMQClient client;
         private string clientKey;
         private readonly BlockingCollection<KeyValuePair<string, ProtoNotification>> serverReceived = new BlockingCollection<KeyValuePair<string, ProtoNotification>>();
         private readonly BlockingCollection<ProtoNotification> clientReceived = new BlockingCollection<ProtoNotification>();
@@ -108,6 +108,26 @@ namespace CSPhone.Tests
             do Assert.True(clientStates.TryTake(out state, wait), "client did not reconnect"); while (state != "Disconnected");
             do Assert.True(clientStates.TryTake(out state, wait), "client did not reconnect"); while (state != "Connected");
             TelLinkIsHandedToTheTray();
+        }
+
+        [Fact]
+        public void ClientIsDisposedOnTheUiThreadWhenTheTrayStops()
+        {
+            // As a handler on the UI thread that gives up once the tray has gone.
+            NMQClient leaving = client;
+            client = null;
+            Exception error = null;
+            var disposed = new ManualResetEventSlim();
+            leaving.OnStateChanged += state => {
+                if (state != "Disconnected" || disposed.IsSet) return;
+                try { leaving.Dispose(); } catch (Exception e) { error = e; }
+                disposed.Set();
+            };
+            server.Dispose();
+            server = null;
+            // Less than the 20 s after which UiThread gives up on a Send, which would end a deadlock.
+            Assert.True(disposed.Wait(TimeSpan.FromSeconds(10)), "Dispose did not return");
+            Assert.Null(error);
         }
 
         [Fact]

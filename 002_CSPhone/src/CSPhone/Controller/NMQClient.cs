@@ -289,7 +289,9 @@ namespace CSPhone.Controller
                         // retries after the backoff.
                         Int32.TryParse(SettingsContainer.GetSetting(SettingType.Base_Port, true), out _port);
                         log.Info("Client try to connect to server on port " + _port);
-                        context.Send(param => {
+                        // Posted, not sent: this thread holds the lock, and a handler or Dispose on
+                        // the context's thread waiting for it would never let a Send return.
+                        context.Post(param => {
                             if (OnStateChanged != null) {
                                 OnStateChanged(param.ToString());
                             }
@@ -362,7 +364,7 @@ namespace CSPhone.Controller
                     socket = null;
                     Connected = false;
                     log.Info("Client " + ProcessID + " disconnected");
-                    context.Send(param => {
+                    context.Post(param => {
                         if (OnStateChanged != null) {
                             OnStateChanged(param.ToString());
                         }
@@ -391,8 +393,11 @@ namespace CSPhone.Controller
                 poller.Pulse.Set();
                 Thread.Sleep(0);
                 Thread.Sleep(0);
-                socket.Dispose();
-                poller.Dispose();
+                // Between passes the connection loop has already closed them and dropped the socket.
+                if (!disposed) {
+                    socket.Dispose();
+                    poller.Dispose();
+                }
                 disposed = true;
             }
             log.Debug("Disposed");
