@@ -81,6 +81,7 @@ namespace CSPhone.Controller {
             poller.AddSocket(socket); 
             logger.Debug("Starting server "+ProcessID);
             Thread th = new Thread(new ThreadStart(DoWork));
+            th.IsBackground = true;
             th.Start();
         }
         public void Dispose() {
@@ -88,18 +89,18 @@ namespace CSPhone.Controller {
             // The STOP messages go out while the socket is still open. Polling is stopped only
             // after that, and the socket is closed last.
             lock (this) {
-                lock (syncRespondents) {
-                    List<string> toRemove = new List<string>();
-                    foreach (string clientKey in respondents.Keys) {
-                        SendMessageWithType(clientKey, NMQMessageType.STOP);
-                        toRemove.Add(clientKey);
-                    }
-                    RemoveRespondents(toRemove);
-                }
-                shouldStopProcess = true;
-                // Taking the poller lock waits until the current Poll has returned, so
-                // ClearSockets never runs during a poll.
+                // Taking the poller lock waits until the current Poll has returned, so neither the
+                // STOP messages nor ClearSockets run during a poll.
                 lock (poller) {
+                    lock (syncRespondents) {
+                        List<string> toRemove = new List<string>();
+                        foreach (string clientKey in respondents.Keys) {
+                            SendMessageWithType(clientKey, NMQMessageType.STOP);
+                            toRemove.Add(clientKey);
+                        }
+                        RemoveRespondents(toRemove);
+                    }
+                    shouldStopProcess = true;
                     poller.ClearSockets();
                 }
                 socket.Close();
@@ -164,6 +165,9 @@ namespace CSPhone.Controller {
                             lastCheck = now;
                         }
                     }
+                    // Out of the poller lock for a moment, so a send or Dispose waiting for it gets
+                    // its turn before the next Poll takes it again.
+                    Thread.Sleep(1);
                 }
             } catch (Exception e) {
                 logger.WarnException("Exception handling clients connections loop", e);
@@ -218,7 +222,9 @@ namespace CSPhone.Controller {
                     // After a STOP the client is removed, but the STOP itself is still forwarded
                     // to OnReceive below.
                     if (messageType == NMQMessageType.STOP) {
-                        RemoveRespondents(new List<string>() { clientKey });
+                        lock (syncRespondents) {
+                            RemoveRespondents(new List<string>() { clientKey });
+                        }
                     }
                     if (messageType == NMQMessageType.INIT) {
                         SendMessageWithType(clientKey, NMQMessageType.ACKN);
@@ -349,12 +355,18 @@ namespace CSPhone.Controller {
                 ZmqMessage msg = new ZmqMessage();
                 msg.Push(ntfy.ToByteArray());
                 msg.Push(Encoding.UTF8.GetBytes(NMQMessageType.NTFY.ToString()));
-                // The identity lookup here is done without syncRespondents. An unknown or already
-                // removed key throws, and the catch below logs it.
-                msg.Push(respondents[clientKey]);
-                SendStatus status = socket.SendMessage(msg);
-                if (status != SendStatus.Sent) {
-                    logger.Warn("Cannot send NTFY message to " + clientKey + ": " + status.ToString());
+                // Pulse ends the current Poll, and the poller lock keeps the socket off the polling
+                // thread while this sends. An unknown or already removed key throws, and the catch
+                // below logs it.
+                poller.Pulse.Set();
+                lock (poller) {
+                    lock (syncRespondents) {
+                        msg.Push(respondents[clientKey]);
+                        SendStatus status = socket.SendMessage(msg);
+                        if (status != SendStatus.Sent) {
+                            logger.Warn("Cannot send NTFY message to " + clientKey + ": " + status.ToString());
+                        }
+                    }
                 }
             } catch (Exception ex) {
                 logger.ErrorException("Cannot send NTFY message", ex);
@@ -365,19 +377,23 @@ namespace CSPhone.Controller {
             try {
                 StringBuilder b = new StringBuilder();
                 b.Append("Server send to ALL: ");
-                lock (syncRespondents) {
-                    foreach (string clientKey in respondents.Keys) {
-                        b.Append(clientKey + " ");
-                        ZmqMessage msg = new ZmqMessage();
-                        msg.Push(ntfy.ToByteArray());
-                        msg.Push(Encoding.UTF8.GetBytes(NMQMessageType.NTFY.ToString()));
-                        msg.Push(respondents[clientKey]);
-                        SendStatus status = socket.SendMessage(msg);
-                        if (status != SendStatus.Sent) {
-                            logger.Warn("Cannot send NTFY message to " + clientKey + ": " + status.ToString());
+                // As in SendNotification: the socket is used only under the poller lock.
+                poller.Pulse.Set();
+                lock (poller) {
+                    lock (syncRespondents) {
+                        foreach (string clientKey in respondents.Keys) {
+                            b.Append(clientKey + " ");
+                            ZmqMessage msg = new ZmqMessage();
+                            msg.Push(ntfy.ToByteArray());
+                            msg.Push(Encoding.UTF8.GetBytes(NMQMessageType.NTFY.ToString()));
+                            msg.Push(respondents[clientKey]);
+                            SendStatus status = socket.SendMessage(msg);
+                            if (status != SendStatus.Sent) {
+                                logger.Warn("Cannot send NTFY message to " + clientKey + ": " + status.ToString());
+                            }
                         }
-                    }
 
+                    }
                 }
                 b.Append("NTFY: " + VerboseNTFY(ntfy));
                 logger.Debug(b.ToString());
