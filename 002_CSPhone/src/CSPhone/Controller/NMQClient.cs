@@ -64,6 +64,7 @@ namespace CSPhone.Controller
             log.Debug("Starting client " + ProcessID);
 
             Thread td = new Thread(DoWork);
+            td.IsBackground = true;
             td.Start();
         }
         public void SendInitForReconnect() {
@@ -303,6 +304,11 @@ namespace CSPhone.Controller
                         exponentionalTimeoutStep = Math.Min(exponentionalTimeoutStep + 1, 6);
                         
                         log.Trace("Recreate socket and poller to clean up connection");
+                        // Only the constructor's pair is still open here; later passes closed theirs.
+                        if (socket != null) {
+                            socket.Dispose();
+                            poller.Dispose();
+                        }
                         socket = ctx.CreateSocket(SocketType.DEALER);
                         socket.Linger = TimeSpan.Zero;
                         socket.ReceiveReady += socket_ReceiveReady;
