@@ -300,18 +300,20 @@ namespace CSPhone.Tests
         {
             LogInActive(BobDid, BobPin);
             MakePhoneManager("p102");
-            // As MainWindow: transfer, then Complete; a Complete while the sequence runs is refused.
-            context.Run(() => { pm.TransferToWithName("103", "Carol Cole"); pm.CompleteTransfer(); });
-            Until(() => Responses().Length == 2, "the sequence's response");
+            // As MainWindow: transfer, then Complete; another transfer or a Complete while the
+            // sequence runs is refused, and none of its keys reach the phone.
+            context.Run(() => { pm.TransferToWithName("103", "Carol Cole"); pm.TransferTo("101"); pm.CompleteTransfer(); });
+            Until(() => Responses().Length == 3, "the sequence's response");
             Assert.Equal("Another request to the phone is still running.", Responses()[0].comment);
+            Assert.Equal("Another request to the phone is still running.", Responses()[1].comment);
             // One response for the whole sequence, after its last step.
-            Assert.True(Responses()[1].success, Responses()[1].comment);
+            Assert.True(Responses()[2].success, Responses()[2].comment);
             Assert.Equal(new[] { "Key:Soft4", "Key:KeyPad1", "Key:KeyPad0", "Key:KeyPad3", "Key:Soft1" },
                 Commands("p102").Select(c => (string)c["command"]));
 
             context.Run(() => pm.CompleteTransfer());
-            Until(() => Responses().Length == 3, "Complete's response");
-            Assert.True(Responses()[2].success, Responses()[2].comment);
+            Until(() => Responses().Length == 4, "Complete's response");
+            Assert.True(Responses()[3].success, Responses()[3].comment);
             Assert.Equal("Key:Soft4", (string)Commands("p102").Last()["command"]);
         }
 

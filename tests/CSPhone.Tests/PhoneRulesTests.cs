@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using CSPhone.Common;
 using CSPhone.Controller;
 using Xunit;
 
@@ -25,6 +26,23 @@ namespace CSPhone.Tests
         public void DefaultRulesRejectNumber(string typed)
         {
             Assert.Equal("", PhoneManager.NormalizePhoneNoException(typed));
+        }
+
+        [Fact]
+        public void RuleWithSpacesAroundTheEqualsSignMatches()
+        {
+            // The drop rules, compiled once on first use (no other test uses them), with the
+            // extension rule written as "^[0-9]{3,6}$ = END".
+            string rules = SettingsContainer.GetDefaultSetting(SettingType.DaDNormalizationRules);
+            SettingsContainer.SetSetting(SettingType.DaDNormalizationRules, rules.Replace("^[0-9]{3,6}$=END", "^[0-9]{3,6}$ = END"));
+            try
+            {
+                Assert.Equal("4321", PhoneManager.DaDNormalizePhoneNoException("4321"));
+            }
+            finally
+            {
+                SettingsContainer.SetSetting(SettingType.DaDNormalizationRules, rules);
+            }
         }
     
         /// <summary>PlaceCall refuses, through OnOperationResponse, a number the rules reject and a phone model it has no command for.</summary>

@@ -296,8 +296,9 @@ namespace CSPhone.Controller
 				// A WebException gets exactly one retry, after a one second pause. The retry is
 				// posted back through the context so SendRequest runs on the owning thread. It
 				// passes retry=true so it gets past the in-progress guard, which is still set. A
-				// second failure is reported to the caller instead of retried.
-				if(!reqstate.retry) {
+				// second failure, or a request that Dispose aborted, is reported to the caller
+				// instead of retried.
+				if(!reqstate.retry && e_.Status != WebExceptionStatus.RequestCanceled) {
 					logger.Warn("Retry due to an error from phone <" + address + ">: " + e_.Message);
 					Thread.Sleep(1 /*sec*/ * 1000);
 
@@ -353,6 +354,7 @@ namespace CSPhone.Controller
 					}
 				}
 			} catch(Exception e) {
+				reqstate.ResponseStream.Close();
 				lock(this) {
 					requests.Remove(reqstate);
 				}
@@ -428,7 +430,7 @@ namespace CSPhone.Controller
 			{
 				if( !String.IsNullOrWhiteSpace(match) ) {
 					_match = match.Trim();
-					_regexp = new Regex(match);
+					_regexp = new Regex(_match);
 				}
 				if( !String.IsNullOrWhiteSpace(repl) ) {
 					_repl = repl.Trim();
@@ -873,6 +875,15 @@ namespace CSPhone.Controller
 		#region PlaceTransfer
 
 		private void PlaceTransferSendRequest(string name, string phoneNumberToCall) {			
+			// While another request runs the transfer key would be refused, so its digits and
+			// confirm key must not be queued behind that request either.
+			if(requestInProgress) {
+				if(OnOperationResponse != null) {
+					OnOperationResponse( new PhoneManagerState(false, "Another request to the phone is still running.") );
+				}
+				return;
+			}
+
 			// Only the part before the first pause is sent for a transfer. The digits after it are
 			// discarded, because each digit becomes a separate keypress.
 			string realPhoneNumbber = phoneNumberToCall.Replace('p', ',').Replace('P', ',');
