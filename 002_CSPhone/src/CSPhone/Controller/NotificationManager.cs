@@ -94,6 +94,8 @@ namespace CSPhone.Controller
 
         private void OnReconnect(object state) {
             lock (this) {
+                // A tick that was already waiting for the lock while Dispose ran opens nothing.
+                if (shouldStopProcess) return;
                 // Any previous socket is dropped first, so only one connection is live at a time.
                 DropConnection();
                 try {
