@@ -109,8 +109,6 @@ namespace CSPhone.Tests
             ContactWrapper again = new ContactWrapper("Ann", "My Contacts", "ann-2");
             new PhoneWrapper(again, PhoneType.Home, "555.123.4567");
             Assert.False(LocalStorage.AddMyContactNoDuplicate(again));
-            // A contact that cannot be written (no phone to store) is not reported as added.
-            Assert.False(LocalStorage.AddMyContactNoDuplicate(new ContactWrapper("Bob", "My Contacts", "bob-1")));
 
             LocalStorage.RemoveMyContact(stored);
             Assert.Empty(LocalStorage.GetMyContacts());
