@@ -125,6 +125,9 @@ namespace CSPhone.Tests
             };
             server.Dispose();
             server = null;
+            // Handlers run in the order added, so the state is taken before the one above disposes.
+            string state;
+            do Assert.True(clientStates.TryTake(out state, wait), "client did not disconnect"); while (state != "Disconnected");
             // Less than the 20 s after which UiThread gives up on a Send, which would end a deadlock.
             Assert.True(disposed.Wait(TimeSpan.FromSeconds(10)), "Dispose did not return");
             Assert.Null(error);

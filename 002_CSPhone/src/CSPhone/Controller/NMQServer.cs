@@ -89,8 +89,9 @@ namespace CSPhone.Controller {
             // The STOP messages go out while the socket is still open. Polling is stopped only
             // after that, and the socket is closed last.
             lock (this) {
-                // Taking the poller lock waits until the current Poll has returned, so neither the
-                // STOP messages nor ClearSockets run during a poll.
+                // Pulse ends the current Poll, and taking the poller lock waits until it has
+                // returned, so neither the STOP messages nor ClearSockets run during a poll.
+                poller.Pulse.Set();
                 lock (poller) {
                     lock (syncRespondents) {
                         List<string> toRemove = new List<string>();
