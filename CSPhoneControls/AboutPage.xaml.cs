@@ -17,7 +17,7 @@ namespace CSPhoneControls
         {
             get
             {
-                return (" About " + CSPhoneSettings.SettingsMain.Label["AppFullName"]);
+                return " About " + CSPhoneSettings.SettingsMain.Label["AppFullName"];
             }
         }
 
@@ -26,7 +26,7 @@ namespace CSPhoneControls
         {
             get
             {
-                return (CSPhoneSettings.SettingsMain.Label["TextAbout"]);
+                return CSPhoneSettings.SettingsMain.Label["TextAbout"];
             }
         }
 
@@ -34,7 +34,7 @@ namespace CSPhoneControls
         {
             get
             {
-                return (CSPhoneSettings.SettingsMain.Label["Email"]);
+                return CSPhoneSettings.SettingsMain.Label["Email"];
             }
         }
 

@@ -11,7 +11,7 @@ namespace CSPhoneControls
         {
             get
             {
-                return (AddEditContactView);
+                return AddEditContactView;
             }
         }
 

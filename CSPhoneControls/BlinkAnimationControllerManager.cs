@@ -19,7 +19,7 @@ namespace CSPhoneControls
         /// <summary>
         /// Defaults to 0 until the animation starts driving it.
         /// </summary>
-        public static readonly DependencyProperty BlinkOpacityProperty = DependencyProperty.Register("BlinkOpacity", typeof(double), typeof(BlinkAnimationControllerManager), new UIPropertyMetadata((double)(0d), new PropertyChangedCallback(ChangedCallBack)));
+        public static readonly DependencyProperty BlinkOpacityProperty = DependencyProperty.Register("BlinkOpacity", typeof(double), typeof(BlinkAnimationControllerManager), new UIPropertyMetadata(0d, new PropertyChangedCallback(ChangedCallBack)));
 
         private BlinkAnimationControllerManager()
         {

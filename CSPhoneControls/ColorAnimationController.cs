@@ -10,14 +10,14 @@ namespace CSPhoneControls {
         private int _blinkstate;
         public Brush LightBlinkingBrush {
             get {
-                return (blinkingColors[_blinkstate]);
+                return blinkingColors[_blinkstate];
             }
         }
         public Brush DarkBlinkingBrush {
             get {
                 // Dark takes the brush half the array further on, so with four brushes state 1
                 // pairs index 1 with index 3. The state must stay below half the length.
-                return (blinkingColors[(_blinkstate + (blinkingColors.Length / 2))]);
+                return blinkingColors[_blinkstate + blinkingColors.Length / 2];
             }
         }
         private Brush[] blinkingColors = new Brush[] {

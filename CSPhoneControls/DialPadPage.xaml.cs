@@ -54,7 +54,7 @@ namespace CSPhoneControls
         #region phone number handling
         public bool IsPhoneNumberValid {
             get {
-                return (_IsPhoneNumberValid);
+                return _IsPhoneNumberValid;
             }
         }
 
@@ -82,7 +82,7 @@ namespace CSPhoneControls
 
         public string PhoneNumber {
             get {
-                return (_phoneNumber);
+                return _phoneNumber;
             }
             set {
                 if (_phoneNumber != value) {

@@ -9,7 +9,7 @@ namespace CSPhoneControls {
     public partial class DialPadWindow : Window {
         public DialPadPage DialPadPage {
             get {
-                return (DialPadView);
+                return DialPadView;
             }
         }
         public DialPadWindow() {

@@ -9,7 +9,7 @@ namespace CSPhoneControls {
     public partial class DropWindow : Window {
         public DropPage DropPage {
             get {
-                return (DropView);
+                return DropView;
             }
         }
         public DropWindow() {

@@ -145,7 +145,7 @@ namespace CSPhoneControls
                         CallToPhone ctp = item as CallToPhone;
                         // This relies on the item template nesting the Button in a DockPanel
                         // inside the AnimatedBorder. Changing that nesting breaks the lookup.
-                        var animatedControl = (((sender as Button).Parent as DockPanel).Parent) as Border;
+                        var animatedControl = ((sender as Button).Parent as DockPanel).Parent as Border;
                         // This page only adds to the list and never removes from it.
                         deletedCallsList.Add(ctp);
                         StartCloseAnimation(animatedControl, ctp);

@@ -66,7 +66,7 @@ namespace CSPhoneControls
             List<ContactWrapper> contactsSorted = enterpriseContactList.ToList<ContactWrapper>();
 
             if (sortTiledViewBy == 0)
-                contactsSorted.Sort((contact1, contact2) => (contact1.FirstPhone.Ext.CompareTo(contact2.FirstPhone.Ext)));
+                contactsSorted.Sort((contact1, contact2) => contact1.FirstPhone.Ext.CompareTo(contact2.FirstPhone.Ext));
             if (sortTiledViewBy == 1)
                 contactsSorted.Sort((contact1, contact2) =>
                                 {
@@ -366,7 +366,7 @@ namespace CSPhoneControls
             }
         }
         public bool HaveRingingPhones { get { return _ringingPhones != 0; } }
-        public bool HaveVoiceMail { get { return (NewVoicemail + NewUrgentVoicemail != 0); } }
+        public bool HaveVoiceMail { get { return NewVoicemail + NewUrgentVoicemail != 0; } }
         /// <summary>
         /// Urgent count first, then normal. For example, 1 urgent and 3 normal give "1/3 new", and
         /// both zero give "No new".
@@ -1238,7 +1238,7 @@ namespace CSPhoneControls
         }
         private void Thumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            GridViewColumnHeader h = ((e.OriginalSource as Thumb).TemplatedParent as GridViewColumnHeader);
+            GridViewColumnHeader h = (e.OriginalSource as Thumb).TemplatedParent as GridViewColumnHeader;
             if (h != null)
             {
                 // Minimum widths while a column is dragged: 60 for the name column and 150 for the
