@@ -118,15 +118,15 @@ namespace CSPhoneControls
                 }
             }
             if (fullReplace) {
-                string signer; string digits;string extension;string digitswithawhat;
-                bool validNumberFound = PhoneManager.DaDParseDroppedObject(oldText, out signer, out digits, out extension, out digitswithawhat);
-                // A parsed number is set and called at once, a signer alone opens the drop pane,
+                string totalText; string digits;string singleName;string firstLine;
+                bool validNumberFound = PhoneManager.DaDParseDroppedObject(oldText, out totalText, out digits, out singleName, out firstLine);
+                // A parsed number is set and called at once, other text alone opens the drop pane,
                 // and otherwise the user gets a message.
                 if (validNumberFound && (!String.IsNullOrEmpty(digits))) {
                     PhoneNumber = digits;
                     CallNumber_Click(null, null);
-                } else if (validNumberFound  && !String.IsNullOrEmpty(signer)) {
-                    if (ShowDropPad != null) ShowDropPad(signer, false);
+                } else if (validNumberFound  && !String.IsNullOrEmpty(totalText)) {
+                    if (ShowDropPad != null) ShowDropPad(totalText, false);
                 } else if (ShowMessage != null) {
                     ShowMessage("The text you have dropped contains no valid phone number.");
                 }
@@ -213,13 +213,13 @@ namespace CSPhoneControls
         }
 
         private void mPhoneNumber_Drop(object sender, DragEventArgs e) {
-            string extension;string digits;string signer;string digitswithawhat;
-            bool validNumberFound = PhoneManager.DaDParseDroppedObject(e.Data, out signer, out digits, out extension, out digitswithawhat);
+            string singleName;string digits;string totalText;string firstLine;
+            bool validNumberFound = PhoneManager.DaDParseDroppedObject(e.Data, out totalText, out digits, out singleName, out firstLine);
             if (validNumberFound && (!String.IsNullOrEmpty(digits))) {
                 PhoneNumber = digits;
                 CallNumber_Click(null, null);
-            } else if (validNumberFound && !String.IsNullOrEmpty(signer)) {
-                if (ShowDropPad != null) ShowDropPad(signer, true);
+            } else if (validNumberFound && !String.IsNullOrEmpty(totalText)) {
+                if (ShowDropPad != null) ShowDropPad(totalText, true);
             } else if (ShowMessage != null) {
                 ShowMessage("The text you have dropped contains no valid phone number.");
             }

@@ -1613,26 +1613,26 @@ namespace CSPhoneControls
 
         private void Drop_Drop(object sender, DragEventArgs e)
         {
-            String o, c, a, raw;
-            // The first non-empty value of c, a and raw decides the action. If parsing fails, o
-            // can still fill the search field.
-            if (PhoneManager.DaDParseDroppedObject(e.Data, out raw, out c, out a, out o))
+            String firstLine, singleNumber, singleName, totalText;
+            // The first non-empty value of singleNumber, singleName and totalText decides the action.
+            // If parsing fails, firstLine can still fill the search field.
+            if (PhoneManager.DaDParseDroppedObject(e.Data, out totalText, out singleNumber, out singleName, out firstLine))
             {
-                if (!String.IsNullOrWhiteSpace(c))
+                if (!String.IsNullOrWhiteSpace(singleNumber))
                 {
                     // mSearchCall_Click clears the search field, so the dropped number is written
                     // back afterwards. Nothing is dialled without a CallNumber handler.
-                    mSearchField.Text = c;
+                    mSearchField.Text = singleNumber;
                     mSearchCall_Click(null, null);
-                    mSearchField.Text = c;
+                    mSearchField.Text = singleNumber;
                 }
-                else if (!String.IsNullOrWhiteSpace(a))
+                else if (!String.IsNullOrWhiteSpace(singleName))
                 {
-                    mSearchField.Text = a;
+                    mSearchField.Text = singleName;
                 }
-                else if (!String.IsNullOrWhiteSpace(raw))
+                else if (!String.IsNullOrWhiteSpace(totalText))
                 {
-                    ShowDropPad(raw);
+                    ShowDropPad(totalText);
                 }
                 else
                 {
@@ -1642,9 +1642,9 @@ namespace CSPhoneControls
             }
             else
             {
-                if (!String.IsNullOrWhiteSpace(o))
+                if (!String.IsNullOrWhiteSpace(firstLine))
                 {
-                    mSearchField.Text = o;
+                    mSearchField.Text = firstLine;
                 }
                 else
                 {
