@@ -111,10 +111,10 @@ namespace CSPhoneControls
         /// characters follow it in the formatted text.
         /// </summary>
         private void changeTextAndSetCaret(int ci,string oldText, bool fullReplace = false ) {
-            int irrelevantCount = 0;
+            int dialableAfterCaret = 0;
             for (int i = oldText.Length - 1; i >= 0; i--) {
                 if (!digitsonly.IsMatch(oldText[i].ToString()) && i >= ci) {
-                    irrelevantCount++;
+                    dialableAfterCaret++;
                 }
             }
             if (fullReplace) {
@@ -139,21 +139,21 @@ namespace CSPhoneControls
                 }
             }
             //count relevant characters
-            int irrelevantCount2 = 0;
+            int dialableAfterNewCaret = 0;
             // If formatting turns 1234 with the caret at 2 into 12-34, two dialable characters
             // follow, so the caret lands at 3. A count of zero puts it at the end.
-            int ci2 = _phoneNumber.Length;
+            int newCaret = _phoneNumber.Length;
             for (int i = _phoneNumber.Length - 1; i >= 0; i--) {
-                ci2 = i + 1;
-                if (irrelevantCount2 >= irrelevantCount) break;
+                newCaret = i + 1;
+                if (dialableAfterNewCaret >= dialableAfterCaret) break;
                 if (!digitsonly.IsMatch(_phoneNumber[i].ToString())) {
-                    irrelevantCount2++;
+                    dialableAfterNewCaret++;
                 }
-                ci2 = i;
-                if (irrelevantCount2 >= irrelevantCount) break;
+                newCaret = i;
+                if (dialableAfterNewCaret >= dialableAfterCaret) break;
             }
             mPhoneNumber.Text = _phoneNumber;
-            mPhoneNumber.CaretIndex = ci2;
+            mPhoneNumber.CaretIndex = newCaret;
             string displayNoExceptions = PhoneManager.DisplayPhoneNoException(
                             PhoneManager.NormalizePhoneNoException(this.PhoneNumber));
             _IsPhoneNumberValid = !String.IsNullOrEmpty(displayNoExceptions);
