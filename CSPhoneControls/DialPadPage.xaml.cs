@@ -75,9 +75,7 @@ namespace CSPhoneControls
                     }
                 }
             }
-            int caretIndex = mPhoneNumber.CaretIndex;
-            string oldText = mPhoneNumber.Text;
-            changeTextAndSetCaret(caretIndex,oldText,fullReplace);
+            changeTextAndSetCaret(mPhoneNumber.CaretIndex,mPhoneNumber.Text,fullReplace);
         }
 
         public string PhoneNumber {
