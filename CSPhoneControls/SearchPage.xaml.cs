@@ -165,10 +165,10 @@ namespace CSPhoneControls
         {
             // The delegate is copied so that an unsubscribe between the check and the call cannot
             // null it.
-            var args = PropertyChanged;
+            var handler = PropertyChanged;
 
-            if (args != null)
-                args(this, new PropertyChangedEventArgs(name));
+            if (handler != null)
+                handler(this, new PropertyChangedEventArgs(name));
         }
 
         public void SetFilteredPhones(List<string> filteredPhones)
