@@ -31,7 +31,7 @@ namespace CSPhoneControls
                 _callingDispatcherThread = Dispatcher.CurrentDispatcher;
             }
 
-            BlinkAnimationControllerManager.GetInstance().BlinkOpacityChangedEvent += BlinkAnimationControllerManager_testEvent;
+            BlinkAnimationControllerManager.GetInstance().BlinkOpacityChangedEvent += BlinkAnimationControllerManager_BlinkOpacityChangedEvent;
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace CSPhoneControls
             return new BlinkAnimationController();
         }
 
-        private void BlinkAnimationControllerManager_testEvent(double blinkOpacityNewValue)
+        private void BlinkAnimationControllerManager_BlinkOpacityChangedEvent(double blinkOpacityNewValue)
         {
             // The new value is stored only while something listens to PropertyChanged. Otherwise
             // the update is dropped.

@@ -31,7 +31,7 @@ namespace CSPhoneControls {
         private ColorAnimationController() {
             _callingDispatcherThread = Dispatcher.CurrentDispatcher;
             ColorAnimationControllerManager.GetInstance().ColorChangedEvent +=
-                new ColorAnimationControllerManager.ColorChangedHandler(ColorAnimationControllerManager_testEvent);
+                new ColorAnimationControllerManager.ColorChangedHandler(ColorAnimationControllerManager_ColorChangedEvent);
         }
         /// <summary>
         /// Each call builds a new controller with its own subscription to the shared manager;
@@ -43,7 +43,7 @@ namespace CSPhoneControls {
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        void ColorAnimationControllerManager_testEvent(object colorNewValue) {
+        void ColorAnimationControllerManager_ColorChangedEvent(object colorNewValue) {
             if ((PropertyChanged != null) && (_callingDispatcherThread != null)) {
                 // Posted to the creating thread's dispatcher so the state and both notifications
                 // change there. Values that are not an int are ignored.
