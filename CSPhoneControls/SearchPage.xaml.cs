@@ -108,23 +108,23 @@ namespace CSPhoneControls
                                                              contact1.FirstPhone.Ext.CompareTo(contact2.FirstPhone.Ext));
 
             bool move = false;
-            var enumerator = contactsSorted.GetEnumerator();
-            var enumerator2 = enterpriseContactList.GetEnumerator();
+            var sortedEnumerator = contactsSorted.GetEnumerator();
+            var liveEnumerator = enterpriseContactList.GetEnumerator();
 
             while (true)
             {
                 // The sorted copy is compared with the live collection position by position. Any
                 // differing item, or one sequence ending before the other, sets move.
-                if (enumerator.Current != enumerator2.Current)
+                if (sortedEnumerator.Current != liveEnumerator.Current)
                     move = true;
 
-                bool last1 = enumerator.MoveNext();
-                bool last2 = enumerator2.MoveNext();
+                bool hasSorted = sortedEnumerator.MoveNext();
+                bool hasLive = liveEnumerator.MoveNext();
 
-                if (last1 != last2)
+                if (hasSorted != hasLive)
                     move = true;
 
-                if (!last1 || !last2)
+                if (!hasSorted || !hasLive)
                     break;
             }
 
