@@ -604,7 +604,6 @@ namespace CSPhoneControls
             else
             {
                 // Added at the end or at the begining, so we need to iter throug whole sorted list
-                before = null;
                 before = favoriteContactList.FirstOrDefault(a => a.FavoriteOrder.CompareTo(c.FavoriteOrder) > 0);
                 if (before != null)
                     favoriteContactList.Insert(favoriteContactList.IndexOf(before), c);
