@@ -760,15 +760,15 @@ namespace CSPhoneControls
                         oldGroups = groups;
                         groups = new Dictionary<string,ContactGroup>();
                         /* Add My Group */
-                        Boolean openContacts2 = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups, false);
+                        Boolean openMyGroup = SettingsContainer.GetSettingBool(SettingType.AutoOpenContactGroups, false);
                         // "My Contacts" is always recreated first after a Reset, so it heads the
                         // list even when it has no contacts yet.
                         ContactGroup myGroup = new ContactGroup("My Contacts", false);
                         myGroup.IsMyContact = true;
-                        myGroup.IsExpanded = openContacts2;
-                        ContactGroup oldG2;
-                        if (oldGroups.TryGetValue("My Contacts", out oldG2))
-                            myGroup.IsExpanded = oldG2.IsExpanded;
+                        myGroup.IsExpanded = openMyGroup;
+                        ContactGroup oldMyGroup;
+                        if (oldGroups.TryGetValue("My Contacts", out oldMyGroup))
+                            myGroup.IsExpanded = oldMyGroup.IsExpanded;
                         groups.Add(myGroup.Name, myGroup);
                         if (IsContactOrGroupVisible(myGroup))
                             groupedContactList.Add(myGroup);
@@ -1255,10 +1255,10 @@ namespace CSPhoneControls
             LocalStorage.UpdateRecentCall(name, datetime);
             // DateAndTime serves as a recent call's identity. Every entry with this timestamp is
             // renamed.
-            var changed = recentCallsList.Where(x => x.DateAndTime.Equals(datetime));
-            foreach (ContactWrapper i in changed) {i.Name = name;}
-            var changed2 = groupedRecentCallsList.Where(x => x is RecentCall && (x as RecentCall).DateAndTime.Equals(datetime));
-            foreach (ContactWrapper i in changed2) { i.Name = name; }
+            var changedRecents = recentCallsList.Where(x => x.DateAndTime.Equals(datetime));
+            foreach (ContactWrapper i in changedRecents) {i.Name = name;}
+            var changedGrouped = groupedRecentCallsList.Where(x => x is RecentCall && (x as RecentCall).DateAndTime.Equals(datetime));
+            foreach (ContactWrapper i in changedGrouped) { i.Name = name; }
         }
 
         public void AddRecentCall(String name, String number, DateTime datetime, Boolean incoming)
