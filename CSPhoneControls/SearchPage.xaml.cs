@@ -184,7 +184,7 @@ namespace CSPhoneControls
         {
             // The group headers are captured before the lists are cleared, so a rebuilt date group
             // keeps its expanded or collapsed state.
-            var oldGroups = groupedRecentCallsList.Where(group => group.IsGroup).ToList();
+            var oldRecentGroups = groupedRecentCallsList.Where(group => group.IsGroup).ToList();
             recentCallsList.Clear();
             groupedRecentCallsList.Clear();
 
@@ -203,7 +203,7 @@ namespace CSPhoneControls
                     // adjacent. If a group name appears again after another group, it gets a
                     // second header.
                     ContactGroup newGroup = new ContactGroup(recent.GroupName, true);
-                    ContactGroup oldGroup = oldGroups.FirstOrDefault(group => group.GroupName.Equals(recent.GroupName)) as ContactGroup;
+                    ContactGroup oldGroup = oldRecentGroups.FirstOrDefault(group => group.GroupName.Equals(recent.GroupName)) as ContactGroup;
                     // A saved state wins. Otherwise a new group is open when openRecents is set,
                     // or when it is the first group and openRecentsFirstGroup is set (&& binds
                     // tighter than ||).
