@@ -213,7 +213,7 @@ namespace CSPhone.Model
         {
             get
             {
-                // The digest covers Name plus each phone's TypeInt and Number in PhoneType order,
+                // The digest covers Name plus each phone's TypeString and Number in PhoneType order,
                 // so a change to the group, chat address or any flag leaves it unchanged. It comes
                 // out as 32 lowercase hex characters, two for each of the 16 MD5 bytes.
                 if (hashNeedsToBeUpdated)
@@ -222,7 +222,7 @@ namespace CSPhone.Model
                     sb.Append(Name);
                     foreach (PhoneWrapper pw in Phones.Values)
                     {
-                        sb.Append(pw.TypeInt);
+                        sb.Append(pw.TypeString);
                         sb.Append(pw.Number);
                     }
                    

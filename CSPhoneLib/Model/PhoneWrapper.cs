@@ -22,10 +22,10 @@ namespace CSPhoneLib.Model
             { 
                 _phoneType = value;
                 OnPropertyChanged("Type");
-                OnPropertyChanged("TypeInt");
+                OnPropertyChanged("TypeString");
             } 
         }
-        public string TypeInt { get { return Type.ToString(); } }
+        public string TypeString { get { return Type.ToString(); } }
         public string Puid { get { return _puid; } set { _puid = value; } }
         private string _puid = "";
         public PhoneStatusType PhoneStatus
