@@ -79,7 +79,7 @@ namespace CSPhone.Model
         /// there is a choice. The empty dictionary is one instance kept by this contact, and
         /// callers must not add to it.
         /// </summary>
-        public SortedDictionary<PhoneType, PhoneWrapper> PhonesNoneOrMulty
+        public SortedDictionary<PhoneType, PhoneWrapper> PhonesNoneOrMulti
         {
             get
             {
