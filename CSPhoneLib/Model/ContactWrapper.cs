@@ -158,7 +158,7 @@ namespace CSPhone.Model
         {
             get
             {
-                return (Phones.Count > 0);
+                return Phones.Count > 0;
             }
         }
 
@@ -166,7 +166,7 @@ namespace CSPhone.Model
         {
             get
             {
-                return (Phones.Count > 1);
+                return Phones.Count > 1;
             }
         }
 

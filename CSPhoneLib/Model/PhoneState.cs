@@ -138,7 +138,7 @@ namespace CSPhone.Model
         /// True only when dial credentials came with the phone data.
         /// </summary>
         public bool SelfPhone { get {
-            return (this.data != null && this.data.dialData != null);
+            return this.data != null && this.data.dialData != null;
         } }
 
         /// <summary>
