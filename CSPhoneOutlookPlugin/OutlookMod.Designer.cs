@@ -806,10 +806,10 @@ namespace CSPhone
             NLog.LogManager.Flush();
         }
 
-        void OnClientStateChanged(string obj)
+        void OnClientStateChanged(string state)
         {
-            logger.Info("Client to server connection state changed to: " + obj);
-            if (!obj.Equals("Connected"))
+            logger.Info("Client to server connection state changed to: " + state);
+            if (!state.Equals("Connected"))
             {
                 LoginState = LoginStateType.Unavailable;
             }
