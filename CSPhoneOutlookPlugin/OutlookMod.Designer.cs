@@ -574,14 +574,14 @@ namespace CSPhone
             return mailItem;
         }
 
-        private static Microsoft.Office.Interop.Outlook.MailItem GetMailItemByExplorer(Microsoft.Office.Interop.Outlook.Explorer ExplorerOrInspector)
+        private static Microsoft.Office.Interop.Outlook.MailItem GetMailItemByExplorer(Microsoft.Office.Interop.Outlook.Explorer explorer)
         {
             Microsoft.Office.Interop.Outlook.MailItem mailItem = null;
             Microsoft.Office.Interop.Outlook.Selection currentSelection = null;
             try
             {
                 // Iterate the Explorer's Selection to only display certain selected items. 
-                currentSelection = ExplorerOrInspector.Selection;
+                currentSelection = explorer.Selection;
                 foreach (dynamic item in currentSelection)
                 {
                     if (item is Microsoft.Office.Interop.Outlook.MailItem)
