@@ -1508,7 +1508,7 @@ namespace CSPhone
                     {
                         client.SendNotification(
                             CSPhone.Model.ProtoNotification.CreateBuilder().SetActionCallNumber(true).SetPhone(
-                                CSPhone.Model.ProtoPhoneWrapper.CreateBuilder().SetNumber(button.Description).SetPhonetype(6u))
+                                CSPhone.Model.ProtoPhoneWrapper.CreateBuilder().SetNumber(button.Description).SetPhonetype((uint)PhoneType.Other))
                                 .Build());
                     } else
                     {
