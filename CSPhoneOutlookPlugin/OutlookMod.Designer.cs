@@ -637,14 +637,14 @@ namespace CSPhone
 
                     if (recipient.Resolved)
                     {
-                        Microsoft.Office.Interop.Outlook.ContactItem contactItem2 = contactsFolder.Items.Find(EmailFilter(recipient.Address)) as Microsoft.Office.Interop.Outlook.ContactItem;
-                        if (contactItem2 != null)
+                        Microsoft.Office.Interop.Outlook.ContactItem recipientContact = contactsFolder.Items.Find(EmailFilter(recipient.Address)) as Microsoft.Office.Interop.Outlook.ContactItem;
+                        if (recipientContact != null)
                         {
-                            if (contactItem2.FullName != null && contactItem2.BusinessTelephoneNumber != null)
+                            if (recipientContact.FullName != null && recipientContact.BusinessTelephoneNumber != null)
                             {
-                                contacts.Add(new CSPhone.Model.Contact(contactItem2.FullName, contactItem2.BusinessTelephoneNumber));
+                                contacts.Add(new CSPhone.Model.Contact(recipientContact.FullName, recipientContact.BusinessTelephoneNumber));
                             }
-                            Marshal.ReleaseComObject(contactItem2);
+                            Marshal.ReleaseComObject(recipientContact);
                         }
                     }
 
