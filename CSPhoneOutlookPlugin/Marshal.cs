@@ -4,7 +4,7 @@ namespace CSPhone
 {
     /// <summary>
     /// The add-in's Marshal.ReleaseComObject calls (OutlookMod, ContactCache) resolve here: Outlook's
-    /// COM objects are released as before; a plain .NET object (the stand-in Outlook's) holds no COM
+    /// COM objects are released as usual; a plain .NET object (the stand-in Outlook's) holds no COM
     /// reference, so there is nothing to release, where the framework's method would throw.
     /// </summary>
     internal static class Marshal
