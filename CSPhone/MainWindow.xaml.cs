@@ -3215,7 +3215,7 @@ namespace CSPhone
 
         private void VisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if ((System.Windows.Visibility)this.Visibility == System.Windows.Visibility.Visible)
+            if (this.Visibility == System.Windows.Visibility.Visible)
             {
                 // Posted so the hand-off runs after the current show completes. Each value is
                 // cleared before use, so a pending tel: number or Lync list is handled once.
