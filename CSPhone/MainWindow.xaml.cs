@@ -95,7 +95,7 @@ namespace CSPhone
 
         public enum UpdateType
         {
-            checkNow, silentCheckAndSuggestUpdate, silentAutoCtitical
+            checkNow, silentCheckAndSuggestUpdate, silentAutoCritical
         }
         /// <summary>
         /// Keyed by puid and kept in key order. Each list starts with the enterprise contact's
@@ -437,7 +437,7 @@ namespace CSPhone
                 CheckForUpdate(UpdateType.silentCheckAndSuggestUpdate);
             else
             {
-                CheckForUpdate(UpdateType.silentAutoCtitical);
+                CheckForUpdate(UpdateType.silentAutoCritical);
                 lastCheckOfCriticalUpdate = DateTime.Now;
             }
             // Rearmed after the updater has been started, so the next interval counts from now,
@@ -481,7 +481,7 @@ namespace CSPhone
                     case UpdateType.silentCheckAndSuggestUpdate:
                         updaterArgs = "";
                         break;
-                    case UpdateType.silentAutoCtitical:
+                    case UpdateType.silentAutoCritical:
                         updaterArgs = "/silentcritical -nofreqcheck";
                         break;
                 }
@@ -984,7 +984,7 @@ namespace CSPhone
                 }
                 if (checkNumberIsItself(s))
                 {
-                    ResponeCannotTransferToYourself();
+                    ResponseCannotTransferToYourself();
                     return;
                 }
                 SearchView.IsTransferring = true;
@@ -1002,7 +1002,7 @@ namespace CSPhone
         {
             if (checkNumberIsItself(number))
             {
-                ResponeCannotTransferToYourself();
+                ResponseCannotTransferToYourself();
                 return;
             }
             if (!SearchView.IsTransferring) SearchView.IsTransferring = true;
@@ -1026,7 +1026,7 @@ namespace CSPhone
             {
                 if (checkNumberIsItself(number))
                 {
-                    ResponeCannotTransferToYourself();
+                    ResponseCannotTransferToYourself();
                     return;
                 }
 
@@ -1037,22 +1037,22 @@ namespace CSPhone
                     SearchView.TransferToNumber = PhoneManager.DisplayPhoneNoException(number);
                     SearchView.CanCompleteTransfer = true;
                 }
-                else ResponePhoneIsNull();
+                else ResponsePhoneIsNull();
             }
             else
             {
-                if (busyFlag) ResponePhoneIsBusy();
+                if (busyFlag) ResponsePhoneIsBusy();
                 else if (phoneManager != null) phoneManager.PlaceCallWithName(number, name);
-                else ResponePhoneIsNull();
+                else ResponsePhoneIsNull();
             }
         }
 
-        private void ResponeCannotTransferToYourself()
+        private void ResponseCannotTransferToYourself()
         {
             ShowMessage("You can't transfer the call to youself.");
         }
 
-        private void ResponePhoneIsBusy()
+        private void ResponsePhoneIsBusy()
         {
             ShowMessage("Cannot place a call while phone is busy.");
         }
@@ -1060,7 +1060,7 @@ namespace CSPhone
         /// <summary>
         /// The message depends on whether the session is connected.
         /// </summary>
-        private void ResponePhoneIsNull()
+        private void ResponsePhoneIsNull()
         {
             if (LoginState != LoginStateType.Active)
             {
@@ -1072,7 +1072,7 @@ namespace CSPhone
             }
         }
 
-        private void ResponeUnexpectedCommand()
+        private void ResponseUnexpectedCommand()
         {
             ShowMessage("Can't execute command in this state.");
         }
@@ -1279,7 +1279,7 @@ namespace CSPhone
                 UpdateSearchWindowCollection();
         }
 
-        private void RemoveFromEnterpisePhones(string removePuid)
+        private void RemoveFromEnterprisePhones(string removePuid)
         {
             // Unknown puids are ignored. Only enterprise contacts leave the list; phones from
             // ordinary contacts just turn Out.
@@ -1627,7 +1627,7 @@ namespace CSPhone
             // a duplicate key.
             foreach (string removePuid in removed)
             {
-                RemoveFromEnterpisePhones(removePuid);
+                RemoveFromEnterprisePhones(removePuid);
             }
             foreach (string addPuid in added)
             {
@@ -1942,12 +1942,12 @@ namespace CSPhone
             var oldCallsList = new Collection<CallToPhone>(monitoringPad.MonitoringPage.CallsList);
             // New calls ring now and are neither already listed nor dismissed by the user. Calls
             // are matched by puid and gid only.
-            var newCalls = SubstractCTPCollection(SubstractCTPCollection(tmpCallList, oldCallsList), monitoringPad.MonitoringPage.DeletedCallsList);
+            var newCalls = SubtractCTPCollection(SubtractCTPCollection(tmpCallList, oldCallsList), monitoringPad.MonitoringPage.DeletedCallsList);
             // Finished calls are listed calls that no longer ring.
-            var finishedCalls = SubstractCTPCollection(oldCallsList, tmpCallList);
+            var finishedCalls = SubtractCTPCollection(oldCallsList, tmpCallList);
             // Dismissed calls that stopped ringing are forgotten. A dismissed call that still
             // rings stays hidden, and a call with a different gid on the same phone appears again.
-            var canceledCalls = SubstractCTPCollection(monitoringPad.MonitoringPage.DeletedCallsList, tmpCallList);
+            var canceledCalls = SubtractCTPCollection(monitoringPad.MonitoringPage.DeletedCallsList, tmpCallList);
 
             foreach (var finished in finishedCalls)
             {
@@ -1986,21 +1986,21 @@ namespace CSPhone
         /// plus. For example, plus {A1, B2} and minus {B2} give {A1}. The cost grows with the
         /// product of both sizes.
         /// </summary>
-        private static Collection<CallToPhone> SubstractCTPCollection(Collection<CallToPhone> plus, Collection<CallToPhone> minus)
+        private static Collection<CallToPhone> SubtractCTPCollection(Collection<CallToPhone> plus, Collection<CallToPhone> minus)
         {
-            var substarctSet = new Collection<CallToPhone>();
+            var difference = new Collection<CallToPhone>();
             foreach (var p in plus)
             {
-                bool find = false;
+                bool found = false;
                 foreach (var m in minus)
                 {
-                    if (p.puid.Equals(m.puid) && p.gid.Equals(m.gid)) find = true;                    
+                    if (p.puid.Equals(m.puid) && p.gid.Equals(m.gid)) found = true;                    
                 }
 
-                if (!find)
-                    substarctSet.Add(p);
+                if (!found)
+                    difference.Add(p);
             }
-            return substarctSet;
+            return difference;
         }
 
         /// <summary>
@@ -3153,7 +3153,7 @@ namespace CSPhone
             int rejected = 0;
             int accepted = 0;
             int duplicated = 0;
-            char[] deviders = { ',' };
+            char[] separators = { ',' };
             try
             {
                 using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -3170,7 +3170,7 @@ namespace CSPhone
                                     // Splits into at most three fields, so commas after the second
                                     // field stay in the number. "Ann, Lee, 555-0100" gives the
                                     // name "Ann Lee" and a number normalized from "555-0100".
-                                    string[] information = line_all.Split(deviders, 3);
+                                    string[] information = line_all.Split(separators, 3);
                                     string number = "";
                                     string name = "";
 
