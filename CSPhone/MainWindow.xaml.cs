@@ -947,10 +947,10 @@ namespace CSPhone
         /// Dials the same prefix used by the monitoring pad, plus the extension; contacts without
         /// an extension are ignored.
         /// </summary>
-        private void PickupCall(ContactWrapper obj)
+        private void PickupCall(ContactWrapper contact)
         {
-            if (obj.FirstPhone != null && !string.IsNullOrWhiteSpace(obj.FirstPhone.Ext))
-                PlaceCall("*95" + obj.FirstPhone.Ext, "Pickup " + obj.Name);
+            if (contact.FirstPhone != null && !string.IsNullOrWhiteSpace(contact.FirstPhone.Ext))
+                PlaceCall("*95" + contact.FirstPhone.Ext, "Pickup " + contact.Name);
         }
 
         /// <summary>
@@ -969,11 +969,11 @@ namespace CSPhone
         /// Dials the extension when there is one, else the number. IsTransferring is set before
         /// PlaceCall so the transfer path is taken. The two listed phone models are refused.
         /// </summary>
-        private void TransferTo(ContactWrapper obj)
+        private void TransferTo(ContactWrapper contact)
         {
-            if (obj.FirstPhone != null)
+            if (contact.FirstPhone != null)
             {
-                string s = String.IsNullOrEmpty(obj.FirstPhone.Ext) ? obj.FirstPhone.Number : obj.FirstPhone.Ext;
+                string number = String.IsNullOrEmpty(contact.FirstPhone.Ext) ? contact.FirstPhone.Number : contact.FirstPhone.Ext;
                 if (phoneManager != null)
                 {
                     if (phoneManager.Model.Equals("Polycom_IP6000") || phoneManager.Model.Equals("Polycom_IP7000"))
@@ -982,20 +982,20 @@ namespace CSPhone
                         return;
                     }
                 }
-                if (checkNumberIsItself(s))
+                if (checkNumberIsItself(number))
                 {
                     ResponseCannotTransferToYourself();
                     return;
                 }
                 SearchView.IsTransferring = true;
-                if (!string.IsNullOrWhiteSpace(obj.FirstPhone.Number))
-                    PlaceCall(s, obj.Name);
+                if (!string.IsNullOrWhiteSpace(contact.FirstPhone.Number))
+                    PlaceCall(number, contact.Name);
             }
         }
-        private void CallContact(ContactWrapper obj)
+        private void CallContact(ContactWrapper contact)
         {
-            if (obj.FirstPhone != null && !string.IsNullOrWhiteSpace(obj.FirstPhone.Number))
-                PlaceCall(obj.FirstPhone.Number, obj.Name);
+            if (contact.FirstPhone != null && !string.IsNullOrWhiteSpace(contact.FirstPhone.Number))
+                PlaceCall(contact.FirstPhone.Number, contact.Name);
         }
 
         private void PlaceTransfer(string number, string name)
@@ -1478,7 +1478,7 @@ namespace CSPhone
             PopulateEnterpriseStatus();
         }
 
-        private void OnServerReceive(string arg1, NMQMessageType arg2, byte[] arg3)
+        private void OnServerReceive(string clientKey, NMQMessageType type, byte[] data)
         {
         }
 
@@ -1486,12 +1486,12 @@ namespace CSPhone
         /// A newly connected client gets the current connection state and the full contact set,
         /// addressed only to it.
         /// </summary>
-        private void OnServerClientConnected(string obj)
+        private void OnServerClientConnected(string clientKey)
         {
             try
             {
-                server.SendNotification(obj, new ProtoNotification.Builder().SetConnectionStatus((uint)loginState).Build());                
-                contactCache.FindAllContacts(obj, GetEnterpriseContacts(""), null);
+                server.SendNotification(clientKey, new ProtoNotification.Builder().SetConnectionStatus((uint)loginState).Build());                
+                contactCache.FindAllContacts(clientKey, GetEnterpriseContacts(""), null);
             }
             catch(Exception e)
             {
@@ -1503,7 +1503,7 @@ namespace CSPhone
         /// One notification may carry several actions. Each runs when both its Has flag and its
         /// value are set, in this order.
         /// </summary>
-        private void OnServerReceiveNotification(string arg1, ProtoNotification ntfy)
+        private void OnServerReceiveNotification(string clientKey, ProtoNotification ntfy)
         {
             if (ntfy.HasActionShowSearchWindow && ntfy.ActionShowSearchWindow)
             {
@@ -1537,9 +1537,9 @@ namespace CSPhone
             }
         }
 
-        private void OnServerBind(int obj)
+        private void OnServerBind(int port)
         {
-            SettingsContainer.SetSettingInt(SettingType.Base_Port, obj, true);
+            SettingsContainer.SetSettingInt(SettingType.Base_Port, port, true);
         }
 
         /// <summary>
@@ -1685,16 +1685,16 @@ namespace CSPhone
             }
         }
 
-        private void PopulateEnterpriseStatus(string obj)
+        private void PopulateEnterpriseStatus(string clientKey)
         {
             try
             {
                 ProtoNotification.Builder ourNtfyBld = CreateEnterpriseStatusNtfy();
-                server.SendNotification(obj, ourNtfyBld.Build());
+                server.SendNotification(clientKey, ourNtfyBld.Build());
             }
             catch (Exception exc)
             {
-                logger.Warn(exc, "Exception populating enterprise status to " + obj);
+                logger.Warn(exc, "Exception populating enterprise status to " + clientKey);
             }
         }
 
@@ -1736,11 +1736,11 @@ namespace CSPhone
         /// <summary>
         /// A null key broadcasts; otherwise the reply goes to that one client.
         /// </summary>
-        private void AllContactsFound(string key, List<ContactWrapper> obj)
+        private void AllContactsFound(string key, List<ContactWrapper> contacts)
         {
             try
             {
-                ProtoNotification.Builder ourNtfyBld = CreateContactCacheStatusNtfy(obj);
+                ProtoNotification.Builder ourNtfyBld = CreateContactCacheStatusNtfy(contacts);
                 if (key == null) server.SendNotificationToAll(ourNtfyBld.Build());
                 else server.SendNotification(key, ourNtfyBld.Build());
             }
@@ -2529,11 +2529,11 @@ namespace CSPhone
         /// Asks connected clients to show the card for the contact's entry id; failures are only
         /// logged.
         /// </summary>
-        private void ShowOutlookContact(ContactWrapper obj)
+        private void ShowOutlookContact(ContactWrapper contact)
         {
             try
             {
-                server.SendNotificationToAll(new ProtoNotification.Builder().SetShowContactCard(true).SetEntryID(obj.Id).Build());                 
+                server.SendNotificationToAll(new ProtoNotification.Builder().SetShowContactCard(true).SetEntryID(contact.Id).Build());                 
             }
             catch (Exception e)
             {
@@ -2681,21 +2681,21 @@ namespace CSPhone
         /// The contact keeps its Id, so favorites that refer to it stay valid. The old record is
         /// removed before the edited one is added.
         /// </summary>
-        private void EditContact(ContactWrapper obj)
+        private void EditContact(ContactWrapper oldContact)
         {
             var wnd = new AddEditContactWindow();
 
             wnd.Owner = this;
             wnd.AddEditContactPage.HeaderCaption = "Edit Contact";
-            wnd.AddEditContactPage.ContactName = obj.Name;
-            wnd.AddEditContactPage.PhoneNumber = (obj.FirstPhone == null) ? "" : obj.FirstPhone.Number;
+            wnd.AddEditContactPage.ContactName = oldContact.Name;
+            wnd.AddEditContactPage.PhoneNumber = (oldContact.FirstPhone == null) ? "" : oldContact.FirstPhone.Number;
             if (true == wnd.ShowDialog())
             {
-                ContactWrapper contact = new ContactWrapper(wnd.AddEditContactPage.ContactName.Trim(), "My Contacts", obj.Id) { IsMyContact = true };
+                ContactWrapper contact = new ContactWrapper(wnd.AddEditContactPage.ContactName.Trim(), "My Contacts", oldContact.Id) { IsMyContact = true };
                 PhoneWrapper phone = new PhoneWrapper(contact, PhoneType.Business, wnd.AddEditContactPage.PhoneNumber.Trim());
                 // Removed through a wrapper not flagged IsMyContact, so the favourite row of the
                 // same Id is kept.
-                LocalStorage.RemoveMyContact(new ContactWrapper(obj.Name, "My Contacts", obj.Id));
+                LocalStorage.RemoveMyContact(new ContactWrapper(oldContact.Name, "My Contacts", oldContact.Id));
                 LocalStorage.AddMyContact(contact);
                 contactCache.UpdateMyContacts();
                 UpdateSearchWindowCollection();
@@ -2706,13 +2706,13 @@ namespace CSPhone
         /// Cancel is the default button. The contact is also dropped from favorites in the view and
         /// in the cache.
         /// </summary>
-        private void RemoveContact(ContactWrapper obj)
+        private void RemoveContact(ContactWrapper contact)
         {
-            if (MessageBoxResult.OK == MessageBox.Show(this, "Remove contact \"" + obj.Name + "\" ?", SettingsMain.Label["AppName"], MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel, MessageBoxOptions.None))
+            if (MessageBoxResult.OK == MessageBox.Show(this, "Remove contact \"" + contact.Name + "\" ?", SettingsMain.Label["AppName"], MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel, MessageBoxOptions.None))
             {
-                LocalStorage.RemoveMyContact(obj);
-                SearchView.FavoriteIDs.Remove(obj.Id);
-                contactCache.Favorites.Remove(obj.Id);
+                LocalStorage.RemoveMyContact(contact);
+                SearchView.FavoriteIDs.Remove(contact.Id);
+                contactCache.Favorites.Remove(contact.Id);
                 contactCache.UpdateMyContacts();
                 UpdateSearchWindowCollection();
             }
