@@ -278,13 +278,13 @@ namespace CSPhone
                 monitoringPad.Hide();
             }
             LoginView.Visibility = ctrl == LoginView ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-            System.Windows.Visibility ciVisibility = SearchView.Visibility;
-            System.Windows.Visibility nuVisibility = ctrl == SearchView ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-            if (ciVisibility != nuVisibility)
+            System.Windows.Visibility currentVisibility = SearchView.Visibility;
+            System.Windows.Visibility newVisibility = ctrl == SearchView ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+            if (currentVisibility != newVisibility)
             {
-                if(nuVisibility == System.Windows.Visibility.Visible)
+                if(newVisibility == System.Windows.Visibility.Visible)
                     UpdateSearchWindowCollection();
-                SearchView.Visibility = nuVisibility;
+                SearchView.Visibility = newVisibility;
             }
         }
 
@@ -1096,8 +1096,8 @@ namespace CSPhone
         /// </summary>
         public void UpdateSearchWindowCollection()
         {
-            string p = PhoneManager.NormalizePhoneNoException(SearchView.SearchField);
-            SearchView.CanDial = !string.IsNullOrWhiteSpace(p);
+            string normalized = PhoneManager.NormalizePhoneNoException(SearchView.SearchField);
+            SearchView.CanDial = !string.IsNullOrWhiteSpace(normalized);
             string searchString = SearchView.SearchField;
             contactCache.FindContacts(searchString, GetEnterpriseContacts(searchString), null);
         }
@@ -1106,7 +1106,7 @@ namespace CSPhone
         /// Return collection of ContactWrappers for local and mycontact enterprise cat
         /// </summary>
         /// <returns></returns>
-        private List<ContactWrapper> GetEnterpriseContacts(string p)
+        private List<ContactWrapper> GetEnterpriseContacts(string searchString)
         {
             List<ContactWrapper> enterpriseContacts = new List<ContactWrapper>();
             foreach (KeyValuePair<LinkedList<PhoneWrapper>, ExtendedPhoneStatusType> phones in enterprisePhones.Values)
@@ -1128,7 +1128,7 @@ namespace CSPhone
             }
             // Recent calls join the candidates only for a non-empty search, one per Id, keeping
             // the first occurrence.
-            if (!string.IsNullOrWhiteSpace(p))
+            if (!string.IsNullOrWhiteSpace(searchString))
             {
                 foreach (RecentCall rc in contactCache.Recents.GroupBy(contact => contact.Id).Select(grp => grp.First()))
                 {
@@ -1263,13 +1263,13 @@ namespace CSPhone
 
             if (notificationManager != null)
             {
-                foreach (string s in notificationManager.Phones.Keys)
+                foreach (string puid in notificationManager.Phones.Keys)
                 {
                     ExtendedPhoneStatusType status = getExtendedPhoneStatusByPhoneState(
-                                    notificationManager.Phones[s]);
-                    string did = notificationManager.Phones[s].Did;
-                    string ext = notificationManager.Phones[s].Ext;
-                    AddToEnterprisePhones(s, status, did, ext);
+                                    notificationManager.Phones[puid]);
+                    string did = notificationManager.Phones[puid].Did;
+                    string ext = notificationManager.Phones[puid].Ext;
+                    AddToEnterprisePhones(puid, status, did, ext);
                 }
             }
 
@@ -1614,12 +1614,12 @@ namespace CSPhone
         /// </summary>
         public ExtendedPhoneStatusType getExtendedPhoneStatusByPhoneState(PhoneState ps)
         {
-            ExtendedPhoneStatusType s = ExtendedPhoneStatusType.NotRegistered;
+            ExtendedPhoneStatusType status = ExtendedPhoneStatusType.NotRegistered;
             if (ps.PhoneStatus.HasValue)
             {
-                s = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ps.PhoneStatus.Value ? ExtendedPhoneStatusType.Busy : ExtendedPhoneStatusType.Available;
+                status = ps.IsRinging ? ExtendedPhoneStatusType.Ringing : ps.PhoneStatus.Value ? ExtendedPhoneStatusType.Busy : ExtendedPhoneStatusType.Available;
             }
-            return s;
+            return status;
         }
         public void onPhonesChanged(List<string> removed, List<string> added)
         {
@@ -1919,7 +1919,7 @@ namespace CSPhone
             // number, so nothing is excluded by them.
             string phone_num = (phoneManager != null) ? notificationManager.Phones[phoneManager.Puid].Did : "";
             string phone_ext = (phoneManager != null) ? notificationManager.Phones[phoneManager.Puid].Ext : "";
-            var tmpCallList = new Collection<CallToPhone>();
+            var ringingCalls = new Collection<CallToPhone>();
 
             foreach (var ntfyPhone in notificationManager.Phones.Values)
             {
@@ -1932,7 +1932,7 @@ namespace CSPhone
                         if (call.ringing && !phone_num.Equals(call.RemotePartyNumber) && !phone_ext.Equals(call.RemotePartyNumber))
                         {
                             ringPhones++;
-                            tmpCallList.Add(new CallToPhone(ntfyPhone.Data, call));
+                            ringingCalls.Add(new CallToPhone(ntfyPhone.Data, call));
                             break;
                         }
                     }
@@ -1942,12 +1942,12 @@ namespace CSPhone
             var oldCallsList = new Collection<CallToPhone>(monitoringPad.MonitoringPage.CallsList);
             // New calls ring now and are neither already listed nor dismissed by the user. Calls
             // are matched by puid and gid only.
-            var newCalls = SubtractCTPCollection(SubtractCTPCollection(tmpCallList, oldCallsList), monitoringPad.MonitoringPage.DeletedCallsList);
+            var newCalls = SubtractCTPCollection(SubtractCTPCollection(ringingCalls, oldCallsList), monitoringPad.MonitoringPage.DeletedCallsList);
             // Finished calls are listed calls that no longer ring.
-            var finishedCalls = SubtractCTPCollection(oldCallsList, tmpCallList);
+            var finishedCalls = SubtractCTPCollection(oldCallsList, ringingCalls);
             // Dismissed calls that stopped ringing are forgotten. A dismissed call that still
             // rings stays hidden, and a call with a different gid on the same phone appears again.
-            var canceledCalls = SubtractCTPCollection(monitoringPad.MonitoringPage.DeletedCallsList, tmpCallList);
+            var canceledCalls = SubtractCTPCollection(monitoringPad.MonitoringPage.DeletedCallsList, ringingCalls);
 
             foreach (var finished in finishedCalls)
             {
@@ -2066,10 +2066,10 @@ namespace CSPhone
             CallPopupBalloon baloon = null;
             if (contact != null)
             {
-                string n = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
+                string displayNumber = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
                 foreach (CallPopupBalloon b in activeBaloons)
                 {
-                    if (call.IncomingCall == b.EventCall.IncomingCall && n == PhoneManager.DisplayPhoneNoException(b.EventCall.RemotePartyNumber))
+                    if (call.IncomingCall == b.EventCall.IncomingCall && displayNumber == PhoneManager.DisplayPhoneNoException(b.EventCall.RemotePartyNumber))
                     {
                         baloon = b;
                         baloon.Contact = contact;
@@ -2077,7 +2077,7 @@ namespace CSPhone
                         {
                             foreach (PhoneWrapper w in contact.Phones.Values)
                             {
-                                if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == n)
+                                if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == displayNumber)
                                 {
                                     baloon.PhoneType = w.Type.ToString();
                                 }
@@ -2111,8 +2111,8 @@ namespace CSPhone
         public void onPhoneLastCallChanged(string puid)
         {
             NewCallEvent call = notificationManager.Phones[puid].LastCall;
-            string n = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
-            call.RemotePartyNumber = String.IsNullOrWhiteSpace(n) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(n);
+            string normalized = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
+            call.RemotePartyNumber = String.IsNullOrWhiteSpace(normalized) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(normalized);
             CallPopupBalloon baloon = null;
             foreach (CallPopupBalloon b in activeBaloons) 
             {
@@ -2144,12 +2144,12 @@ namespace CSPhone
         /// </summary>
         private void ResolveCallNumber(NewCallEvent call)
         {
-            List<ContactWrapper> ec = GetEnterpriseContacts(call.RemotePartyNumber);
-            string p = Regex.Replace(call.RemotePartyNumber, "[^0-9]+", "");
+            List<ContactWrapper> enterpriseContacts = GetEnterpriseContacts(call.RemotePartyNumber);
+            string digits = Regex.Replace(call.RemotePartyNumber, "[^0-9]+", "");
             // A number without digits searches a single space. ContactsFound takes no contact for
             // that key and only records the call.
-            if (string.IsNullOrWhiteSpace(p)) p = " ";
-            contactCache.FindContacts(p, ec, call);
+            if (string.IsNullOrWhiteSpace(digits)) digits = " ";
+            contactCache.FindContacts(digits, enterpriseContacts, call);
         }
 
         /// <summary>
@@ -2198,7 +2198,7 @@ namespace CSPhone
             baloon.EventCall = call;
             baloon.ScreenPopClick += new Action<NewCallEvent>(StartScreenPopup);
 
-            string n = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
+            string displayNumber = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
             if (contact != null)
             {
                 baloon.Contact = contact;
@@ -2206,7 +2206,7 @@ namespace CSPhone
                 {
                     foreach (PhoneWrapper w in contact.Phones.Values)
                     {
-                        if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == n)
+                        if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == displayNumber)
                         {
                             baloon.PhoneType = w.Type.ToString();
                         }
@@ -2221,12 +2221,12 @@ namespace CSPhone
                 // Answer and release are offered only when no other call balloon is active, so the
                 // buttons act on a single call. Voicemail balloons do not count. This result
                 // replaces the true set just above.
-                int ringing = 0;
+                int callBalloons = 0;
                 foreach (var bln in activeBaloons)
                 {
-                    ringing += bln.IsVoicemail ? 0 : 1;
+                    callBalloons += bln.IsVoicemail ? 0 : 1;
                 }
-                baloon.CanOperate = ringing == 0;
+                baloon.CanOperate = callBalloons == 0;
                 if (SettingsContainer.GetSettingBool(SettingType.EnableSounds))
                 {
                     SoundPlayer player = new SoundPlayer(CSPhoneControls.Properties.Resources.ResourceManager.GetStream("call"));
@@ -2238,9 +2238,9 @@ namespace CSPhone
                 }
             }
             baloon.RemoteName = call.RemotePartyName;
-            string np = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
+            string normalized = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
             // Uses the display form when the number normalizes, else the raw text.
-            baloon.RemoteNumber = String.IsNullOrWhiteSpace(np) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(np);
+            baloon.RemoteNumber = String.IsNullOrWhiteSpace(normalized) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(normalized);
             if (SettingsContainer.GetSettingBool(SettingType.EnableAlerts))
             {
                 activeBaloons.Add(baloon);
@@ -2412,19 +2412,19 @@ namespace CSPhone
         /// <summary>
         /// Brings the main window forward first. The error window is modeless and owned by it.
         /// </summary>
-        private void ShowMessage(string s)
+        private void ShowMessage(string message)
         {
             OpenApp_Click(null, null);
             Window window = new ErrorWindow() { Icon = Icon,
-                ErrorPage = { Message = s }, Owner = this };
+                ErrorPage = { Message = message }, Owner = this };
             window.Show();
         }
 
-        private void ShowMessage(string s, string s2, string s3)
+        private void ShowMessage(string message, string message2, string message3)
         {
             OpenApp_Click(null, null);
             Window window = new ErrorWindow() { Icon = Icon,
-                ErrorPage = { Message = s, Message2 = s2, Message3 = s3 }, Owner = this };
+                ErrorPage = { Message = message, Message2 = message2, Message3 = message3 }, Owner = this };
             window.Show();
         }
         #endregion
@@ -3016,16 +3016,16 @@ namespace CSPhone
         /// </summary>
         private void CopyRegistryTree(RegistryKey keyFrom, RegistryKey keyTo)
         {
-            foreach (String i in keyFrom.GetValueNames())
+            foreach (String valueName in keyFrom.GetValueNames())
             {
-                keyTo.SetValue(i, keyFrom.GetValue(i));
+                keyTo.SetValue(valueName, keyFrom.GetValue(valueName));
             }
-            foreach (String i in keyFrom.GetSubKeyNames())
+            foreach (String subKeyName in keyFrom.GetSubKeyNames())
             {
-                using (RegistryKey fsubKey = keyFrom.OpenSubKey(i, false))
-                    using (RegistryKey tsubKey = keyTo.CreateSubKey(i))
+                using (RegistryKey subKeyFrom = keyFrom.OpenSubKey(subKeyName, false))
+                    using (RegistryKey subKeyTo = keyTo.CreateSubKey(subKeyName))
                     {
-                        CopyRegistryTree(fsubKey, tsubKey);
+                        CopyRegistryTree(subKeyFrom, subKeyTo);
                     }
             }
         }
@@ -3162,15 +3162,15 @@ namespace CSPhone
                     {
                         while (!reader.EndOfStream)
                         {
-                            string line_all = reader.ReadLine();
+                            string line = reader.ReadLine();
                             try
                             {
-                                if (!String.IsNullOrWhiteSpace(line_all))
+                                if (!String.IsNullOrWhiteSpace(line))
                                 {
                                     // Splits into at most three fields, so commas after the second
                                     // field stay in the number. "Ann, Lee, 555-0100" gives the
                                     // name "Ann Lee" and a number normalized from "555-0100".
-                                    string[] information = line_all.Split(separators, 3);
+                                    string[] information = line.Split(separators, 3);
                                     string number = "";
                                     string name = "";
 
@@ -3189,7 +3189,7 @@ namespace CSPhone
                                     else
                                     {
                                         rejected++;
-                                        logger.Warn("Cannot import contact from file because the line format is ivalid: {0}", line_all);
+                                        logger.Warn("Cannot import contact from file because the line format is ivalid: {0}", line);
                                     }
                                 }
                             }
@@ -3223,17 +3223,17 @@ namespace CSPhone
                         new SendOrPostCallback(
                             (param) =>
                             {
-                                var c = Application.Current as TrayApplication;
-                                if (c != null && !string.IsNullOrEmpty(c.TelNumber))
+                                var app = Application.Current as TrayApplication;
+                                if (app != null && !string.IsNullOrEmpty(app.TelNumber))
                                 {
-                                    string number = c.TelNumber;
-                                    c.TelNumber = "";
+                                    string number = app.TelNumber;
+                                    app.TelNumber = "";
                                     ShowDialPad(number);
                                 }
-                                if (c != null && !String.IsNullOrEmpty(c.LyncContacts))
+                                if (app != null && !String.IsNullOrEmpty(app.LyncContacts))
                                 {
-                                    string contacts = c.LyncContacts;
-                                    c.LyncContacts = "";
+                                    string contacts = app.LyncContacts;
+                                    app.LyncContacts = "";
                                     SearchLyncContacts(contacts);
                                 }
                             }
