@@ -178,7 +178,7 @@ namespace CSPhone
             hotKeys.Add("Show " + SettingsMain.Label["AppFullName"], new UnManaged.HotKey(Key.S, KeyModifier.Shift | KeyModifier.Ctrl, hk => { OpenApp_Click(null, null); }, SettingsContainer.GetSettingBool(SettingType.EnableGlobalHotKey)));
 
             // A one-shot timer that is rearmed at the end of each tick. Ticks therefore never
-            // overlap, and a changed AutoUpdatePeriod applies from the next tick. The callback
+            // overlap, and a changed AutoUpdateTimerPeriod applies from the next tick. The callback
             // runs on a thread-pool thread.
             AutoUpdateTimer = new Timer(AutoUpdateTimer_Tick);
             // The setting is in seconds: 600 gives a first tick after 600,000 ms.
@@ -431,7 +431,7 @@ namespace CSPhone
             TimeSpan delta = new TimeSpan(0, 0, SettingsContainer.GetSettingInt(SettingType.CriticalUpdateTimerPeriod));
                 
             // Within the critical period a plain check runs; otherwise a critical check runs and
-            // the stamp resets. With AutoUpdatePeriod 600 and AutoUpdateCriticalCheckPeriod 3600,
+            // the stamp resets. With AutoUpdateTimerPeriod 600 and CriticalUpdateTimerPeriod 3600,
             // about one tick in six is critical.
             if (DateTime.Now.Subtract(lastCheckOfCriticalUpdate)<delta)
                 CheckForUpdate(UpdateType.silentCheckAndSuggestUpdate);
@@ -467,7 +467,7 @@ namespace CSPhone
         {
             try
             {
-                // updater.exe is expected in DataFolder. Arguments by mode: /checknow for a user
+                // updater.exe is expected in the Path folder. Arguments by mode: /checknow for a user
                 // request, none for the periodic check, /silentcritical -nofreqcheck for the
                 // critical check.
                 var updaterExe = "updater.exe";
@@ -2250,7 +2250,7 @@ namespace CSPhone
 
         /// <summary>
         /// Fills the three placeholders and opens the URL only if it matches
-        /// ScreenPopCorrectURLMask. A mismatch throws into the catch, so it is logged and reported
+        /// ScreenPopURLTestPattern. A mismatch throws into the catch, so it is logged and reported
         /// like a launch failure. A null name or group removes its placeholder, since
         /// String.Replace treats null as empty.
         /// </summary>
