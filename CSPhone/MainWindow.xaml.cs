@@ -753,15 +753,14 @@ namespace CSPhone
         }
         private void LoginView_LoginClick(object sender, EventArgs e)
         {
-            LoginPage page = LoginView;
-            SettingsContainer.SetSetting(SettingType.LoginDID, page.PhoneNumber);
+            SettingsContainer.SetSetting(SettingType.LoginDID, LoginView.PhoneNumber);
             // The PIN is stored encrypted only with Remember Me; otherwise any stored PIN is
             // cleared.
-            SettingsContainer.SetSetting(SettingType.Password, page.IsRememberMe ? PinEncryptor.Encrypt(page.Pin) : "");
-            SettingsContainer.SetSettingBool(SettingType.IsRememberMe, page.IsRememberMe);
+            SettingsContainer.SetSetting(SettingType.Password, LoginView.IsRememberMe ? PinEncryptor.Encrypt(LoginView.Pin) : "");
+            SettingsContainer.SetSettingBool(SettingType.IsRememberMe, LoginView.IsRememberMe);
             
-            LoginDID = page.PhoneNumber;
-            LoginPassword = page.Pin;
+            LoginDID = LoginView.PhoneNumber;
+            LoginPassword = LoginView.Pin;
             // The DID stands in as the name until UpdateLoginNameStatus fills in the real name,
             // number and status.
             SearchView.LoginName = LoginDID;
@@ -1336,17 +1335,16 @@ namespace CSPhone
 
         public void SearchWindowContactsSelected(string searchString, List<ContactWrapper> list)
         {
-            SearchPage page = SearchView;
             // Results that arrive for an older search text are dropped.
-            if (page.SearchField.Equals(searchString))
+            if (SearchView.SearchField.Equals(searchString))
             {
-                page.ContactList.Clear();
+                SearchView.ContactList.Clear();
                 foreach (ContactWrapper wrapper in list)
                 {
-                    page.ContactList.Add(wrapper);
+                    SearchView.ContactList.Add(wrapper);
                 }
-                page.UpdateCollectionSize();
-                page.SortEnterpriseCollection();
+                SearchView.UpdateCollectionSize();
+                SearchView.SortEnterpriseCollection();
             }
         }
         private void ContactsFound(string searchString, Object searchParam, List<ContactWrapper> contacts)
