@@ -108,7 +108,7 @@ namespace CSPhone
         /// Balloons shown since the last ClearActiveCalls. The call balloons among them decide
         /// whether a new incoming call gets answer and release buttons.
         /// </summary>
-        public List<CallPopupBalloon> activeBaloons = new List<CallPopupBalloon>();
+        public List<CallPopupBalloon> activeBalloons = new List<CallPopupBalloon>();
         /// <summary>
         /// Created once and reused: shown and hidden as needed, and closed in Window_Closed.
         /// </summary>
@@ -1363,7 +1363,7 @@ namespace CSPhone
                             break;
                         }
                     }
-                UpdatePopupBaloon(searchParam as NewCallEvent, match);
+                UpdatePopupBalloon(searchParam as NewCallEvent, match);
             }
             else SearchWindowContactsSelected(searchString, contacts);
         }
@@ -1561,7 +1561,7 @@ namespace CSPhone
             PhoneState state = notificationManager.GetPhoneStateByNumber(number);
             string remoteName = (state != null && string.IsNullOrWhiteSpace(name)) ? state.FullName : name;
             string remoteNumber = (state != null) ? state.Ext : number;
-            ShowPopupBaloon(new NewCallEvent(remoteName, PhoneManager.DisplayPhoneNoException(remoteNumber)), null);
+            ShowPopupBalloon(new NewCallEvent(remoteName, PhoneManager.DisplayPhoneNoException(remoteNumber)), null);
         }
         /// <summary>
         /// Any state change drops the phone manager; onPhoneStatusChanged recreates it when the own
@@ -1595,9 +1595,9 @@ namespace CSPhone
 
         public void ClearActiveCalls()
         {
-            foreach (CallPopupBalloon p in activeBaloons)
+            foreach (CallPopupBalloon p in activeBalloons)
                 p.CloseBaloon();
-            activeBaloons.Clear();
+            activeBalloons.Clear();
         }
 
         public void onEnterpriseChanged(KeyValuePair<string, string> enterprise)
@@ -2059,33 +2059,33 @@ namespace CSPhone
         /// contact. Incoming calls always take the contact's name; outgoing calls keep the dialed
         /// name unless it is blank.
         /// </summary>
-        private void UpdatePopupBaloon(NewCallEvent call, ContactWrapper contact)
+        private void UpdatePopupBalloon(NewCallEvent call, ContactWrapper contact)
         {
-            CallPopupBalloon baloon = null;
+            CallPopupBalloon balloon = null;
             if (contact != null)
             {
                 string displayNumber = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
-                foreach (CallPopupBalloon b in activeBaloons)
+                foreach (CallPopupBalloon b in activeBalloons)
                 {
                     if (call.IncomingCall == b.EventCall.IncomingCall && displayNumber == PhoneManager.DisplayPhoneNoException(b.EventCall.RemotePartyNumber))
                     {
-                        baloon = b;
-                        baloon.Contact = contact;
+                        balloon = b;
+                        balloon.Contact = contact;
                         if (contact.IsOutlookContact)
                         {
                             foreach (PhoneWrapper w in contact.Phones.Values)
                             {
                                 if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == displayNumber)
                                 {
-                                    baloon.PhoneType = w.Type.ToString();
+                                    balloon.PhoneType = w.Type.ToString();
                                 }
                             }
                         }
-                        if (call.IncomingCall || String.IsNullOrWhiteSpace(baloon.RemoteName))
+                        if (call.IncomingCall || String.IsNullOrWhiteSpace(balloon.RemoteName))
                         {
-                            baloon.RemoteName = contact.Name;
+                            balloon.RemoteName = contact.Name;
                         }
-                        SearchView.AddRecentCall(baloon.RemoteName, call.RemotePartyNumber, DateTime.Now, call.IncomingCall);
+                        SearchView.AddRecentCall(balloon.RemoteName, call.RemotePartyNumber, DateTime.Now, call.IncomingCall);
                         contactCache.UpdateRecents();
                         break;
                     }
@@ -2093,7 +2093,7 @@ namespace CSPhone
             }
             // With no balloon for the call (alerts off, or it closed), the call is recorded here, under
             // the name a balloon would take, or the name the event reported when no contact was found.
-            if (baloon == null)
+            if (balloon == null)
             {
                 SearchView.AddRecentCall(contact != null && (call.IncomingCall || String.IsNullOrWhiteSpace(call.RemotePartyName)) ? contact.Name : call.RemotePartyName,
                     call.RemotePartyNumber, DateTime.Now, call.IncomingCall);
@@ -2111,28 +2111,28 @@ namespace CSPhone
             NewCallEvent call = notificationManager.Phones[puid].LastCall;
             string normalized = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
             call.RemotePartyNumber = String.IsNullOrWhiteSpace(normalized) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(normalized);
-            CallPopupBalloon baloon = null;
-            foreach (CallPopupBalloon b in activeBaloons) 
+            CallPopupBalloon balloon = null;
+            foreach (CallPopupBalloon b in activeBalloons) 
             {
                 if (call.IncomingCall == b.EventCall.IncomingCall && PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber) == PhoneManager.DisplayPhoneNoException(b.EventCall.RemotePartyNumber))
                 {
-                    baloon = b;
+                    balloon = b;
                 }
             }
-            if (baloon == null)
+            if (balloon == null)
             {
-                ShowPopupBaloon(call, null);
+                ShowPopupBalloon(call, null);
                 ResolveCallNumber(call);
             }
             else
             {
                 // Fills in a name learned only from this event, without overwriting one already
                 // shown.
-                if(String.IsNullOrWhiteSpace(baloon.EventCall.RemotePartyName) && !String.IsNullOrWhiteSpace(call.RemotePartyName))
+                if(String.IsNullOrWhiteSpace(balloon.EventCall.RemotePartyName) && !String.IsNullOrWhiteSpace(call.RemotePartyName))
                 {
-                    baloon.EventCall.RemotePartyName = call.RemotePartyName;
+                    balloon.EventCall.RemotePartyName = call.RemotePartyName;
                 }
-                ResolveCallNumber(baloon.EventCall);
+                ResolveCallNumber(balloon.EventCall);
             }
         }
 
@@ -2154,20 +2154,20 @@ namespace CSPhone
         /// The empty NewCallEvent gives the balloon-matching code an object to compare. The sound
         /// plays even with alerts off.
         /// </summary>
-        private void ShowPopupBaloonWithVoiceMail(string text)
+        private void ShowPopupBalloonWithVoiceMail(string text)
         {
-            CallPopupBalloon baloon = new CallPopupBalloon();
-            baloon.ShowRenvaBex += new Action(() =>
+            CallPopupBalloon balloon = new CallPopupBalloon();
+            balloon.ShowRenvaBex += new Action(() =>
             {
                 OpenApp_Click(null, null);
             });
-            baloon.ShowVoicemail += new Action(() =>
+            balloon.ShowVoicemail += new Action(() =>
             {
                 VoicemailClick();
             });
-            baloon.IsVoicemail = true;
-            baloon.VoicemailText = text;
-            baloon.EventCall = new NewCallEvent();
+            balloon.IsVoicemail = true;
+            balloon.VoicemailText = text;
+            balloon.EventCall = new NewCallEvent();
             if (SettingsContainer.GetSettingBool(SettingType.EnableSounds))
             {
                 SoundPlayer player = new SoundPlayer(CSPhoneControls.Properties.Resources.ResourceManager.GetStream("mail"));
@@ -2177,8 +2177,8 @@ namespace CSPhone
             {
                 // Only balloons actually shown are tracked, so ClearActiveCalls closes exactly
                 // those.
-                activeBaloons.Add(baloon);
-                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
+                activeBalloons.Add(balloon);
+                NotifyIcon.ShowCustomBalloon(balloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
             }
         }
 
@@ -2186,45 +2186,45 @@ namespace CSPhone
         /// Builds a call balloon. A known contact adds its name and, for Outlook contacts, the
         /// label of the phone whose number matches.
         /// </summary>
-        private void ShowPopupBaloon(NewCallEvent call, ContactWrapper contact)
+        private void ShowPopupBalloon(NewCallEvent call, ContactWrapper contact)
         {
-            CallPopupBalloon baloon = new CallPopupBalloon();
-            baloon.ShowRenvaBex += new Action(() => { OpenApp_Click(null, null); });
-            baloon.Incoming = call.IncomingCall;
-            baloon.ExternalIncoming = call.IncomingCall && !call.internalCall;
-            baloon.ShowOutlookClick += new Action<ContactWrapper>(ShowOutlookContact);
-            baloon.EventCall = call;
-            baloon.ScreenPopClick += new Action<NewCallEvent>(StartScreenPopup);
+            CallPopupBalloon balloon = new CallPopupBalloon();
+            balloon.ShowRenvaBex += new Action(() => { OpenApp_Click(null, null); });
+            balloon.Incoming = call.IncomingCall;
+            balloon.ExternalIncoming = call.IncomingCall && !call.internalCall;
+            balloon.ShowOutlookClick += new Action<ContactWrapper>(ShowOutlookContact);
+            balloon.EventCall = call;
+            balloon.ScreenPopClick += new Action<NewCallEvent>(StartScreenPopup);
 
             string displayNumber = PhoneManager.DisplayPhoneNoException(call.RemotePartyNumber);
             if (contact != null)
             {
-                baloon.Contact = contact;
+                balloon.Contact = contact;
                 if (contact.IsOutlookContact)
                 {
                     foreach (PhoneWrapper w in contact.Phones.Values)
                     {
                         if (PhoneManager.DisplayPhoneNoException(w.NormalizedNumber) == displayNumber)
                         {
-                            baloon.PhoneType = w.Type.ToString();
+                            balloon.PhoneType = w.Type.ToString();
                         }
                     }
                 }
             }
             if (call.IncomingCall)
             {
-                baloon.CanOperate = true;
-                baloon.AnswerClick += new Action(AnswerClick);
-                baloon.ReleaseClick += new Action(ReleaseClick);
+                balloon.CanOperate = true;
+                balloon.AnswerClick += new Action(AnswerClick);
+                balloon.ReleaseClick += new Action(ReleaseClick);
                 // Answer and release are offered only when no other call balloon is active, so the
                 // buttons act on a single call. Voicemail balloons do not count. This result
                 // replaces the true set just above.
                 int callBalloons = 0;
-                foreach (var bln in activeBaloons)
+                foreach (var bln in activeBalloons)
                 {
                     callBalloons += bln.IsVoicemail ? 0 : 1;
                 }
-                baloon.CanOperate = callBalloons == 0;
+                balloon.CanOperate = callBalloons == 0;
                 if (SettingsContainer.GetSettingBool(SettingType.EnableSounds))
                 {
                     SoundPlayer player = new SoundPlayer(CSPhoneControls.Properties.Resources.ResourceManager.GetStream("call"));
@@ -2235,14 +2235,14 @@ namespace CSPhone
                     StartScreenPopup(call);
                 }
             }
-            baloon.RemoteName = call.RemotePartyName;
+            balloon.RemoteName = call.RemotePartyName;
             string normalized = PhoneManager.NormalizePhoneNoException(call.RemotePartyNumber);
             // Uses the display form when the number normalizes, else the raw text.
-            baloon.RemoteNumber = String.IsNullOrWhiteSpace(normalized) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(normalized);
+            balloon.RemoteNumber = String.IsNullOrWhiteSpace(normalized) ? call.RemotePartyNumber : PhoneManager.DisplayPhoneNoException(normalized);
             if (SettingsContainer.GetSettingBool(SettingType.EnableAlerts))
             {
-                activeBaloons.Add(baloon);
-                NotifyIcon.ShowCustomBalloon(baloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
+                activeBalloons.Add(balloon);
+                NotifyIcon.ShowCustomBalloon(balloon, PopupAnimation.Slide, SettingsContainer.GetSettingInt(SettingType.NotificationTimeout));
             }
         }
 
@@ -2301,7 +2301,7 @@ namespace CSPhone
             SearchView.NewUrgentVoicemail = notificationManager.Phones[puid].Mwi.unreadUrgentVms;
             if (!string.IsNullOrWhiteSpace(newMsg))
             {
-                ShowPopupBaloonWithVoiceMail(newMsg);
+                ShowPopupBalloonWithVoiceMail(newMsg);
             }
         }
 
