@@ -202,7 +202,7 @@ namespace CSPhone.Model
                 {
                     // The proto phone type is used as an index into the enum's values in
                     // declaration order, not as the numeric enum value.
-                    new PhoneWrapper(contactWrapper, (PhoneType)Enum.GetValues(typeof(PhoneType)).GetValue((long)protoPhone.Phonetype), protoPhone.Number); // new phone gets collected inside
+                    new PhoneWrapper(contactWrapper, (PhoneType)Enum.GetValues(typeof(PhoneType)).GetValue(protoPhone.Phonetype), protoPhone.Number); // new phone gets collected inside
                 }
 
                 newCache.Add(contactWrapper);
