@@ -316,12 +316,12 @@ namespace CSPhone.Model
 
             // additionalList must not be null on this path, because three of the queries read from
             // it.
-            var myContacts = sc.additionalList.Where(c => c.IsEnterprise);
-            var lyncContacts = sc.contactScope.Where(c => c.IsOutlookContact);
-            var outlookContacts = sc.additionalList.Where(c => c.IsMyContact);
+            var enterpriseContacts = sc.additionalList.Where(c => c.IsEnterprise);
+            var outlookContacts = sc.contactScope.Where(c => c.IsOutlookContact);
+            var myContacts = sc.additionalList.Where(c => c.IsMyContact);
             var recents = sc.additionalList.Where(c => c.IsRecent && c.Name != "");
             
-            var queries = new List<IEnumerable<ContactWrapper>> { myContacts, outlookContacts, lyncContacts, recents };
+            var queries = new List<IEnumerable<ContactWrapper>> { enterpriseContacts, myContacts, outlookContacts, recents };
             foreach (var query in queries)
             {
                 foreach (ContactWrapper contact in query)
