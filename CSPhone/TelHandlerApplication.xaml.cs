@@ -92,10 +92,10 @@ namespace CSPhone
         /// <summary>
         /// The state arrives as a plain string; only the exact value "Connected" triggers sending.
         /// </summary>
-        private void OnClientStateChanged(string obj)
+        private void OnClientStateChanged(string state)
         {
-            logger.Info("Client to server connection state changed to: " + obj);
-            if (obj.Equals("Connected"))
+            logger.Info("Client to server connection state changed to: " + state);
+            if (state.Equals("Connected"))
             {
                 logger.Info("Handling tel or Skype for Business message: " + Message + " connected at " +
                     DateTime.Now.ToLongTimeString());
