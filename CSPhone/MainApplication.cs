@@ -535,20 +535,20 @@ namespace CSPhone
             {
                 if (!string.IsNullOrWhiteSpace(line) && !line.Trim().StartsWith("#"))
                 {
-                    string[] arr = line.Trim().Split(commaSplitter, 4);
-                    if (arr.Length == 4)
+                    string[] fields = line.Trim().Split(commaSplitter, 4);
+                    if (fields.Length == 4)
                     {
-                        arr[0] = arr[0].Trim();
-                        arr[1] = arr[1].Trim();
-                        arr[2] = arr[2].Trim();
-                        arr[3] = arr[3].Trim();
+                        fields[0] = fields[0].Trim();
+                        fields[1] = fields[1].Trim();
+                        fields[2] = fields[2].Trim();
+                        fields[3] = fields[3].Trim();
 
                         long timeStamp;
-                        if ( !string.IsNullOrWhiteSpace(arr[0]) && long.TryParse(arr[0], out timeStamp)
-                            && !string.IsNullOrWhiteSpace(arr[2])
-                            && !string.IsNullOrWhiteSpace(arr[3]) )
+                        if ( !string.IsNullOrWhiteSpace(fields[0]) && long.TryParse(fields[0], out timeStamp)
+                            && !string.IsNullOrWhiteSpace(fields[2])
+                            && !string.IsNullOrWhiteSpace(fields[3]) )
                         {
-                            history.Add(arr);
+                            history.Add(fields);
                         }
                     }
                 }
