@@ -271,7 +271,7 @@ namespace CSPhoneControls
 		/// The fade-out runs only while a tray icon hosts the balloon; its completion closes the
 		/// balloon.
 		/// </summary>
-		public void UnpinBaloon()
+		public void UnpinBalloon()
 		{
 			if (TaskbarIcon.GetParentTaskbarIcon(this) != null)
 				sbFadeOut.Begin();
@@ -314,7 +314,7 @@ namespace CSPhoneControls
 			{
 				if (e.ChangedButton == MouseButton.Left)
 				{
-					moveBaloon();
+					moveBalloon();
 
 					isMoving = false;
 
@@ -327,11 +327,11 @@ namespace CSPhoneControls
 		{
 			if (mHeader.IsMouseCaptured)
 			{
-				moveBaloon();
+				moveBalloon();
 			}
 		}
 
-		private void moveBaloon()
+		private void moveBalloon()
 		{
 			Popup pop = this.Parent as Popup;
 			if (pop != null)
