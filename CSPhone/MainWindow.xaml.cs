@@ -1596,7 +1596,7 @@ namespace CSPhone
         public void ClearActiveCalls()
         {
             foreach (CallPopupBalloon p in activeBalloons)
-                p.CloseBaloon();
+                p.CloseBalloon();
             activeBalloons.Clear();
         }
 

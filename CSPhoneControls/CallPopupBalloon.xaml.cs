@@ -242,7 +242,7 @@ namespace CSPhoneControls
 		}
 
 		/// <summary>
-		/// Stopping both fades keeps a running fade-out from calling CloseBaloon again after the
+		/// Stopping both fades keeps a running fade-out from calling CloseBalloon again after the
 		/// balloon has already closed.
 		/// </summary>
 		private void OnBalloonClosing(object sender, RoutedEventArgs e)
@@ -264,7 +264,7 @@ namespace CSPhoneControls
 
 		void FadeOut_Completed(object sender, EventArgs e)
 		{
-			CloseBaloon();
+			CloseBalloon();
 		}
 
 		/// <summary>
@@ -360,10 +360,10 @@ namespace CSPhoneControls
 
 		private void mClose_Click(object sender, RoutedEventArgs e)
 		{
-			CloseBaloon();
+			CloseBalloon();
 		}
 
-		public void CloseBaloon()
+		public void CloseBalloon()
 		{
 			TaskbarIcon tray = TaskbarIcon.GetParentTaskbarIcon(this);
 			if (tray != null)
@@ -422,7 +422,7 @@ namespace CSPhoneControls
 			{
 				ShowVoicemail();
 				// The balloon closes only when a voicemail handler exists.
-				CloseBaloon();
+				CloseBalloon();
 			}
 		}
 	}
