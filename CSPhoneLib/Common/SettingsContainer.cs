@@ -83,7 +83,7 @@ namespace CSPhone.Common
     /// </summary>
     public class SettingsContainer
     {
-        public enum SortContactsViewBy { Name, FirtsPhone }
+        public enum SortContactsViewBy { Name, FirstPhone }
 
         private const string TRUE  = "true";
         private const string FALSE = "false";

@@ -467,7 +467,7 @@ namespace CSPhone.Model
                         // In first-phone order, contacts without a phone go last, ties are broken
                         // by name. In name order, contacts without a phone come first among equal
                         // names.
-                        case (int)SettingsContainer.SortContactsViewBy.FirtsPhone:
+                        case (int)SettingsContainer.SortContactsViewBy.FirstPhone:
                             if (contact1.FirstPhone == null && contact2.FirstPhone != null)
                                 contactVal = 1;
                             if (contact1.FirstPhone != null && contact2.FirstPhone == null)
