@@ -832,8 +832,7 @@ namespace CSPhone.Controller
 		/// </summary>
 		private void PushDigitsForPolycom(string number)
 		{
-			string num = number;
-			foreach(char ch in num)
+			foreach(char ch in number)
 			{
 				if(convertDigits.ContainsKey(ch))
 					requestsQueue.Enqueue(
@@ -845,8 +844,7 @@ namespace CSPhone.Controller
 
 		private void PushDigitsForCisco(string number)
 		{
-			string num = number;
-			foreach(char ch in num)
+			foreach(char ch in number)
 			{
 				if(convertDigits.ContainsKey(ch))
 					requestsQueue.Enqueue(
@@ -859,8 +857,7 @@ namespace CSPhone.Controller
 
 		private void PushDigitsForYeaLink(string number)
 		{
-			string num = number;
-			foreach(char ch in num)
+			foreach(char ch in number)
 			{
 				if(convertDigits.ContainsKey(ch))
 					requestsQueue.Enqueue(
