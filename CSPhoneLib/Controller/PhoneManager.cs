@@ -681,20 +681,20 @@ namespace CSPhone.Controller
 
 		public override void TransferTo(string phoneNumber)
 		{
-			IternalPlaceCallWithName(phoneNumber, PhoneManager.TransferPrefix, true);
+			InternalPlaceCallWithName(phoneNumber, PhoneManager.TransferPrefix, true);
 		}
 
 		public override void TransferToWithName(string phoneNumber, string name) {
-			IternalPlaceCallWithName(phoneNumber, PhoneManager.TransferPrefix + name, true);
+			InternalPlaceCallWithName(phoneNumber, PhoneManager.TransferPrefix + name, true);
 		}
 
 		public override void PlaceCall(string phoneNumber)
 		{
-			IternalPlaceCallWithName(phoneNumber, "", false);
+			InternalPlaceCallWithName(phoneNumber, "", false);
 		}
 
 		public override void PlaceCallWithName(string phoneNumber, string name) {
-			IternalPlaceCallWithName(phoneNumber, name, false);
+			InternalPlaceCallWithName(phoneNumber, name, false);
 		}
 
 		public static TimeSpan clickToCallDelay = new TimeSpan(0, 0, 2),
@@ -727,7 +727,7 @@ namespace CSPhone.Controller
 			{ '#', "Pound" }
 		};
 
-		public void IternalPlaceCallWithName(string phoneNumber, string name, bool transfer)
+		public void InternalPlaceCallWithName(string phoneNumber, string name, bool transfer)
 		{
 			// A call inside the click-to-call delay is dropped silently. No OnOperationResponse is
 			// raised for it.
@@ -762,7 +762,7 @@ namespace CSPhone.Controller
 		#region PlaceCall
 
 		private void PlaceCallSendRequest(string name, string phoneNumberToCall) {
-		string realPhoneNumbber = phoneNumberToCall.Replace('p', ',').Replace('P', ',');
+		string realPhoneNumber = phoneNumberToCall.Replace('p', ',').Replace('P', ',');
 		Regex regex = new Regex(",");
 
 		// Set before the model switch, so an unsupported model still starts the click-to-call
@@ -784,10 +784,10 @@ namespace CSPhone.Controller
 				case PhoneType.Polycom_VVX600:
 				case PhoneType.Polycom:
 						RaisePlacingCallEvent(phoneNumberToCall, name);
-						realPhoneNumbber = regex.Replace(realPhoneNumbber, ";postd=,", 1);
+						realPhoneNumber = regex.Replace(realPhoneNumber, ";postd=,", 1);
 						SendRequest(
 							"<PolycomIPPhone><Data priority='Critical'>" + 
-							"tel://" + realPhoneNumbber + ";Line1" + 
+							"tel://" + realPhoneNumber + ";Line1" + 
 							"</Data></PolycomIPPhone>");
 					break;
 
@@ -797,11 +797,11 @@ namespace CSPhone.Controller
 				case PhoneType.Cisco_SPA525:
 				case PhoneType.Cisco:
 						RaisePlacingCallEvent(phoneNumberToCall, name);
-						realPhoneNumbber = regex.Replace(realPhoneNumbber, " ,", 1);
+						realPhoneNumber = regex.Replace(realPhoneNumber, " ,", 1);
 						SendRequest(
 							"XML=<CiscoIPPhoneExecute><ExecuteItem " +
 							"Priority=\"0\" " +
-							"URL=\"Dial:" + realPhoneNumbber + "\" " +
+							"URL=\"Dial:" + realPhoneNumber + "\" " +
 							"/></CiscoIPPhoneExecute>");
 					break;
 
@@ -815,9 +815,9 @@ namespace CSPhone.Controller
 				case PhoneType.Yealink :
 
 					RaisePlacingCallEvent(phoneNumberToCall, name);
-					realPhoneNumbber = regex.Replace(realPhoneNumbber, " ,", 1);
+					realPhoneNumber = regex.Replace(realPhoneNumber, " ,", 1);
 					SendRequest(
-						"xml=<YealinkIPPhoneExecute><ExecuteItem URI=\"Dial:" + realPhoneNumbber + "\"/>" + "</YealinkIPPhoneExecute>\n" );
+						"xml=<YealinkIPPhoneExecute><ExecuteItem URI=\"Dial:" + realPhoneNumber + "\"/>" + "</YealinkIPPhoneExecute>\n" );
 					break;
 
 				default:
@@ -883,11 +883,11 @@ namespace CSPhone.Controller
 
 			// Only the part before the first pause is sent for a transfer. The digits after it are
 			// discarded, because each digit becomes a separate keypress.
-			string realPhoneNumbber = phoneNumberToCall.Replace('p', ',').Replace('P', ',');
-			string[] split = realPhoneNumbber.Split(new[] {','}, 2);
+			string realPhoneNumber = phoneNumberToCall.Replace('p', ',').Replace('P', ',');
+			string[] split = realPhoneNumber.Split(new[] {','}, 2);
 			if(split.Length == 2) {
 				// cannot execute more than 24-25 digits on every phone, so truncate splitted part
-				realPhoneNumbber = split[0];
+				realPhoneNumber = split[0];
 			}
 
 			prevCall = DateTime.Now;
@@ -900,9 +900,9 @@ namespace CSPhone.Controller
 					// digits and the confirm key are queued. fireOperationResponse sends the
 					// queued items one at a time as each response comes back. The queue is filled
 					// in this same call, before the first response is handled on the context.
-					RaisePlacingCallEvent(realPhoneNumbber, name);
+					RaisePlacingCallEvent(realPhoneNumber, name);
 					SendRequest("<PolycomIPPhone><Data priority='Critical'>Key:Softkey2</Data></PolycomIPPhone>");
-					PushDigitsForPolycom(realPhoneNumbber);
+					PushDigitsForPolycom(realPhoneNumber);
 					requestsQueue.Enqueue(
 						"<PolycomIPPhone><Data priority='Critical'>" +
 						"Key:SoftKey1" +				
@@ -916,9 +916,9 @@ namespace CSPhone.Controller
 				case PhoneType.Polycom_VVX500:
 				case PhoneType.Polycom_VVX600:
 				case PhoneType.Polycom:
-					RaisePlacingCallEvent(realPhoneNumbber, name);
+					RaisePlacingCallEvent(realPhoneNumber, name);
 					SendRequest("<PolycomIPPhone><Data priority='Critical'>Key:Softkey3</Data></PolycomIPPhone>");
-					PushDigitsForPolycom(realPhoneNumbber);
+					PushDigitsForPolycom(realPhoneNumber);
 					requestsQueue.Enqueue(
 						"<PolycomIPPhone><Data priority='Critical'>" +
 						"Key:SoftKey1" +				
@@ -933,11 +933,11 @@ namespace CSPhone.Controller
 				case PhoneType.Cisco_SPA303:
 				case PhoneType.Cisco_SPA504:
 				case PhoneType.Cisco:
-					RaisePlacingCallEvent(realPhoneNumbber, name);
+					RaisePlacingCallEvent(realPhoneNumber, name);
 					SendRequest( "XML=<CiscoIPPhoneExecute><ExecuteItem Priority=\"0\" " +
 								"URL=\"Key:Soft4\" " +
 								"/></CiscoIPPhoneExecute>" );
-					PushDigitsForCisco(realPhoneNumbber);
+					PushDigitsForCisco(realPhoneNumber);
 					requestsQueue.Enqueue(
 						"XML=<CiscoIPPhoneExecute><ExecuteItem " +
 						"Priority=\"0\" " +
@@ -945,10 +945,10 @@ namespace CSPhone.Controller
 						"/></CiscoIPPhoneExecute>");
 					break;
 				case PhoneType.Cisco_SPA525:
-					RaisePlacingCallEvent(realPhoneNumbber, name);
+					RaisePlacingCallEvent(realPhoneNumber, name);
 					SendRequest( "XML=<CiscoIPPhoneExecute>" +
 								 "<ExecuteItem Priority=\"0\" URL=\"Key:Soft3\" /></CiscoIPPhoneExecute>" );
-					PushDigitsForCisco(realPhoneNumbber);
+					PushDigitsForCisco(realPhoneNumber);
 					requestsQueue.Enqueue(
 						"XML=<CiscoIPPhoneExecute><ExecuteItem " +
 						"Priority=\"0\" " +
@@ -966,12 +966,12 @@ namespace CSPhone.Controller
 				case PhoneType.Yealink_T46G :
 				case PhoneType.Yealink_T48G :
 				case PhoneType.Yealink :
-					RaisePlacingCallEvent(realPhoneNumbber, name);
+					RaisePlacingCallEvent(realPhoneNumber, name);
 
 					SendRequest(
 						"xml=<YealinkIPPhoneExecute><ExecuteItem URI=\"Key:HOTKEY1\"/>" + "</YealinkIPPhoneExecute>" );
 
-					PushDigitsForYeaLink(realPhoneNumbber);
+					PushDigitsForYeaLink(realPhoneNumber);
 
 					requestsQueue.Enqueue(
 						"xml=<YealinkIPPhoneExecute><ExecuteItem URI=\"Key:OK\"/></YealinkIPPhoneExecute>"); 
