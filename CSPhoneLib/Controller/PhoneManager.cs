@@ -279,7 +279,7 @@ namespace CSPhone.Controller
 		private void RespCallback(IAsyncResult ar)
 		{
 			// Get the RequestState object from the async result.
-			RequestState reqstate = (RequestState)(ar.AsyncState);
+			RequestState reqstate = (RequestState)ar.AsyncState;
 
 			try
 			{
@@ -320,7 +320,7 @@ namespace CSPhone.Controller
 
 		private void ReadCallBack(IAsyncResult asyncResult)
 		{
-			RequestState reqstate = (RequestState)(asyncResult.AsyncState);
+			RequestState reqstate = (RequestState)asyncResult.AsyncState;
 
 			try {
 				Stream responseStream = reqstate.ResponseStream;
@@ -330,7 +330,6 @@ namespace CSPhone.Controller
 				{
 					char[] charBuffer = new char[RequestState.BufferSize];
 					int len = reqstate.StreamDecode.GetChars(reqstate.BufferRead, 0, read, charBuffer, 0);
-					new String(charBuffer, 0, len);
 					// Response text is taken from the raw bytes of each chunk of up to 1024 bytes,
 					// decoded as ASCII.
 					reqstate.RequestData.Append( Encoding.ASCII.GetString(reqstate.BufferRead, 0, read) );
