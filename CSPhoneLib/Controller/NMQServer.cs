@@ -209,7 +209,7 @@ namespace CSPhone.Controller {
                         (NMQMessageType)Enum.Parse(typeof(NMQMessageType),
                         Encoding.UTF8.GetString(messageTypeFrame.Buffer), true);
                     string clientKey = ByteToHex(clientKeyFrame.Buffer);
-                    byte[] clentKeyBytes = clientKeyFrame.Buffer;
+                    byte[] clientKeyBytes = clientKeyFrame.Buffer;
                     Frame messageBodyFrame = incoming.Unwrap();
                     byte[] messageBody = messageBodyFrame == null ? null :
                         messageBodyFrame.Buffer;
@@ -219,7 +219,7 @@ namespace CSPhone.Controller {
                     // Any message, including the first one from an unknown client, registers the
                     // sender and refreshes its activity time. This has to happen before the
                     // replies below, because they look up the identity in respondents.
-                    CheckRespondent(clientKey, clentKeyBytes, messageType);
+                    CheckRespondent(clientKey, clientKeyBytes, messageType);
                     // After a STOP the client is removed, but the STOP itself is still forwarded
                     // to OnReceive below.
                     if (messageType == NMQMessageType.STOP) {
@@ -242,7 +242,7 @@ namespace CSPhone.Controller {
                                 if (OnReceiveNotification != null) {
                                     // A clientKey and notification pair is boxed into an
                                     // ArrayList, because Post passes only a single state object.
-                                    OnReceiveNotification((string)p[0] as string, (ProtoNotification)p[1]);
+                                    OnReceiveNotification((string)p[0], (ProtoNotification)p[1]);
                                 }
                             }, new ArrayList { clientKey, notification });
                         } catch (Exception ex) {
@@ -252,7 +252,7 @@ namespace CSPhone.Controller {
                         context.Post((param) => {
                             ArrayList p = param as ArrayList;
                             if (OnReceive != null) {
-                                OnReceive((string)p[0] as string, (NMQMessageType)p[1], p[2] as byte[]);
+                                OnReceive((string)p[0], (NMQMessageType)p[1], p[2] as byte[]);
                             }
                         }, new ArrayList { clientKey, messageType, messageBody });
                     }
@@ -266,11 +266,11 @@ namespace CSPhone.Controller {
         /// Registers the client, answers PING with PONG and stamps the activity time. If any of
         /// this fails, the client is treated as lost.
         /// </summary>
-        private void CheckRespondent(string clientKey, byte[] clentKeyBytes, NMQMessageType messageType) {
+        private void CheckRespondent(string clientKey, byte[] clientKeyBytes, NMQMessageType messageType) {
             lock (syncRespondents) {
                 try {
                     if (!respondents.ContainsKey(clientKey)) {
-                        respondents.Add(clientKey, clentKeyBytes);
+                        respondents.Add(clientKey, clientKeyBytes);
                     }
                     if (messageType == NMQMessageType.PING) {
                         SendMessageWithType(clientKey, NMQMessageType.PONG);
