@@ -38,7 +38,7 @@ namespace CSPhone.Controller
         public event Action<string> OnStateChanged;
         public bool Connected { get; private set; }
         private TimeSpan timeout = new TimeSpan(0, 0, 2);
-        private int exponentionalTimeoutStep = 1;
+        private int exponentialTimeoutStep = 1;
         public NMQClient(SynchronizationContext context)
         {
             log.Trace("Creating client...");
@@ -148,7 +148,7 @@ namespace CSPhone.Controller
                     } else {
                         context.Send(param => {
                             if (OnReceive != null) {
-                                ArrayList args = (param as ArrayList);
+                                ArrayList args = param as ArrayList;
                                 OnReceive((NMQMessageType)args[0], (byte[])args[1]);
                             }
                         }, new ArrayList() { messageType, receivedBytes });
@@ -158,7 +158,7 @@ namespace CSPhone.Controller
                     // and resets the backoff.
                     if (!Connected) {
                         Connected = true;
-                        exponentionalTimeoutStep = 1;
+                        exponentialTimeoutStep = 1;
                         log.Info("Client " + ProcessID + " connected to server");
                         context.Send(param => {
                             if (OnStateChanged != null) {
@@ -202,7 +202,7 @@ namespace CSPhone.Controller
             
             if (OnSend != null) {
                 context.Send(new SendOrPostCallback(param => {
-                    ArrayList args = (param as ArrayList);
+                    ArrayList args = param as ArrayList;
                     NMQMessageType t = (NMQMessageType)args[0];
                     string s = (string)args[1];
                     if (OnSend != null) {
@@ -280,7 +280,7 @@ namespace CSPhone.Controller
         {
             string url = "";
 
-            exponentionalTimeoutStep = 1;
+            exponentialTimeoutStep = 1;
             
             while (!shouldStopProcess)
             {
@@ -301,7 +301,7 @@ namespace CSPhone.Controller
                         url = "tcp://127.0.0.1:" + Port;
                         // Step grows by one per attempt up to 6; the first attempt already uses
                         // step 2.
-                        exponentionalTimeoutStep = Math.Min(exponentionalTimeoutStep + 1, 6);
+                        exponentialTimeoutStep = Math.Min(exponentialTimeoutStep + 1, 6);
                         
                         log.Trace("Recreate socket and poller to clean up connection");
                         // Only the constructor's pair is still open here; later passes closed theirs.
@@ -378,9 +378,9 @@ namespace CSPhone.Controller
                 }
                 // Wait is 2^step × 100 ms, capped at 50 steps: step 2 gives 400 ms, step 6 gives 5
                 // s. It is split into 100 ms sleeps so shutdown is noticed quickly.
-                int stepMillis = Math.Min(1 << exponentionalTimeoutStep, 50);
-                log.Debug("Waiting for reconnection for " + (stepMillis * 100) + "ms");
-                for (int i = 0; i < stepMillis && !shouldStopProcess; i++) {
+                int waitSteps = Math.Min(1 << exponentialTimeoutStep, 50);
+                log.Debug("Waiting for reconnection for " + (waitSteps * 100) + "ms");
+                for (int i = 0; i < waitSteps && !shouldStopProcess; i++) {
                     Thread.Sleep(100);
                 }
             }
