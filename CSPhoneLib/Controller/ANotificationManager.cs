@@ -94,7 +94,7 @@ namespace CSPhone.Controller {
                 return loginResponse;
             }
         }
-        protected EnterpriseEvent enteriseEvent;
+        protected EnterpriseEvent enterpriseEvent;
         protected KeyValuePair<string, string> enterprise;
         /*
          * Getters/Setters
@@ -169,15 +169,15 @@ namespace CSPhone.Controller {
             try {
                 // Only a newer sequence number replaces the stored event; an equal or older one is
                 // ignored apart from the flag and the after event.
-                if (enteriseEvent == null || enteriseEvent.sequenceNumber < ev.sequenceNumber) {
-                    enteriseEvent = ev;
-                    if (enteriseEvent.leid != null && enteriseEvent.name != null) 
-                        Enterprise = new KeyValuePair<string,string>(enteriseEvent.leid, enteriseEvent.name);
+                if (enterpriseEvent == null || enterpriseEvent.sequenceNumber < ev.sequenceNumber) {
+                    enterpriseEvent = ev;
+                    if (enterpriseEvent.leid != null && enterpriseEvent.name != null) 
+                        Enterprise = new KeyValuePair<string,string>(enterpriseEvent.leid, enterpriseEvent.name);
 
                     // the phones list
                     List <string> del = new List<string>(phones.Keys);
                     List <string> add = new List<string>();
-                    foreach (PhoneData p in enteriseEvent.phoneDataList) {
+                    foreach (PhoneData p in enterpriseEvent.phoneDataList) {
                         // Entries without a puid cannot be keyed and are skipped.
                         if (p.puid != null) {
                             if (!phones.TryGetValue(p.puid, out PhoneState phone)) {
@@ -199,12 +199,12 @@ namespace CSPhone.Controller {
                         OnPhonesChanged(del, add);
                     
                     // Call events
-                    foreach (CallEvent e in enteriseEvent.phoneStatusEventList) {
+                    foreach (CallEvent e in enterpriseEvent.phoneStatusEventList) {
                         processEvent(e);
                     }
 
                     // Registration events
-                    foreach (RegistrationEvent e in enteriseEvent.registrationEventList) {
+                    foreach (RegistrationEvent e in enterpriseEvent.registrationEventList) {
                         processEvent(e);
                     }
                 }
@@ -310,7 +310,7 @@ namespace CSPhone.Controller {
             loginRequest = request;
             loginRequest.keepalive = keepAlive;
             loginResponse = null;
-            enteriseEvent = null;
+            enterpriseEvent = null;
             return JsonConvert.SerializeObject(request, Formatting.Indented);
         }
         /*
@@ -394,9 +394,9 @@ namespace CSPhone.Controller {
         /// first match in dictionary order wins, or null if none.
         /// </summary>
         public PhoneState GetPhoneStateByNumber (String number) {
-            string num = PhoneManager.NormalizePhoneNoException(number);
+            string normalizedNumber = PhoneManager.NormalizePhoneNoException(number);
             foreach (var phone in phones.Values) { 
-                if (num.Equals(phone.Did) || num.Equals(phone.Ext))
+                if (normalizedNumber.Equals(phone.Did) || normalizedNumber.Equals(phone.Ext))
                     return phone;
             }
             return null;
