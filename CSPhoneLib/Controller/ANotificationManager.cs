@@ -281,7 +281,7 @@ namespace CSPhone.Controller {
         /// Builds the 200 OK reply; the server matches it to the notify by reusing the request's
         /// transaction id.
         /// </summary>
-        protected string send_ACK(NexusNotifyRequest request) {
+        protected string CreateAckMessage(NexusNotifyRequest request) {
             NexusNotifyResponse response = new NexusNotifyResponse();
             response.message = NexusMsgType.Message.NOTIFY_RESPONSE.ToString();
             response.transaction = new Transaction();

@@ -201,7 +201,7 @@ namespace CSPhone.Controller
         }
 
         protected override void sendACK(NexusNotifyRequest notify) {
-            string ack = send_ACK(notify);
+            string ack = CreateAckMessage(notify);
             logger.Debug("Send to NEXUS:\n" + ack);
             ws.Send(ack);
         }
