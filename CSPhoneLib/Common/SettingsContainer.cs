@@ -118,7 +118,7 @@ namespace CSPhone.Common
 
         /// <summary>
         /// Order matters: noise is trimmed and + forms converted before checks run. Example:
-        /// "07700900123" matches the 0&lt;10 digits&gt; rule and becomes "0117700900123"?no,
+        /// "07700900123" matches the 0&lt;10 digits&gt; rule and becomes
         /// "011447700900123", which then ends on the 011 international rule.
         /// </summary>
         private static string defaultNormalizationRules = @"# Special noise symbols trimming
