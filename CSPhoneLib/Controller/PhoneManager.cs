@@ -1343,21 +1343,21 @@ namespace CSPhone.Controller
 			int matchesCount = 0;
 			List<string> numbers = new List<string>();
 
-			string work1 = simpleString;
+			string text = simpleString;
 
 			// process tabulations
-			if(work1.IndexOf("\t") != -1) {
+			if(text.IndexOf("\t") != -1) {
 				// convert to array
-				string[] divided = work1.Split('\n');
+				string[] lines = text.Split('\n');
 
-				List<List<string>> divided2 = new List<List<string>>();
+				List<List<string>> rows = new List<List<string>>();
 				int maxLength = 0;
 
-				for(int i = 0; i < divided.Length; i++) {
+				for(int i = 0; i < lines.Length; i++) {
 					List<string> element = new List<string>();
-					divided2.Add(element);
+					rows.Add(element);
 
-					string[] column = divided[i].Split('\t');
+					string[] column = lines[i].Split('\t');
 
 					element.AddRange(column);
 
@@ -1366,23 +1366,23 @@ namespace CSPhone.Controller
 					}
 				}
 
-				List<List<string>> divided3 = divided2;
+				List<List<string>> sourceRows = rows;
 
 				// apply one combination (no adaptive algorithms)
-				divided2 = new List<List<string>>();
-				string[] variation1 = divided3[0].ToArray();
-				divided3.RemoveAt(0);
+				rows = new List<List<string>>();
+				string[] header = sourceRows[0].ToArray();
+				sourceRows.RemoveAt(0);
 
-				foreach(List<string> variation2 in divided3) {
+				foreach(List<string> row in sourceRows) {
 
-					for(int j = 0; j < variation1.Length; j++) {
+					for(int j = 0; j < header.Length; j++) {
 						List<string> next = new List<string>();
-						divided2.Add(next);
+						rows.Add(next);
 
-						next.Add(variation1[j]);
+						next.Add(header[j]);
 
-						if(j < variation2.Count) {
-							next.Add(variation2[j]);
+						if(j < row.Count) {
+							next.Add(row[j]);
 						} else {
 							// A row shorter than the header row gets a blank cell for the missing
 							// columns.
@@ -1392,45 +1392,45 @@ namespace CSPhone.Controller
 				}
 
 				// create appropriate string
-				work1 = "";
+				text = "";
 				int maxWidth = 0;
-				foreach(List<string> result in divided2) {
+				foreach(List<string> result in rows) {
 
-					string work2 = "";
+					string line = "";
 					int width = 0;
 
 					for(int j = 0; j < result.Count; j++) {
 
-						string work3 = result[j];
+						string cell = result[j];
 						// Cells over 24 characters become 21 characters plus "...", so every cell
 						// fits the 24-wide column.
-						if(work3.Length > 24) {
-							work3 = work3.Substring(0, 21) + "...";
+						if(cell.Length > 24) {
+							cell = cell.Substring(0, 21) + "...";
 						}
-						width = work3.Length+1;
+						width = cell.Length+1;
 
-						work2 += work3;
+						line += cell;
 						if(j < result.Count-1) {
-							work2 += "&nbsp;";
+							line += "&nbsp;";
 							// Pads with &nbsp; to 24 characters so the columns line up in HTML,
 							// where ordinary spaces would collapse.
-							for(int k = work3.Length; k < 24; k++) {
-								work2 += "&nbsp;";
+							for(int k = cell.Length; k < 24; k++) {
+								line += "&nbsp;";
 								width++;
 							}
 						}
 					}
 
 					maxWidth = Math.Max(maxWidth, width);
-					work1 += work2 + "\n";
+					text += line + "\n";
 				}
 			} // :END process tabulations
 			
 			// "\r\n" must be replaced before "\n", otherwise a stray "\r" is left before each
 			// break.
-			work1 = work1.Replace("\r\n", "<br/>");
-			work1 = work1.Replace("\n", "<br/>");
-			parsedText = regexDaDFindSequence.Replace( work1, (Match match) => {
+			text = text.Replace("\r\n", "<br/>");
+			text = text.Replace("\n", "<br/>");
+			parsedText = regexDaDFindSequence.Replace( text, (Match match) => {
 				string sourceString = match.ToString();
 				string convertedString = DaDNormalizePhoneNoException(sourceString);
 				// A match the rules reject is left as plain text. Only accepted numbers are
