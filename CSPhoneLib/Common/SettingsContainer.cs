@@ -420,11 +420,11 @@ namespace CSPhone.Common
                 // splits it, so a value read and written back stays the same.
                 if (value is String[])
                 {
-                    return String.Join("\n", (value as String[]));
+                    return String.Join("\n", value as String[]);
                 }
                 // Registry.GetValue returns null when the key itself is missing, so that case also
                 // gives the default.
-                return (value != null ? value.ToString() : defaultValue);
+                return value != null ? value.ToString() : defaultValue;
             }
             catch (Exception e)
             {
